@@ -1,0 +1,10 @@
+#pragma warning disable 1591
+
+namespace LannoVio.App
+{
+	public class Resource : global::_Microsoft.Android.Resource.Designer.ResourceConstant
+	{
+		public Resource () {}
+	}
+}
+#pragma warning restore 1591
