@@ -3,14 +3,16 @@ namespace LannoVio.Core.Domain;
 public enum AppMode
 {
     Personal,
-    SharedKiosk
+    SharedKiosk,
+    LocalTranslateOnline
 }
 
 public enum ParticipantRole
 {
     Provider,
     Patient,
-    Interpreter
+    Interpreter,
+    ClinicUser
 }
 
 /// <summary>
@@ -23,7 +25,8 @@ public enum TranscriptStorageMode
     EncryptedLocalWithOptionalSync,
 
     /// <summary>Transcript stays in memory only for the current session; nothing is written to disk.</summary>
-    NoLocalPersistence
+    NoLocalPersistence,
+    LocalEncrypted
 }
 
 /// <summary>
@@ -47,5 +50,8 @@ public enum AuditEventType
     TranslationCompleted,
     PlaybackStarted,
     PlaybackCompleted,
-    SessionJoined
+    SessionJoined,
+    SyncUploaded,
+    AppInitialized,
+    UtteranceTranslated
 }
