@@ -264,7 +264,7 @@ public partial class App : Application
         _activityState.SetForeground(true);
         StartupDiagnostics.MarkStage("App.OnStart");
         var stage = StartupDiagnostics.ReadStage();
-        _ = _log.LogInfoAsync("Startup", "Startup stage heartbeat", $"Stage={stage.Stage}; StageUtc={stage.StageUtc}");
+        _ = _log.LogInfoAsync("Startup", "Startup stage heartbeat", $"Stage={stage.Stage}; StageUtc={stage.Utc}");
         _ = _log.LogInfoAsync("App", "App started", $"ApiBaseUrl={_apiSettings.ApiBaseUrl}");
 
         // Enforce biometric lock requirement when signed in

@@ -174,7 +174,7 @@ public partial class ConversationPage
 
         // An unknown role falls back to the provider colors, so a device whose role is not yet
         // known still gets a consistent palette.
-        var isProviderPerspective = _identity.Role == SessionRole.Unknown || EffectiveLocalRole() == SessionRole.Provider;
+        var isProviderPerspective = _identity.Role == SessionRole.Host || EffectiveLocalRole() == SessionRole.Provider;
 
         var consumerStart = isProviderPerspective ? providerStart : patientStart;
         var consumerEnd = isProviderPerspective ? providerEnd : patientEnd;

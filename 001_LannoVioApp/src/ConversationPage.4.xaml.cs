@@ -427,7 +427,7 @@ public partial class ConversationPage : ContentPage
     private SessionRole EffectiveLocalRole()
     {
         // An Unknown role is treated as Provider everywhere this helper is used.
-        return _identity.Role == SessionRole.Unknown ? SessionRole.Provider : _identity.Role;
+        return _identity.Role == SessionRole.Host ? SessionRole.Provider : _identity.Role;
     }
 
     private static bool IsMeaningfulSpeechInput(string input)

@@ -135,8 +135,8 @@ public partial class JoinSessionPage : ContentPage
             ContinueButton.Text = "Retry";
             ContinueButton.IsEnabled = true;
             var insight = ErrorInsights.ForJoinSession(ex);
-            await _log.LogErrorAsync(nameof(JoinSessionPage), "Join session failed", ex, $"TokenLength={_inviteToken.Length}; Reason={insight.Category}");
-            await _messages.ShowLoggedErrorAsync(this, insight.Message, "Error");
+            await _log.LogErrorAsync(nameof(JoinSessionPage), "Join session failed", ex, $"TokenLength={_inviteToken.Length}; Reason={insight.Diagnostics}");
+            await _messages.ShowLoggedErrorAsync(this, insight.Friendly, "Error");
         }
         finally
         {

@@ -34,7 +34,7 @@ public partial class MainPage : ContentPage
             // The short code is the first six hex digits of the session id in "N" format,
             // uppercased. For example, a session id starting "3f2a9c01-…" gives "3F2A9C".
             var shortCode = entry.SessionId.ToString("N")[..6].ToUpperInvariant();
-            var modeName = entry.Mode == PatientLinkMode.SharedDevice ? "Shared" : "2-Device";
+            var modeName = entry.Mode == SessionMode.SharedDevice ? "Shared" : "2-Device";
             var identity = new SessionIdentity(
                 entry.SessionId, entry.ParticipantId, entry.Role,
                 entry.DisplayName, entry.AccessToken, entry.ExpiresAt);

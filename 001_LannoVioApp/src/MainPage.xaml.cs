@@ -561,7 +561,7 @@ public partial class MainPage : ContentPage
                         _services, item.Identity);
 
                     // Only guest and patient roles look up a stored invite to offer resending.
-                    if (item.Identity.Role is SessionRole.Guest or SessionRole.Patient)
+                    if (item.Identity.Role is SessionRole.Host or SessionRole.Patient)
                     {
                         var inviteToken = Microsoft.Maui.Storage.Preferences.Get(
                             $"session-invite-token-{item.Identity.SessionId:D}", string.Empty);
@@ -579,7 +579,7 @@ public partial class MainPage : ContentPage
                 {
                     // A session without an explicit role (Guest) resumes as Provider;
                     // otherwise the session's original role is kept.
-                    var resumeRole = item.Identity.Role == SessionRole.Guest
+                    var resumeRole = item.Identity.Role == SessionRole.Host
                         ? SessionRole.Provider
                         : item.Identity.Role;
                     // A record copy with only the role changed, so the stored identity keeps its

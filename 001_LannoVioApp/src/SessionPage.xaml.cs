@@ -234,7 +234,7 @@ public partial class SessionPage : ContentPage
                 _identity.SessionId,
                 role.Value,
                 displayName.Trim(),
-                expiresInMinutes: 24 * 60);
+                expiresMinutes: 24 * 60);
 
             var webBase = _settings.ApiBaseUrl.TrimEnd('/');
             if (webBase.EndsWith("/api", StringComparison.OrdinalIgnoreCase))

@@ -75,7 +75,7 @@ public partial class SettingsPage : ContentPage
             ? LanguageCatalog.Options[selectedLanguageIndex].LangCode
             : profile.PreferredLanguageCode;
         var ttsPreference = TextToSpeechPreferencePicker.SelectedIndex == 1
-            ? TextToSpeechPreference.AiVoice
+            ? TextToSpeechPreference.Ai
             : TextToSpeechPreference.Native;
         // Inverse of the mapping in OnAppearing. An unselected picker (-1) saves Subtle.
         var pulseStyle = PulseStylePicker.SelectedIndex switch

@@ -23,8 +23,8 @@ public partial class SharedLanguageSetupPage : ContentPage
         _flow = flow;
         _log = log;
 
-        DoctorLanguagePicker.ItemsSource = LanguageCatalog.GetPickerItems();
-        PatientLanguagePicker.ItemsSource = LanguageCatalog.GetPickerItems();
+        DoctorLanguagePicker.ItemsSource = LanguageCatalog.GetPickerItems(-1);
+        PatientLanguagePicker.ItemsSource = LanguageCatalog.GetPickerItems(-1);
 
         DoctorLanguagePicker.SelectedIndexChanged += LanguagePicker_SelectedIndexChanged;
         PatientLanguagePicker.SelectedIndexChanged += LanguagePicker_SelectedIndexChanged;

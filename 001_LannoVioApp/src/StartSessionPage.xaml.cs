@@ -221,7 +221,7 @@ public partial class StartSessionPage : ContentPage
                 "StartSessionPage",
                 "Start flow failed",
                 ex,
-                additionalContext: $"Reason={reasonTag}");
+                details: $"Reason={reasonTag}");
             await _messages.ShowLoggedErrorAsync(this, userMessage);
         }
         finally

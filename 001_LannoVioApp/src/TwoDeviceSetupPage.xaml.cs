@@ -213,5 +213,5 @@ public partial class TwoDeviceSetupPage : ContentPage
     /// A None role is treated as Provider everywhere on this page.
     /// </summary>
     private static SessionRole EffectiveRole(SessionRole role)
-        => role == SessionRole.None ? SessionRole.Provider : role;
+        => role == SessionRole.Host ? SessionRole.Provider : role;
 }

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using LannoVio.Core.Models;
 
 namespace LannoVio.App.Services;
 

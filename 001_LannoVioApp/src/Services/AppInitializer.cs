@@ -72,7 +72,7 @@ public sealed class AppInitializer
         if (device is null)
         {
             isNew = true;
-            device = new Device
+            device = new LannoVio.Core.Domain.Device
             {
                 TenantId = tenant.TenantId,
                 Platform = platform,

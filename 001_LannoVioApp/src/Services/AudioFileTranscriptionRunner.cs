@@ -1,5 +1,3 @@
-using LannoVio.Core.Interfaces;
-using LannoVio.Core.Models;
 
 namespace LannoVio.App.Services;
 

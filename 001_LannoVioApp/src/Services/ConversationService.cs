@@ -685,7 +685,7 @@ public sealed class ConversationService
     /// The device with the latest LastSeenUtc is taken as the current device. The method throws if
     /// the tenant has no devices.
     /// </summary>
-    private async Task<Device> GetLatestDeviceAsync(Guid tenantId, CancellationToken ct)
+    private async Task<LannoVio.Core.Domain.Device> GetLatestDeviceAsync(Guid tenantId, CancellationToken ct)
     {
         var devices = await _db.Devices
             .AsNoTracking()

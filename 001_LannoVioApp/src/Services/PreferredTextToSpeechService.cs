@@ -48,17 +48,17 @@ public sealed class PreferredTextToSpeechService : ITextToSpeechService
                     : "NativeFallback";
 
             await _log.LogInfoAsync(
-                source: "PreferredTTS",
+                category: "PreferredTTS",
                 message: "Using native TTS engine",
-                detail: $"Preference={preference}; Locale={speechLocale}; TextLength={text.Length}",
+                details: $"Preference={preference}; Locale={speechLocale}; TextLength={text.Length}",
                 ct: ct);
 
             await _nativeTextToSpeech.SpeakAsync(text, speechLocale, ct);
 
             await _log.LogInfoAsync(
-                source: "PreferredTTS",
+                category: "PreferredTTS",
                 message: "Native TTS completed",
-                detail: $"Preference={preference}; Locale={speechLocale}; TextLength={text.Length}",
+                details: $"Preference={preference}; Locale={speechLocale}; TextLength={text.Length}",
                 ct: ct);
 
             // Native playback reports zero seconds, so callers get no audio duration for this
@@ -77,7 +77,7 @@ public sealed class PreferredTextToSpeechService : ITextToSpeechService
             await _log.LogErrorAsync(
                 "PreferredTTS",
                 "Azure TTS selected but not configured",
-                detail: detail,
+                details: detail,
                 ct: ct);
 
             throw new InvalidOperationException(

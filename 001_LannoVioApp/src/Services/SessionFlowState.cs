@@ -1,4 +1,3 @@
-using LannoVio.Contracts.Session;
 
 namespace LannoVio.App.Services;
 

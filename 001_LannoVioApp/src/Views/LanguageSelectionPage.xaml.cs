@@ -121,8 +121,8 @@ public partial class LanguageSelectionPage : ContentPage
         // reads it back and restores both languages in place of the profile default.
         _flow.SaveSharedLanguageLock(_identity.SessionId, _identity.ParticipantId, providerLangCode, patientLangCode, providerName);
         await _log.LogInfoAsync(
-            source: nameof(LanguageSelectionPage),
-            summary: "Language setup confirmed",
+            category: nameof(LanguageSelectionPage),
+            message: "Language setup confirmed",
             details: $"SessionId={_identity.SessionId:D}; ProviderLang={providerLangCode}; PatientLang={patientLangCode}",
             identity: _identity);
         // Intros are warmed only for the patient language, and only when the avatar is available.

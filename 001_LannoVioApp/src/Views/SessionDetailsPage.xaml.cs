@@ -58,7 +58,7 @@ public partial class SessionDetailsPage : ContentPage
         var roster = rosterStore.LoadAll().FirstOrDefault(x => x.SessionId == sessionId);
         // With no roster entry the viewer is treated as host, so the full title and host-only
         // metrics are shown by default.
-        var isHost = roster is null || roster.Role is SessionRole.Host or SessionRole.Facilitator;
+        var isHost = roster is null || roster.Role is SessionRole.Host or SessionRole.Provider;
         _isHost = isHost;
         var mode = roster?.Mode ?? SessionMode.SharedDevice;
         // With no roster entry the participant id is Guid.Empty and the flow state is loaded under

@@ -133,7 +133,7 @@ public partial class SettingsPage
         var guest   = _portalAuth.Current == null;
         GuestAiVoiceHint.IsVisible = guest;
         AudioAiRow.Opacity = guest ? 0.45 : 1d;
-        _audioSource = profile.TextToSpeechPreference == TextToSpeechPreference.AiVoice ? "ai" : "native";
+        _audioSource = profile.TextToSpeechPreference == TextToSpeechPreference.Ai ? "ai" : "native";
         ApplyAudioRadioState();
 
         // Voice gender (persisted in Preferences, defaults to "random").
@@ -236,7 +236,7 @@ public partial class SettingsPage
 
         // Persist TTS preference
         var profile = _profileService.Load();
-        var pref2   = key == "ai" ? TextToSpeechPreference.AiVoice : TextToSpeechPreference.NativeDevice;
+        var pref2   = key == "ai" ? TextToSpeechPreference.Ai : TextToSpeechPreference.Native;
         _profileService.Save(profile.DisplayName, profile.PreferredLanguageCode, pref2);
     }
 

@@ -613,10 +613,10 @@ public partial class SharedConversationPage : ContentPage
         {
             SessionMetricsStore.AppendTranscript(_identity.SessionId, new SessionTranscriptSnapshot(
                 Seq: seq,
-                SpokeUtc: payload.SpokeUtc,
+                TimestampUtc: payload.SpokeUtc,
                 Speaker: payload.SpeakerRole.ToString(),
-                Canonical: string.IsNullOrWhiteSpace(payload.Source) ? payload.Canonical : payload.Source,
-                TargetText: string.IsNullOrWhiteSpace(payload.Translated) ? payload.Canonical : payload.Translated,
+                Original: string.IsNullOrWhiteSpace(payload.Source) ? payload.Canonical : payload.Source,
+                Translated: string.IsNullOrWhiteSpace(payload.Translated) ? payload.Canonical : payload.Translated,
                 SourceLang: payload.SourceLang,
                 TargetLang: payload.TargetLang,
                 Confidence: payload.Confidence));

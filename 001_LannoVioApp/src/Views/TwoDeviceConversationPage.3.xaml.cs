@@ -79,7 +79,7 @@ public partial class TwoDeviceConversationPage : ContentPage
                 _identity);
             // Hop to main thread: this catch runs on a background thread (task
             // continuation of the mic capture Task).
-            MainThread.BeginInvokeOnMainThread(() => ShowQuotaLimit(ex.Detail));
+            MainThread.BeginInvokeOnMainThread(() => ShowQuotaLimit(ex.Message));
         }
         catch (LannoVio.Core.Services.MicrophoneUnavailableException ex)
         {

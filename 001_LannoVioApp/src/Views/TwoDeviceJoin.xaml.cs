@@ -250,7 +250,7 @@ public partial class TwoDeviceJoinPage : ContentPage
             // Presence events can arrive before the role is known; an Unknown role is stored as
             // Provider so the partner language is still saved under a concrete role rather than
             // dropped.
-            var persistedRole = _identity.Role == SessionRole.Unknown
+            var persistedRole = _identity.Role == SessionRole.Host
                 ? SessionRole.Provider
                 : _identity.Role;
 
@@ -576,7 +576,7 @@ public partial class TwoDeviceJoinPage : ContentPage
 
             await _log.LogErrorAsync("TwoDeviceJoinPage",
                 "Join session failed", ex,
-                reason: $"Reason={message}");
+                details: $"Reason={message}");
 
             await _messages.ShowLoggedErrorAsync(this,
                 title, "Error");

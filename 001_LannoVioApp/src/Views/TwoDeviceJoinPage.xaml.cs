@@ -183,7 +183,7 @@ public partial class TwoDeviceJoinPage : ContentPage
         if (string.IsNullOrWhiteSpace(name)) name = _isProvider ? "Provider" : "Patient";
 
         // Ensure provider always has Provider role (protects against join-flow edge cases)
-        var effectiveRole = _identity.Role == SessionRole.Unknown ? SessionRole.Provider : _identity.Role;
+        var effectiveRole = _identity.Role == SessionRole.Host ? SessionRole.Provider : _identity.Role;
 
         _flow.SaveTwoDeviceSetup(
             _identity.SessionId,
@@ -219,7 +219,7 @@ public partial class TwoDeviceJoinPage : ContentPage
             ? (string.IsNullOrWhiteSpace(_identity.DisplayName) ? "Patient" : _identity.DisplayName)
             : state.LocalDisplayName;
 
-        var effectiveRole = _identity.Role == SessionRole.Unknown ? SessionRole.Provider : _identity.Role;
+        var effectiveRole = _identity.Role == SessionRole.Host ? SessionRole.Provider : _identity.Role;
 
         _flow.SaveTwoDeviceSetup(
             _identity.SessionId,

@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using LannoVio.Data;
-using LannoVio.Data.Entities;
 using Microsoft.Maui.Storage;
 
 namespace LannoVio.App.Services.Api;

@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using LannoVio.Contracts.Reports;
 
 namespace LannoVio.App.Services.Api;
 
@@ -73,7 +72,7 @@ public sealed class AppLogService : IAppLogService
                 DeviceId: installDeviceId,
                 AppVersion: AppInfo.Current.VersionString,
                 Platform: DeviceInfo.Platform.ToString(),
-                OccurredAt: DateTimeOffset.UtcNow);
+                OccurredUtc: DateTimeOffset.UtcNow);
 
             var http = _httpClientFactory.CreateClient("AppLogService");
             // Each report creates its own client, and this timeout covers every flush post as well
@@ -107,7 +106,7 @@ public sealed class AppLogService : IAppLogService
                     DeviceId: Preferences.Get("install_device_id", string.Empty),
                     AppVersion: AppInfo.Current.VersionString,
                     Platform: DeviceInfo.Platform.ToString(),
-                    OccurredAt: DateTimeOffset.UtcNow));
+                    OccurredUtc: DateTimeOffset.UtcNow));
             }
             catch
             {

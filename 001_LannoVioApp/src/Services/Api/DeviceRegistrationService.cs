@@ -1,4 +1,3 @@
-using LannoVio.Data.Contracts;
 
 namespace LannoVio.App.Services.Api;
 
@@ -96,7 +95,7 @@ public sealed class DeviceRegistrationService
         return Task.FromResult<string?>(null);
     }
 
-    public async Task RegisterAsync(SessionIdentity identity, CancellationToken ct)
+    public async Task RegisterAsync(SessionIdentity identity, CancellationToken ct = default)
     {
         // Resolving the id first keeps registration on the same id that every other caller of this
         // service sees.

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using LannoVio.Data.Contracts;
 
 namespace LannoVio.App.Services.Api;
 
@@ -33,7 +32,7 @@ public sealed class GuestEntitlementService
     /// Registers the device, caches the entitlements, and pulls server session history
     /// into the local roster when needed.
     /// </summary>
-    public async Task<GuestEntitlementsResponse> EnsureRegisteredAsync(CancellationToken ct)
+    public async Task<GuestEntitlementsResponse> EnsureRegisteredAsync(CancellationToken ct = default)
     {
         // Any failure, including a cancelled token, returns the last cached entitlements rather
         // than throwing.
@@ -72,7 +71,7 @@ public sealed class GuestEntitlementService
     /// Called before a new session is started. Records the usage on the server.
     /// Returns updated entitlements (in case the cap was just hit).
     /// </summary>
-    public async Task<GuestEntitlementsResponse> RecordSessionStartedAsync(CancellationToken ct)
+    public async Task<GuestEntitlementsResponse> RecordSessionStartedAsync(CancellationToken ct = default)
     {
         try
         {
@@ -141,9 +140,9 @@ public sealed class GuestEntitlementService
             var serverSessions = await _api.GetGuestSessionsAsync(deviceId, ct);
             foreach (var s in serverSessions)
             {
-                // A mode string that is unknown or missing falls back to InPerson rather than
+                // A mode string that is unknown or missing falls back to SharedDevice rather than
                 // skipping the session.
-                var mode = Enum.TryParse<SessionMode>(s.Mode, ignoreCase: true, out var m) ? m : SessionMode.InPerson;
+                var mode = Enum.TryParse<SessionMode>(s.Mode, ignoreCase: true, out var m) ? m : SessionMode.SharedDevice;
                 _roster.SyncFromServer(s.SessionId, s.Title, mode, s.CreatedUtc, s.EndedUtc);
             }
             await _log.LogInfoAsync("Guest", "Session roster synced from server",

@@ -2,6 +2,7 @@ using System;
 
 namespace LannoVio.App.Services.Api;
 
+public sealed record CreateSessionResponse(Guid SessionId, Guid ParticipantId, string AccessToken, DateTimeOffset ExpiresAt, string SessionCode);
 public sealed record CreateInviteResponse(Guid InviteId, string InviteToken, DateTimeOffset ExpiresAt);
 public sealed record JoinSessionResponse(Guid SessionId, Guid ParticipantId, SessionRole Role, string DisplayName, string AccessToken, DateTimeOffset ExpiresAt, string Title);
 public sealed record ParticipantResponse(Guid ParticipantId, SessionRole Role, string DisplayName, bool IsConnected, DateTimeOffset LastSeenUtc);

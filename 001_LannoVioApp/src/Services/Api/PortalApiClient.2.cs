@@ -1,27 +1,9 @@
-using LannoVio.Core.Services.Interfaces;
 
 namespace LannoVio.App.Services.Api;
 
 // ---------------------------------------------------------------------------
 // Response models
 // ---------------------------------------------------------------------------
-
-public sealed class PortalMeResponse
-{
-    public string Email { get; set; } = "";
-    public string? DisplayName { get; set; }
-    public string? RoleTitle { get; set; }
-    public PortalMePlan? Plan { get; set; }
-    public int SessionsUsed { get; set; }
-    public int MinutesUsed { get; set; }
-    public int TelehealthMinutesUsed { get; set; }
-    public DateTimeOffset? MemberSince { get; set; }
-    public string? MembershipRole { get; set; }
-    public string? MembershipStatus { get; set; }
-
-    /// <summary>Non-null when the user is linked to a clinic organization.</summary>
-    public PortalMeOrganization? Organization { get; set; }
-}
 
 /// <summary>
 /// Shape Portal emits under <c>plan</c> on <c>/api/legacy/me</c>.
@@ -514,6 +496,8 @@ public sealed class PortalSyncService
             SessionsUsed = me.SessionsUsed,
             MinutesUsed = me.MinutesUsed,
             TelehealthMinutesUsed = me.TelehealthMinutesUsed,
+            SecondsUsed = me.SecondsUsed,
+            TelehealthSecondsUsed = me.TelehealthSecondsUsed,
             MemberSince = me.MemberSince,
             Devices = devices.Select(d => new PortalDevice
             {

@@ -72,7 +72,7 @@ public sealed class SessionApiClient
         SessionRole role,
         string displayName,
         int expiresMinutes,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var response = await _http.PostAsJsonAsync(
             _settings.BuildApiUri($"sessions/{sessionId:D}/invite"),
@@ -92,7 +92,7 @@ public sealed class SessionApiClient
         string inviteToken,
         string preferredDisplayName,
         string deviceId,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var response = await _http.PostAsJsonAsync(
             _settings.BuildApiUri("sessions/join"),
@@ -135,7 +135,7 @@ public sealed class SessionApiClient
         }
     }
 
-    public async Task LeaveSessionAsync(Guid sessionId, Guid participantId, string accessToken, CancellationToken ct)
+    public async Task LeaveSessionAsync(Guid sessionId, Guid participantId, string accessToken, CancellationToken ct = default)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, _settings.BuildApiUri($"sessions/{sessionId:D}/leave"));
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
@@ -182,7 +182,7 @@ public sealed class SessionApiClient
         }
     }
 
-    public async Task<List<ParticipantResponse>> GetParticipantsAsync(Guid sessionId, string accessToken, CancellationToken ct)
+    public async Task<List<ParticipantResponse>> GetParticipantsAsync(Guid sessionId, string accessToken, CancellationToken ct = default)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, _settings.BuildApiUri($"sessions/{sessionId:D}/participants"));
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);

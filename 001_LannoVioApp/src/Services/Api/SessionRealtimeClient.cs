@@ -1,6 +1,4 @@
 using System.Text.Json;
-using LannoVio.App.Services.Settings;
-using LannoVio.App.Services.Contracts;
 using Microsoft.AspNetCore.SignalR.Client;
 
 namespace LannoVio.App.Services.Api;
@@ -226,7 +224,7 @@ public sealed class SessionRealtimeClient
         await _connection.InvokeAsync("EndSpeaking", ct);
     }
 
-    public async Task NotifyReadyAsync(string? languageCode, CancellationToken ct)
+    public async Task NotifyReadyAsync(string? languageCode, CancellationToken ct = default)
     {
         if (_connection is null || _connection.State != HubConnectionState.Connected)
         {

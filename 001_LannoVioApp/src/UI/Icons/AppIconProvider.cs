@@ -1,5 +1,4 @@
 using LannoVio.App.Services;
-using LannoVio.Core.Models;
 using LannoVio.Core.Security;
 using LannoVio.Core.Services;
 
