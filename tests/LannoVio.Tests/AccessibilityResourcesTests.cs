@@ -11,6 +11,7 @@ public class AccessibilityResourcesTests
     [Fact]
     public void HighContrastDarkensMutedTextAndBordersAndTurningItOffRestoresThem()
     {
+        var previous = Application.Current;
         Application.Current = new Application();
         var resources = Application.Current.Resources;
 
@@ -18,6 +19,7 @@ public class AccessibilityResourcesTests
         var highSubText = (Color)resources["SubText"];
         var highBorder = (Color)resources["Border"];
         ContrastManager.Apply(false);
+        Application.Current = previous;
 
         Assert.True(highSubText.GetLuminosity() < Color.FromArgb("#8B8FA8").GetLuminosity());
         Assert.True(highBorder.GetLuminosity() < Color.FromArgb("#E4E5EE").GetLuminosity());
