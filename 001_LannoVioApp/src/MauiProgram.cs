@@ -35,6 +35,7 @@ namespace LannoVio.App
             WebViewHandler.Mapper.AppendToMapping("AgoraPermissions",
                 (handler, view) =>
                 {
+#if ANDROID
                     handler.PlatformView.Settings.JavaScriptEnabled = true;
                     handler.PlatformView.Settings.DomStorageEnabled = true;
                     handler.PlatformView.Settings.MediaPlaybackRequiresUserGesture = false;
@@ -43,6 +44,7 @@ namespace LannoVio.App
                         ? Android.Webkit.CacheModes.Default
                         : Android.Webkit.CacheModes.NoCache;
                     handler.PlatformView.SetWebChromeClient(new AgoraWebChromeClient());
+#endif
                 });
 
             AzureServiceOptions azureOptions = AzureOptionsLoader.LoadAsync().ConfigureAwait(false).GetAwaiter().GetResult();
@@ -87,7 +89,12 @@ namespace LannoVio.App
             builder.Services.AddSingleton<AccessibilityPreferencesService>();
 
             WebViewHandler.Mapper.AppendToMapping("AvatarAutoPlay",
-                (handler, view) => handler.PlatformView.Settings.MediaPlaybackRequiresUserGesture = false);
+                (handler, view) =>
+                {
+#if ANDROID
+                    handler.PlatformView.Settings.MediaPlaybackRequiresUserGesture = false;
+#endif
+                });
             builder.Services.AddSingleton<DeviceAudioStatusService>();
             builder.Services.AddSingleton<AvatarPresenter>();
             builder.Services.AddSingleton<AvatarIntroService>();

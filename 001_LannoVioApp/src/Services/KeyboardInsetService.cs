@@ -3,6 +3,7 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.Core.View;
 using Microsoft.Maui.ApplicationModel;
+using View = Android.Views.View;
 
 namespace LannoVio.App.Services;
 
