@@ -63,7 +63,9 @@ internal static class Commands
             case "screen": break;
             case "answer" when dialog is not null:
                 var button = dialog.Buttons.FirstOrDefault(b => string.Equals(b, rest, StringComparison.OrdinalIgnoreCase));
-                Screen.Answer(dialog, dialog.Kind == "prompt" && button == dialog.Buttons.LastOrDefault() && dialog.Buttons.Count > 1 ? null : button ?? rest);
+                // A prompt takes the text typed; its buttons accept the text it holds or cancel it.
+                if (dialog.Kind != "prompt") Screen.Answer(dialog, button ?? rest);
+                else Screen.Answer(dialog, button is null ? rest : button == dialog.Buttons[0] ? dialog.Text ?? "" : null);
                 break;
             case "back" when dialog is not null:
                 Screen.Answer(dialog, null);

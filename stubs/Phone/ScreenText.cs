@@ -37,7 +37,7 @@ internal static class ScreenText
         {
             text.AppendLine($"-- {dialog.Kind}: {dialog.Title} --");
             if (!string.IsNullOrEmpty(dialog.Message)) text.AppendLine(dialog.Message);
-            if (dialog.Placeholder is not null) text.AppendLine($"[{dialog.Placeholder}]");
+            if (dialog.Kind == "prompt") text.AppendLine($"entry: \"{dialog.Text}\" ({dialog.Placeholder})");
             text.AppendLine(string.Join("  ", dialog.Buttons.Select(b => $"[{b}]")));
         }
         return text.ToString().TrimEnd();

@@ -12,6 +12,7 @@ public sealed class Dialog
     public string? Title { get; init; }
     public string? Message { get; init; }
     public string? Placeholder { get; init; }
+    public string? Text { get; init; }
     public IReadOnlyList<string> Buttons { get; init; } = [];
     public required Action<string?> OnAnswer { get; init; }
 }
@@ -83,7 +84,7 @@ public static class Screen
                 var result = new TaskCompletionSource<string>();
                 return Show(new Dialog
                 {
-                    Kind = "prompt", Title = a.Title, Message = a.Message, Placeholder = a.Placeholder ?? a.InitialValue,
+                    Kind = "prompt", Title = a.Title, Message = a.Message, Placeholder = a.Placeholder, Text = a.InitialValue,
                     Buttons = new[] { a.Accept, a.Cancel }.OfType<string>().ToList(),
                     OnAnswer = answer => result.SetResult(answer!),
                 }, result);
