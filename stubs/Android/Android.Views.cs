@@ -36,7 +36,6 @@ namespace Android.Webkit
     {
         public const string ResourceAudioCapture = "android.webkit.resource.AUDIO_CAPTURE";
         public const string ResourceVideoCapture = "android.webkit.resource.VIDEO_CAPTURE";
-        public const string ResourceProtectedMediaId = "android.webkit.resource.PROTECTED_MEDIA_ID";
 
         private readonly string[] _resources;
         public PermissionRequest(params string[] resources) => _resources = resources;

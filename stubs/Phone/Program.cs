@@ -23,15 +23,26 @@ for (var i = 0; i + 1 < args.Length; i += 2)
 DeviceHost.Install();
 foreach (var (key, value) in preferences) Preferences.Default.Set(key, value);
 
-Android.App.Activity? activity = null;
-var input = new Thread(() => Commands.Run(() => activity!)) { IsBackground = true };
+var input = new Thread(() => Commands.Run(() => PhoneHost.Activity!)) { IsBackground = true };
 MainLooper.Run(() =>
 {
-    // As Android starts an app: the application object, its OnCreate, then the launcher activity with the launch intent.
-    var application = new MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
-    application.OnCreate();
-    var launch = new Intent(Intent.ActionMain).AddCategory(Intent.CategoryLauncher);
-    activity = DeviceHost.Launch(typeof(MainActivity), launch);
+    PhoneHost.Start();
     input.Start();
 });
 return 0;
+
+namespace LannoVio.Stubs.Phone
+{
+    public static class PhoneHost
+    {
+        public static Android.App.Activity? Activity { get; private set; }
+
+        /// <summary>On the UI thread, as Android starts an app: the application object, its OnCreate, then the launcher activity.</summary>
+        public static void Start()
+        {
+            var application = new MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
+            application.OnCreate();
+            Activity = DeviceHost.Launch(typeof(MainActivity), new Intent(Intent.ActionMain).AddCategory(Intent.CategoryLauncher));
+        }
+    }
+}
