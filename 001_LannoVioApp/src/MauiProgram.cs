@@ -11,6 +11,7 @@ using Microsoft.Maui.Devices;
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Hosting;
 using Microsoft.Extensions.Logging;
+using Microsoft.EntityFrameworkCore;
 
 namespace LannoVio.App
 {
@@ -125,6 +126,14 @@ namespace LannoVio.App
             builder.Services.AddSingleton<SessionQuotaService>();
             builder.Services.AddSingleton<IKeyboardInsetService, KeyboardInsetService>();
             builder.Services.AddSingleton<AppDbPathProvider>();
+            builder.Services.AddDbContext<LannoVio.Data.AppDbContext>(
+                (sp, options) => options.UseSqlite($"Data Source={sp.GetRequiredService<AppDbPathProvider>().DbPath}"),
+                ServiceLifetime.Singleton, ServiceLifetime.Singleton);
+            builder.Services.AddSingleton<IClock, SystemClock>();
+            builder.Services.AddSingleton<LannoVio.Core.Security.ISecureKeyStore, MauiSecureKeyStore>();
+            builder.Services.AddSingleton<LannoVio.Core.Security.ICryptoService, AesGcmCryptoService>();
+            builder.Services.AddSingleton<AppInitializer>();
+            builder.Services.AddSingleton<ConversationService>();
             builder.Services.AddSingleton<DeviceResetService>();
 
             builder.Services.AddSingleton<MainPage>();

@@ -65,6 +65,8 @@ public partial class SplashPage : ContentPage
                 .EnsureRegisteredAsync(System.Threading.CancellationToken.None);
 
             await PlayIntroAsync();
+            await _services.GetRequiredService<LannoVio.App.Services.AppInitializer>()
+                .EnsureInitializedAsync(System.Threading.CancellationToken.None);
 
             // The version check gets six seconds; cancellation or failure lands in the catch and
             // shows the startup error.
