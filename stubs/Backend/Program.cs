@@ -129,7 +129,7 @@ namespace LannoVio.Stubs.Backend
                 {
                     var (session, invite) = store.Sessions.Values
                         .SelectMany(s => s.Invites.Select(i => (s, i)))
-                        .FirstOrDefault(x => x.i.Token == r.InviteToken);
+                        .FirstOrDefault(x => string.Equals(x.i.Token, r.InviteToken?.Trim(), StringComparison.OrdinalIgnoreCase));
                     if (invite is null) return Results.NotFound(new { error = "Unknown invite." });
                     if (invite.ExpiresAt <= DateTimeOffset.UtcNow) return Results.StatusCode(410);
                     if (session.EndedUtc is not null) return Results.Conflict(new { error = "Session has ended." });
@@ -544,7 +544,7 @@ namespace LannoVio.Stubs.Backend
             app.MapGet("/join", (string? token) =>
             {
                 Session? session;
-                lock (store.Gate) session = store.Sessions.Values.FirstOrDefault(s => s.Invites.Any(i => i.Token == token));
+                lock (store.Gate) session = store.Sessions.Values.FirstOrDefault(s => s.Invites.Any(i => string.Equals(i.Token, token, StringComparison.OrdinalIgnoreCase)));
                 if (session is null) return Page("Invite not found", "<p>This invite link is not valid.</p>");
                 // The secret travels in the fragment, which only the browser sees.
                 var link = "lannovio://join?token=" + Uri.EscapeDataString(token!);

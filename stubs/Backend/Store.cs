@@ -130,7 +130,8 @@ public sealed class Participant(Session session, string role, string displayName
 public sealed class Invite
 {
     public Guid Id = Guid.NewGuid();
-    public string Token = Store.NewToken(), Role = "", DisplayName = "";
+    // A code a person can type: the app upper-cases what is typed, so codes are upper case and matched so.
+    public string Token = RandomNumberGenerator.GetHexString(8), Role = "", DisplayName = "";
     public DateTimeOffset ExpiresAt;
     public Participant? UsedBy;
 }
