@@ -62,15 +62,15 @@ public partial class MainPage : ContentPage
                 sessionTitle,
                 $"{modeName} · {shortCode}",
                 identity,
-                isActive: true,
+                IsActive: true,
                 entry.Mode,
                 providerLanguageRaw,
                 participantLanguageRaw,
                 LanguageFlagCatalog.GetFlagAsset(providerLanguage),
                 LanguageFlagCatalog.GetFlagAsset(patientLanguage),
-                canEndSession: entry.Role != SessionRole.Patient,
-                durationString: durationStr,
-                hasDuration: durationStr.Length > 0));
+                CanEnd: entry.Role != SessionRole.Patient,
+                MinUsedLabel: durationStr,
+                HasMinUsed: durationStr.Length > 0));
         }
 
         foreach (var entry in history)
@@ -102,15 +102,15 @@ public partial class MainPage : ContentPage
                 sessionTitle,
                 date,
                 identity,
-                isActive: false,
+                IsActive: false,
                 entry.Mode,
                 providerLanguageRaw,
                 participantLanguageRaw,
                 LanguageFlagCatalog.GetFlagAsset(providerLanguage),
                 LanguageFlagCatalog.GetFlagAsset(patientLanguage),
-                canEndSession: true,
-                durationString: durationStr,
-                hasDuration: durationStr.Length > 0));
+                CanEnd: true,
+                MinUsedLabel: durationStr,
+                HasMinUsed: durationStr.Length > 0));
         }
 
         // The list that is shown depends on _showingHistory, so reloading keeps the current tab

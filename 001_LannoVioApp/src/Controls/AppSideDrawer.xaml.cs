@@ -43,4 +43,98 @@ public partial class AppSideDrawer : ContentView
     public static readonly BindableProperty SettingsCommandProperty = BindableProperty.Create(nameof(SettingsCommand), typeof(System.Windows.Input.ICommand), typeof(AppSideDrawer));
     public static readonly BindableProperty AccountCommandProperty = BindableProperty.Create(nameof(AccountCommand), typeof(System.Windows.Input.ICommand), typeof(AppSideDrawer));
     public static readonly BindableProperty PortalCommandProperty = BindableProperty.Create(nameof(PortalCommand), typeof(System.Windows.Input.ICommand), typeof(AppSideDrawer));
+    public AppSideDrawer()
+    {
+        InitializeComponent();
+        ApplyVisualState();
+    }
+
+    public string CurrentItem { get => (string)GetValue(CurrentItemProperty); set => SetValue(CurrentItemProperty, value); }
+    public bool ShowProfileCard { get => (bool)GetValue(ShowProfileCardProperty); set => SetValue(ShowProfileCardProperty, value); }
+    public bool ShowPortalItem { get => (bool)GetValue(ShowPortalItemProperty); set => SetValue(ShowPortalItemProperty, value); }
+    public bool ShowSecurityFooter { get => (bool)GetValue(ShowSecurityFooterProperty); set => SetValue(ShowSecurityFooterProperty, value); }
+    public bool ShowFooterText { get => (bool)GetValue(ShowFooterTextProperty); set => SetValue(ShowFooterTextProperty, value); }
+    public bool ShowFooterBrand { get => (bool)GetValue(ShowFooterBrandProperty); set => SetValue(ShowFooterBrandProperty, value); }
+    public string ProfileTitle { get => (string)GetValue(ProfileTitleProperty); set => SetValue(ProfileTitleProperty, value); }
+    public string ProfileInitials { get => (string)GetValue(ProfileInitialsProperty); set => SetValue(ProfileInitialsProperty, value); }
+    public string ProfileSubtitle { get => (string)GetValue(ProfileSubtitleProperty); set => SetValue(ProfileSubtitleProperty, value); }
+    public string FooterText { get => (string)GetValue(FooterTextProperty); set => SetValue(FooterTextProperty, value); }
+    public System.Windows.Input.ICommand? ProfileCommand { get => (System.Windows.Input.ICommand?)GetValue(ProfileCommandProperty); set => SetValue(ProfileCommandProperty, value); }
+    public System.Windows.Input.ICommand? HomeCommand { get => (System.Windows.Input.ICommand?)GetValue(HomeCommandProperty); set => SetValue(HomeCommandProperty, value); }
+    public System.Windows.Input.ICommand? StartCommand { get => (System.Windows.Input.ICommand?)GetValue(StartCommandProperty); set => SetValue(StartCommandProperty, value); }
+    public System.Windows.Input.ICommand? JoinCommand { get => (System.Windows.Input.ICommand?)GetValue(JoinCommandProperty); set => SetValue(JoinCommandProperty, value); }
+    public System.Windows.Input.ICommand? SettingsCommand { get => (System.Windows.Input.ICommand?)GetValue(SettingsCommandProperty); set => SetValue(SettingsCommandProperty, value); }
+    public System.Windows.Input.ICommand? AccountCommand { get => (System.Windows.Input.ICommand?)GetValue(AccountCommandProperty); set => SetValue(AccountCommandProperty, value); }
+    public System.Windows.Input.ICommand? PortalCommand { get => (System.Windows.Input.ICommand?)GetValue(PortalCommandProperty); set => SetValue(PortalCommandProperty, value); }
+
+    private static void OnVisualPropertyChanged(BindableObject bindable, object oldValue, object newValue)
+        => ((AppSideDrawer)bindable).ApplyVisualState();
+
+    private void ApplyVisualState()
+    {
+        // Property defaults are applied before InitializeComponent has built the parts.
+        if (Panel is null) return;
+        DrawerProfile.IsVisible = ShowProfileCard;
+        ProfileTitleLabel.Text = ProfileTitle;
+        ProfileInitialsLabel.Text = ProfileInitials;
+        ProfileSubtitleLabel.Text = ProfileSubtitle;
+        DrawerPortal.IsVisible = ShowPortalItem;
+        SecurityFooterLabel.IsVisible = ShowSecurityFooter;
+        FooterBrand.IsVisible = ShowFooterBrand;
+        FooterLabel.IsVisible = ShowFooterText;
+        FooterLabel.Text = FooterText;
+        foreach (var (name, item) in new[] { ("Home", DrawerHome), ("Start", DrawerStart), ("Join", DrawerJoin), ("Settings", DrawerSettings), ("Account", DrawerAccount), ("Portal", DrawerPortal) })
+            item.BackgroundColor = name == CurrentItem ? Color.FromArgb("#EEF0FD") : Colors.Transparent;
+    }
+
+    /// <summary>Closes the drawer at once, with no animation.</summary>
+    public void Reset()
+    {
+        IsVisible = false;
+        Backdrop.Opacity = 0;
+        Panel.TranslationX = -Panel.WidthRequest;
+    }
+
+    public async Task ToggleAsync()
+    {
+        if (IsVisible)
+        {
+            await CloseAsync();
+            return;
+        }
+        Reset();
+        IsVisible = true;
+        await Task.WhenAll(
+            Backdrop.FadeTo(1, 220, Easing.CubicOut),
+            Panel.TranslateTo(0, 0, 280, Easing.CubicOut));
+    }
+
+    private async Task CloseAsync()
+    {
+        await Task.WhenAll(
+            Backdrop.FadeTo(0, 180, Easing.CubicIn),
+            Panel.TranslateTo(-Panel.WidthRequest, 0, 220, Easing.CubicIn));
+        IsVisible = false;
+    }
+
+    private async void Backdrop_Tapped(object? sender, TappedEventArgs e) => await CloseAsync();
+
+    /// <summary>Closes the drawer, then runs the command of the entry tapped (none for an entry the page left unset).</summary>
+    private async void Item_Tapped(object? sender, TappedEventArgs e)
+    {
+        var command = e.Parameter switch
+        {
+            "Profile" => ProfileCommand,
+            "Home" => HomeCommand,
+            "Start" => StartCommand,
+            "Join" => JoinCommand,
+            "Settings" => SettingsCommand,
+            "Account" => AccountCommand,
+            "Portal" => PortalCommand,
+            _ => null,
+        };
+        await CloseAsync();
+        if (command?.CanExecute(null) == true)
+            command.Execute(null);
+    }
 }
