@@ -724,7 +724,7 @@ public partial class TwoDeviceConversationPage
             // The flag is set just before the start broadcast, so the finally block sends a
             // matching stop only when a start went out.
             ttsBroadcastSent = true;
-            _ = _realtime.NotifyTtsPlayingAsync(true);
+            _ = _realtime.NotifyTtsPlayingAsync(true, CancellationToken.None);
 
             var sessionFlow = _flow.Load(_identity.SessionId, _identity.ParticipantId, SessionMode.TwoDevice);
             var myLang = _identity.Role == SessionRole.Patient ? sessionFlow.PatientLanguage : sessionFlow.ProviderLanguage;
@@ -755,7 +755,7 @@ public partial class TwoDeviceConversationPage
             {
                 // A stop is sent on success, cancellation and failure alike, so the partner's mic
                 // unlocks.
-                _ = _realtime.NotifyTtsPlayingAsync(false);
+                _ = _realtime.NotifyTtsPlayingAsync(false, CancellationToken.None);
             }
         }
     }

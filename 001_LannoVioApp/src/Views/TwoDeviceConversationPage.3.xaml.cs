@@ -162,7 +162,7 @@ public partial class TwoDeviceConversationPage : ContentPage
         var sttResult = await _stt.RecognizeOnceAsync(
             myOpt.SpeechLocale,
             ct,
-            onVoiceStarted: () =>
+            onSilenceHinted: () =>
             {
                 // Ignore late voice events from a capture that DiscardRecording_Tapped has already
                 // retired.

@@ -15,11 +15,7 @@ using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
 using LannoVio.App.Services;
 using LannoVio.App.Services.Api;
-using LannoVio.Core.Speech;
-using LannoVio.Core.Speech.Models;
 using Microsoft.Extensions.DependencyInjection;
-using LannoVio.Core.Speech.Abstractions;
-using LannoVio.App.ViewModels;
 #if ANDROID
 using Android.Views;
 using Android.Widget;
@@ -266,7 +262,7 @@ public partial class TwoDeviceConversationPage
                     _identity.SessionId,
                     SessionRole.Patient,
                     displayName: "Patient",
-                    ttlMinutes: 1440,
+                    expiresMinutes: 1440,
                     CancellationToken.None);
 
                 await _encryptor.SetKeyFromInviteTokenAsync(
@@ -502,7 +498,7 @@ public partial class TwoDeviceConversationPage
 				{
 					// Attempt from the LOCAL SignalR client's perspective — peer being offline is
 					// normal for patient-side intake and should NOT show a fatal error.
-					await _realtime.EnsureConnectedAsync(CancellationToken.None);
+					await _realtime.ConnectAsync(_identity.AccessToken, CancellationToken.None);
 					await Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(() =>
 					    MicSubStatusLabel.Text = "Restoring session connection");
 					break;

@@ -138,7 +138,7 @@ public partial class TwoDeviceJoinPage : ContentPage
             return;
         // The short delay lets the page finish appearing before the sheet opens over it.
         await Task.Delay(350);
-        await OpenResendSheetAsync(autoOpened: true);
+        await OpenResendSheetAsync(isFirstSend: true);
     }
 
     protected override void OnDisappearing()
@@ -412,7 +412,7 @@ public partial class TwoDeviceJoinPage : ContentPage
         JoinButton.Text = "Enter Session";
         CtaHintLabel.Text = "Invite sent. Confirm your details to enter the call.";
 
-        SetOtherParticipantRole(isProvider: false);
+        SetOtherParticipantRole(otherIsProvider: false);
 
         // The resend button is shown only when SetResendInvite has been called before the page
         // appears.
@@ -557,7 +557,7 @@ public partial class TwoDeviceJoinPage : ContentPage
 
             // The partner card is labelled Provider for patients; the provider path labels it
             // Patient.
-            SetOtherParticipantRole(isProvider: true);
+            SetOtherParticipantRole(otherIsProvider: true);
             // Realtime starts only after a successful join, because it needs the access token from
             // the join.
             await ConnectRealtimeAsync();
@@ -645,6 +645,6 @@ public partial class TwoDeviceJoinPage : ContentPage
 
     private async void ResendInvite_Tapped(object sender, TappedEventArgs e)
     {
-        await OpenResendSheetAsync(autoOpened: false);
+        await OpenResendSheetAsync(isFirstSend: false);
     }
 }

@@ -9,13 +9,11 @@ using CornerRadius = Microsoft.Maui.CornerRadius;
 #if ANDROID
 using FileProvider = AndroidX.Core.Content.FileProvider;
 #endif
-using LannoVio.Core.Models;
 using LannoVio.Core.Security;
 using LannoVio.Core.Services;
 
 namespace LannoVio.App.Views;
 
-[global::Microsoft.Maui.Controls.Xaml.XamlFilePathAttribute("Views\\TwoDeviceJoinPage.xaml")]
 public partial class TwoDeviceJoinPage : global::Microsoft.Maui.Controls.ContentPage
 {
     private enum PartnerStatus { Waiting, Connected, Ready }
