@@ -211,6 +211,8 @@ public partial class App : Application
                     SessionsUsed = me.SessionsUsed,
                     MinutesUsed = me.MinutesUsed,
                     TelehealthMinutesUsed = me.TelehealthMinutesUsed,
+                    SecondsUsed = me.SecondsUsed,
+                    TelehealthSecondsUsed = me.TelehealthSecondsUsed,
                     MemberSince = me.MemberSince,
                     Devices = devices.Select(d => new PortalDevice
                     {

@@ -17,8 +17,6 @@ namespace LannoVio.App.Views;
 
 public partial class SessionDetailsPage : ContentPage
 {
-    private sealed record SessionNotePayload(string Text, string AuthoredUtc);
-
     public SessionDetailsPage()
     {
         InitializeComponent();

@@ -10,6 +10,8 @@ namespace LannoVio.App.Views;
 
 public partial class SessionDetailsPage
 {
+    private sealed record SessionNotePayload(string Text, string AuthoredUtc);
+
     private async Task CloseFilterSheetAsync()
     {
         await FilterSheetKeyboard.CloseAsync();

@@ -129,26 +129,25 @@ public partial class SessionDetailsPage : ContentPage
                 var secondaryLang = isHost == isProvider ? targetLang : sourceLang;
 
                 return new SessionDetailTranscriptRow(
-                    Meta: $"{x.Speaker} - {x.TimestampUtc.LocalDateTime:g}",
+                    Header: $"{x.Speaker} - {x.TimestampUtc.LocalDateTime:g}",
                     Original: x.Original,
                     Translated: translatedValue,
                     SourceFlagAsset: LanguageFlagCatalog.GetFlagAsset(x.SourceLang),
                     TargetFlagAsset: LanguageFlagCatalog.GetFlagAsset(x.TargetLang),
-                    SourceLangCode: LanguageFlagCatalog.GetDisplayLabel(x.SourceLang),
-                    TargetLangCode: LanguageFlagCatalog.GetDisplayLabel(x.TargetLang),
-                    Flagged: autoFlag && x.Confidence.HasValue && x.Confidence.Value < 0.85,
-                    SpeakerLabel: isProvider ? "Provider" : "Patient",
-                    TimestampLabel: x.TimestampUtc.LocalDateTime.ToString("h:mm tt"),
+                    SourceLanguageLabel: LanguageFlagCatalog.GetDisplayLabel(x.SourceLang),
+                    TargetLanguageLabel: LanguageFlagCatalog.GetDisplayLabel(x.TargetLang),
+                    IsLowConfidence: autoFlag && x.Confidence.HasValue && x.Confidence.Value < 0.85,
+                    SpeakerName: isProvider ? "Provider" : "Patient",
+                    TimestampText: x.TimestampUtc.LocalDateTime.ToString("h:mm tt"),
                     IsProvider: isProvider,
-                    ProviderInitials: isProvider ? "DR" : "PT",
-                    SourceLangTag: sourceLang,
-                    TargetLangTag: targetLang,
-                    HasTranslation: translatedUsable,
-                    ShowTranslation: true,
+                    AvatarLabel: isProvider ? "DR" : "PT",
+                    SourceBcp47: sourceLang,
+                    TargetBcp47: targetLang,
+                    IsTranslationVisible: true,
                     PrimaryText: primaryText,
-                    OriginalText: primaryText,
-                    SecondaryText: secondaryText,
-                    SecondaryLangTag: secondaryLang);
+                    MyLanguageText: primaryText,
+                    SubText: secondaryText,
+                    SubTextBcp47: secondaryLang);
             })
             .ToList();
         var estimatedTokens = SessionMetricsStore.GetEstimatedTokens(sessionId);
