@@ -53,8 +53,10 @@ public partial class SettingsPage : ContentPage
 
     private async void SignOutConfirm_Tapped(object sender, TappedEventArgs e)
     {
-        // The sheet closes before the sign-out is logged and the Login tab is opened.
+        // The sheet closes before the stored account is cleared, the sign-out logged and the Login tab opened.
         await CloseSignOutSheetAsync();
+        await _portalAuth.ClearAsync();
+        Preferences.Set("user_explicitly_signed_out", true);
         await _log.LogInfoAsync("SettingsPage", "User signed out");
         await AppNavigationCoordinator.HandleTabSelectionAsync(this, BottomNavTab.Login);
     }
