@@ -12,7 +12,6 @@ using Microsoft.Maui.Graphics;
 using LannoVio.Core.Services;
 using LannoVio.App.Services;
 using LannoVio.App.Services.Api;
-using LannoVio.Core.Models;
 using System.Text.Json;
 
 namespace LannoVio.App;
@@ -533,7 +532,7 @@ public partial class ConversationPage : ContentPage
         }
         catch (Exception ex)
         {
-            await _log.LogErrorAsync("ConversationPage", "Row TTS failed", ex, context: null, _identity);
+            await _log.LogErrorAsync("ConversationPage", "Row TTS failed", ex, details: null, _identity);
             await _messages.ShowLoggedErrorAsync(this, null);
         }
     }
@@ -573,7 +572,7 @@ public partial class ConversationPage : ContentPage
             {
                 _microphoneReady = false;
                 UpdateDeviceWarning();
-                await _log.LogInfoAsync("ConversationPage", $"{title} microphone permission unavailable", context: $"Role={role}", _identity);
+                await _log.LogInfoAsync("ConversationPage", $"{title} microphone permission unavailable", details: $"Role={role}", _identity);
                 await DisplayAlert("Microphone Permission", "Microphone access is required and unavailable on this device.", "OK");
                 return;
             }
@@ -593,7 +592,7 @@ public partial class ConversationPage : ContentPage
             StatusLabel.Text = "Mic unavailable";
             ConversationStatusDot.BackgroundColor = Color.FromArgb("#F59E0B");
             ConversationStatusDotLandscape.BackgroundColor = Color.FromArgb("#F59E0B");
-            await _log.LogErrorAsync("ConversationPage", $"{title} microphone unavailable", ex, context: $"Role={role}", _identity);
+            await _log.LogErrorAsync("ConversationPage", $"{title} microphone unavailable", ex, details: $"Role={role}", _identity);
             await DisplayAlert("Microphone", "Mic is in use.", "OK");
         }
         catch (Exception ex)
@@ -604,7 +603,7 @@ public partial class ConversationPage : ContentPage
             // The error is mapped to a message for the user and a reason code for the log, so both
             // describe the same cause.
             var (userMessage, reasonCode) = DescribeSpeakFailure(ex);
-            await _log.LogErrorAsync("ConversationPage", $"{title} speak failed", ex, context: $"Role={role}; Reason={reasonCode}", _identity);
+            await _log.LogErrorAsync("ConversationPage", $"{title} speak failed", ex, details: $"Role={role}; Reason={reasonCode}", _identity);
             await _messages.ShowLoggedErrorAsync(this, userMessage);
         }
     }

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using LannoVio.App.Services;
 using LannoVio.App.Services.Api;
-using LannoVio.Core.Models;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Media;

@@ -77,8 +77,8 @@ public partial class ConversationPage : ContentPage
 
                 var label = $"{utterance.SpeakerRole} - {utterance.SpokeUtc.LocalDateTime:t}";
                 var playback = ResolveRowPlayback(utterance);
-                var detectedLang = playback.TextLanguage;
-                var speechLocale = playback.SpeechLocale;
+                var detectedLang = playback.TextToSpeak;
+                var speechLocale = playback.Locale;
                 var canonical = utterance.Canonical;
                 var translated = utterance.Translated;
 
@@ -91,13 +91,13 @@ public partial class ConversationPage : ContentPage
                     // text first and the canonical text second.
                     if (viewerLocalRole == SessionRole.Provider)
                     {
-                        canonical = localY.CanonicalText;
-                        translated = localY.TranslatedText;
+                        canonical = localY.PrimaryText;
+                        translated = localY.SecondaryText;
                     }
                     else if (viewerLocalRole == SessionRole.Patient)
                     {
-                        canonical = localY.TranslatedText;
-                        translated = localY.CanonicalText;
+                        canonical = localY.SecondaryText;
+                        translated = localY.PrimaryText;
                     }
                 }
 
@@ -168,13 +168,13 @@ public partial class ConversationPage : ContentPage
     /// <summary>
     /// A picker with no selection (-1) is treated as index 0, the first catalog entry.
     /// </summary>
-    private (string LocaleCode, string LanguageCode, string TranslateLang) GetProvider()
+    private (string SpeechLocale, string LangCode, string TranslateLang) GetProvider()
     {
         var selectedIndex = Math.Max(0, ProviderLangPicker.SelectedIndex);
         return (LanguageCatalog.Options[selectedIndex].SpeechLocale, LanguageCatalog.Options[selectedIndex].LangCode, LanguageCatalog.Options[selectedIndex].TranslateLangCode);
     }
 
-    private (string LocaleCode, string LanguageCode, string TranslateLang) GetPatient()
+    private (string SpeechLocale, string LangCode, string TranslateLang) GetPatient()
     {
         var selectedIndex = Math.Max(0, PatientLangPicker.SelectedIndex);
         return (LanguageCatalog.Options[selectedIndex].SpeechLocale, LanguageCatalog.Options[selectedIndex].LangCode, LanguageCatalog.Options[selectedIndex].TranslateLangCode);
@@ -643,8 +643,8 @@ public partial class ConversationPage : ContentPage
         var payload = new LanguagePreferencePayload(
             Kind: LanguagePreferenceEventKind,
             Role: role,
-            LanguageCode: selected.LanguageCode,
-            SpeechLocale: selected.LocaleCode,
+            LanguageCode: selected.LangCode,
+            SpeechLocale: selected.SpeechLocale,
             UpdatedUtc: DateTimeOffset.UtcNow);
 
         var payloadJson = JsonSerializer.Serialize(payload);
@@ -657,7 +657,7 @@ public partial class ConversationPage : ContentPage
             ct);
 
         await _realtime.NotifyNewEventAsync(seq, ct);
-        await _log.LogInfoAsync("ConversationPage", "Language preference broadcast", $"Role={role}; Lang={selected.LanguageCode}; Locale={selected.LocaleCode}; Seq={seq}", _identity, ct);
+        await _log.LogInfoAsync("ConversationPage", "Language preference broadcast", $"Role={role}; Lang={selected.LangCode}; Locale={selected.SpeechLocale}; Seq={seq}", _identity, ct);
     }
 
     private async Task ApplyLanguagePreferenceFromEventAsync(LanguagePreferencePayload payload, CancellationToken ct)

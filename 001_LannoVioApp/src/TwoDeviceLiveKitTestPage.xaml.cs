@@ -120,7 +120,7 @@ public partial class TwoDeviceLiveKitTestPage : ContentPage
 
             if (!_realtime.IsConnected)
             {
-                await _realtime.ConnectAsync(_identity.AccessToken);
+                await _realtime.ConnectAsync(_identity.AccessToken, CancellationToken.None);
             }
 
             // The loop starts before the first explicit refresh. Both can update
@@ -305,7 +305,8 @@ public partial class TwoDeviceLiveKitTestPage : ContentPage
                 utterance.Canonical,
                 null,
                 utterance.Translated ?? utterance.Canonical,
-                null));
+                null,
+                false));
 
             _ = MaybeSpeakTranslatedAsync(utterance);
         }

@@ -14,6 +14,9 @@ public sealed class UserProfileService
     private const string PreferredLanguageCodeKey = "profile_preferred_language_code";
     private const string TextToSpeechPreferenceKey = "profile_tts_preference";
 
+    /// <summary>Raised after Save with the profile as saved.</summary>
+    public event EventHandler<UserProfile>? ProfileChanged;
+
     /// <summary>
     /// The defaults apply on first run: no name, no language, and the phone's own voice.
     /// </summary>
@@ -27,6 +30,7 @@ public sealed class UserProfileService
         Preferences.Set(DisplayNameKey, displayName);
         Preferences.Set(PreferredLanguageCodeKey, preferredLanguageCode);
         Preferences.Set(TextToSpeechPreferenceKey, (int)textToSpeechPreference);
+        ProfileChanged?.Invoke(this, Load());
     }
 
     public bool HasChosenLanguage() => !string.IsNullOrWhiteSpace(Preferences.Get(PreferredLanguageCodeKey, string.Empty));
