@@ -96,6 +96,9 @@ public partial class ConversationPage
         _log = log;
         _messages = messages;
 
+        // The pickers get their items before the default languages are selected in them.
+        ProviderLangPicker.ItemsSource = LanguageCatalog.GetPickerItems(-1);
+        PatientLangPicker.ItemsSource = LanguageCatalog.GetPickerItems(-1);
         ApplyConversationIcons();
         ApplyPreferredLanguageDefaults();
         RefreshLanguagePickerDisplays();
