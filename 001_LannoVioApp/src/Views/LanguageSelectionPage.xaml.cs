@@ -146,7 +146,7 @@ public partial class LanguageSelectionPage : ContentPage
     }
 
     private Task<LanguageOption?> PickLanguageAsync(string title, LanguageOption? current) =>
-        LangPicker.PickAsync(title, currentLanguageCode: current?.LangCode);
+        LangPicker.PickAsync(title, currentLangCode: current?.LangCode);
 
     private void SetProviderLang(LanguageOption? option) => _providerLang = option;
 

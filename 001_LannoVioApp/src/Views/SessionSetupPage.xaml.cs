@@ -326,11 +326,11 @@ public partial class SessionSetupPage : ContentPage
             // session.
             var created = await _api.CreateSessionAsync(
                 hostDisplayName,
-                organizationId: portal?.OrgId > 0 ? portal.OrgId : null,
-                practitionerUserId: portal?.UserId > 0 ? portal.UserId : null,
+                orgId: portal?.OrgId > 0 ? portal.OrgId : null,
+                portalUserId: portal?.UserId > 0 ? portal.UserId : null,
                 title: title,
                 mode: mode.ToString(),
-                guestGuid: guestGuid,
+                guestDeviceId: guestGuid,
                 deviceId: deviceId);
 
             var identity = new SessionIdentity(
@@ -397,7 +397,7 @@ public partial class SessionSetupPage : ContentPage
             // The session key comes from the invite token. It is set before the link is built and
             // before the join page opens, so the host side has the key ready before the patient
             // can join with that token.
-            await _services.GetRequiredService<IEncryptor>().SetKeyFromInviteTokenAsync(created.SessionId, invite.InviteToken);
+            await _services.GetRequiredService<IEncryptor>().SetKeyFromInviteTokenAsync(created.SessionId, invite.InviteToken, CancellationToken.None);
 
             // The token is escaped so that any reserved URL characters in it cannot break the
             // query string.

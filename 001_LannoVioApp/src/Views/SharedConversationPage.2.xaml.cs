@@ -238,6 +238,9 @@ public partial class SharedConversationPage : ContentPage
         QuotaLimitOverlay.IsVisible = true;
     }
 
+    // The server refused a turn: the overlay shows its message.
+    private void NotifyUsageLimitReached(UsageLimitReachedException ex) => ShowQuotaLimit(ex.Message);
+
     private async void UpgradePlan_Tapped(object? sender, TappedEventArgs e)
     {
         try

@@ -148,8 +148,8 @@ public partial class SharedConversationPage : ContentPage
             {
                 await _log.LogErrorAsync(nameof(SharedConversationPage),
                     "Recovering shared session to idle",
-                    context: _identity,
-                    detail: reason);
+                    identity: _identity,
+                    details: reason);
             }
             catch { }
 

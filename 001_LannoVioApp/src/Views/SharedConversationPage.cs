@@ -75,6 +75,8 @@ public partial class SharedConversationPage : ContentPage
     private bool _keyWarningShown;
     private bool _authExpiredHandled;
     private bool _isDetached;
+    private bool? _lastOwnProviderBusy, _lastOwnPatientBusy;
+    private bool _logAvatarBlock;
     private AppActivityState? _activity;
 
     private TranscriptRow? _speakingRow;
@@ -89,7 +91,7 @@ public partial class SharedConversationPage : ContentPage
 
     private const int AvatarIdleFadeMs = 3000;
     private bool _avatarGreeted;
-    private (string Text, string LanguageCode, string Speaker, bool Female)? _intro;
+    private (string greeting, string locale, string voice, bool gender)? _intro;
 
     private const string AvatarGender = "female";
 
@@ -414,12 +416,12 @@ public partial class SharedConversationPage : ContentPage
 
     private async void ProviderMic_Tapped(object? sender, TappedEventArgs e)
     {
-        await SpeakAsync(SessionRole.Provider);
+        await OnMicClickedAsync(SessionRole.Provider);
     }
 
     private async void PatientMic_Tapped(object? sender, TappedEventArgs e)
     {
-        await SpeakAsync(SessionRole.Patient);
+        await OnMicClickedAsync(SessionRole.Patient);
     }
 
     private async void Home_Tapped(object? sender, TappedEventArgs e)
@@ -483,14 +485,14 @@ public partial class SharedConversationPage : ContentPage
     {
         if ((sender as Element)?.BindingContext is not TranscriptRow row) return;
         // The provider side replays the original text in the provider's language.
-        await ToggleRowSpeakAsync(row, SessionRole.Provider, row.Original, _providerLangCode);
+        await ToggleRowSpeakAsync(row, SessionRole.Provider, row.ProviderText, _providerLangCode);
     }
 
     private async void PatientRow_Tapped(object? sender, TappedEventArgs e)
     {
         if ((sender as Element)?.BindingContext is not TranscriptRow row) return;
         // The patient side replays the translation, or the original when no translation exists.
-        await ToggleRowSpeakAsync(row, SessionRole.Patient, row.TranslatedText ?? row.Original, _patientLangCode);
+        await ToggleRowSpeakAsync(row, SessionRole.Patient, row.PatientText, _patientLangCode);
     }
 
     // Row tap-to-pronounce: a tapped row is spoken in the tapped side's

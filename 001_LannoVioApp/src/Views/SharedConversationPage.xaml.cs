@@ -230,7 +230,7 @@ public partial class SharedConversationPage : ContentPage
         var sttResult = await _stt.RecognizeOnceAsync(
             speechLocale,
             ct,
-            onFirstResult: () =>
+            onSilenceHinted: () =>
             {
                 // A callback from an older capture, for example one that was discarded, is ignored
                 // because its captureId no longer matches the current generation.
@@ -243,7 +243,7 @@ public partial class SharedConversationPage : ContentPage
                 _silenceCountdownCts = cts;
                 MainThread.BeginInvokeOnMainThread(() => _ = RunSilenceCountdownAsync(role, cts.Token));
             },
-            onFinalResult: () =>
+            onSpeechResumed: () =>
             {
                 if (captureId != _captureGeneration) return;
                 _silenceCountdownCts?.Cancel();
@@ -668,6 +668,10 @@ public partial class SharedConversationPage : ContentPage
         ResetBothStatus();
         MainThread.BeginInvokeOnMainThread(UpdateMicButtonStates);
     }
+
+    // A side may record while the service is up, the mic is free and the other side holds no turn.
+    private bool CanRecord(SessionRole role) =>
+        _serviceAvailable && !_micBlocked && (_recordingRole ?? _processingRole ?? role) == role;
 
     private void UpdateMicButtonStates()
     {
