@@ -6,7 +6,7 @@
 // in memory (Store.cs). Translation only marks the text with its target language; the speech token
 // is random. Start: dotnet run --project stubs/Backend -- --urls http://127.0.0.2:5080
 // Options: --guest-session-limit, --guest-minute-limit, --guest-telehealth-minute-limit (0 = none),
-// --minimum-version, --download-url.
+// --minimum-version, --download-url, --avatar-workers (how many avatar sessions may run at once; 0 = no avatar).
 using System.Text.Json;
 using LannoVio.Stubs.Backend;
 using Microsoft.AspNetCore.SignalR;
@@ -47,7 +47,7 @@ namespace LannoVio.Stubs.Backend
 
             var api = app.MapGroup("/api");
             MapSessions(api, store, hub);
-            MapServices(api, store, minimumVersion, downloadUrl);
+            MapServices(api, store, minimumVersion, downloadUrl, int.TryParse(app.Configuration["avatar-workers"], out var workers) ? workers : int.MaxValue);
             MapPortal(api, store);
             MapPages(app, store);
             return app;
@@ -290,15 +290,19 @@ namespace LannoVio.Stubs.Backend
             });
         }
 
-        private static void MapServices(RouteGroupBuilder api, Store store, string minimumVersion, string downloadUrl)
+        private static void MapServices(RouteGroupBuilder api, Store store, string minimumVersion, string downloadUrl, int avatarWorkers)
         {
             api.MapPost("avatar/sessions", (AllocateAvatar r, HttpContext ctx) =>
             {
                 lock (store.Gate)
                 {
                     if (store.Participant(Bearer(ctx)) is null) return Results.Unauthorized();
+                    // Each running avatar session holds a renderer worker until it is ended.
+                    if (store.Avatars.Values.Count(a => a.Status != "ended") >= avatarWorkers)
+                        return Results.Problem("No avatar worker free.", statusCode: 503);
                     var avatar = new AvatarSession { SessionId = r.SessionId };
                     store.Avatars[avatar.Id] = avatar;
+                    Console.WriteLine($"[avatar] {avatar.Id:D} allocated for session {r.SessionId:D}");
                     return Results.Json(new
                     {
                         avatarSessionId = avatar.Id,
@@ -315,6 +319,7 @@ namespace LannoVio.Stubs.Backend
                     if (store.Participant(Bearer(ctx)) is null) return Results.Unauthorized();
                     if (!store.Avatars.TryGetValue(id, out var avatar)) return Results.NotFound();
                     (avatar.Status, avatar.Reason) = ("ended", reason);
+                    Console.WriteLine($"[avatar] {id:D} ended: {reason}");
                     return Results.Ok();
                 }
             });
@@ -326,6 +331,7 @@ namespace LannoVio.Stubs.Backend
                     if (store.Participant(Bearer(ctx)) is null) return Results.Unauthorized();
                     if (!store.Avatars.TryGetValue(id, out var avatar)) return Results.NotFound();
                     avatar.Events.Add(r.Clone());
+                    Console.WriteLine($"[avatar] {id:D} {r}");
                     return Results.Ok();
                 }
             });

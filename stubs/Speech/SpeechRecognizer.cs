@@ -3,7 +3,8 @@
 // LANNOVIO_SPEECH_INPUT holds one utterance a line, and each recognition session "hears" the next line
 // (a read position is kept per file, so lines appended later are heard in turn). A line raises
 // Recognizing for each growing run of its words, then Recognized with the whole line; an empty line or
-// the end of the file is silence, answered with NoMatch once the initial silence timeout has passed.
+// the end of the file is silence, answered with NoMatch once the initial silence timeout has passed. A line is
+// heard with full confidence, unless it starts with @ and a number ("@0.6 I think so"): then with that confidence.
 // No variable or no such file is a missing microphone: Canceled with an error.
 namespace Microsoft.CognitiveServices.Speech;
 
@@ -49,7 +50,12 @@ public sealed class SpeechRecognizer : IDisposable
             return;
         }
 
-        string[] words = (NextLine(Path.GetFullPath(path)) ?? string.Empty)
+        string line = NextLine(Path.GetFullPath(path)) ?? string.Empty;
+        double confidence = 1.0;
+        if (line.StartsWith('@') && line.IndexOf(' ') is var space and > 1
+            && double.TryParse(line[1..space], System.Globalization.CultureInfo.InvariantCulture, out double given))
+            (confidence, line) = (given, line[space..]);
+        string[] words = line
             .Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (words.Length == 0)
         {
@@ -66,7 +72,8 @@ public sealed class SpeechRecognizer : IDisposable
             var result = new SpeechRecognitionResult(
                 count < words.Length ? ResultReason.RecognizingSpeech : ResultReason.RecognizedSpeech,
                 string.Join(' ', words[..count]),
-                TimeSpan.FromSeconds(count * 0.4));
+                TimeSpan.FromSeconds(count * 0.4),
+                confidence: confidence);
             (count < words.Length ? Recognizing : Recognized)?.Invoke(this, new SpeechRecognitionEventArgs(result));
         }
     }
@@ -109,8 +116,9 @@ public sealed class SpeechRecognitionCanceledEventArgs : SpeechRecognitionEventA
 
 public sealed class SpeechRecognitionResult
 {
-    internal SpeechRecognitionResult(ResultReason reason, string text, TimeSpan duration, string errorDetails = "")
+    internal SpeechRecognitionResult(ResultReason reason, string text, TimeSpan duration, string errorDetails = "", double confidence = 1.0)
     {
+        Confidence = confidence;
         Reason = reason;
         Text = text;
         Duration = duration;
@@ -121,10 +129,11 @@ public sealed class SpeechRecognitionResult
     public string Text { get; }
     public TimeSpan Duration { get; }
     internal string ErrorDetails { get; }
+    private double Confidence { get; }
 
-    /// <summary>The detailed alternatives: the line read is heard with full confidence.</summary>
+    /// <summary>The detailed alternatives: the line read, with its confidence.</summary>
     public IEnumerable<DetailedSpeechRecognitionResult> Best() =>
-        Reason == ResultReason.RecognizedSpeech ? [new DetailedSpeechRecognitionResult(1.0)] : [];
+        Reason == ResultReason.RecognizedSpeech ? [new DetailedSpeechRecognitionResult(Confidence)] : [];
 }
 
 public sealed class DetailedSpeechRecognitionResult
