@@ -55,7 +55,7 @@ internal static class Commands
 
     private static void OnUiThread(Action action) => MainLooper.Context.Send(_ => action(), null);
 
-    private static void Perform(string verb, string rest, Android.App.Activity activity)
+    internal static void Perform(string verb, string rest, Android.App.Activity activity)
     {
         var dialog = Screen.OpenDialog;
         switch (verb)

@@ -4,13 +4,13 @@ using Xunit;
 
 namespace LannoVio.Tests;
 
+// The microphone's input file is process wide, as are the app's tests that speak: one collection.
+[Collection("Phone")]
 public class AzureSpeechTests
 {
     private static AzureServiceOptions Options(params string[] heard)
     {
-        string path = Path.Combine(Path.GetTempPath(), $"lannovio-speech-{Guid.NewGuid():N}.txt");
-        File.WriteAllLines(path, heard);
-        Environment.SetEnvironmentVariable("LANNOVIO_SPEECH_INPUT", path);
+        TestDevice.Hear(heard);
         return new AzureServiceOptions { SpeechKey = "key", SpeechRegion = "region" };
     }
 

@@ -1,5 +1,4 @@
 using LannoVio.App.Services.Api;
-using LannoVio.Stubs.Device;
 using Xunit;
 
 namespace LannoVio.Tests;
@@ -7,11 +6,7 @@ namespace LannoVio.Tests;
 // The session keys live in SecureStorage, which the device stand-in provides once installed (process wide).
 public class SessionEncryptionTests
 {
-    static SessionEncryptionTests()
-    {
-        DeviceHost.DataDirectory = Path.Combine(Path.GetTempPath(), "lannovio-tests-" + Guid.NewGuid().ToString("N"));
-        DeviceHost.Install();
-    }
+    static SessionEncryptionTests() => TestDevice.Install();
 
     private static readonly CancellationToken Ct = CancellationToken.None;
 
