@@ -472,7 +472,7 @@ public partial class ConversationPage : ContentPage
 
             try
             {
-                var (speechLocale, sourceLanguageCode, targetLanguageCode, sourceLang, targetLang, targetSpeechLocale, autoPlayIncoming) = ResolveRoute(role);
+                var (speechLocale, sourceLang, targetLang, sourceLanguageCode, targetLanguageCode, targetSpeechLocale, autoPlayIncoming) = ResolveRoute(role);
                 StatusLabel.Text = $"Listening to {role.ToString().ToLowerInvariant()}...";
 
                 var sttCapture = await _stt.RecognizeOnceAsync(speechLocale, _recordingCts.Token);
