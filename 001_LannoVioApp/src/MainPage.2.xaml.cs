@@ -194,9 +194,9 @@ public partial class MainPage : ContentPage
         return languageOnly.ToUpperInvariant();
     }
 
-    private async void SessionEndButton_Clicked(object sender, TappedEventArgs e)
-        => await EndSessionFromSenderAsync(sender);
     private async void SessionEndButton_Clicked(object sender, EventArgs e)
+        => await EndSessionFromSenderAsync(sender);
+    private async void SessionEndButton_Clicked(object sender, TappedEventArgs e)
         => await EndSessionFromSenderAsync(sender);
 
     private async Task EndSessionFromSenderAsync(object sender)

@@ -91,6 +91,9 @@ namespace Microsoft.Maui
 
         public void Invoke(string command, object? args)
         {
+            // A navigation page's push or pop: the platform shows the new stack at once and reports it done.
+            if (command == nameof(IStackNavigation.RequestNavigation) && args is NavigationRequest request)
+                ((IStackNavigation)VirtualView!).NavigationFinished(request.NavigationStack);
             // Application.Quit: Android finishes the activity and the process ends.
             if (command == "Terminate")
             {

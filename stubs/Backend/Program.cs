@@ -130,7 +130,7 @@ namespace LannoVio.Stubs.Backend
                     var (session, invite) = store.Sessions.Values
                         .SelectMany(s => s.Invites.Select(i => (s, i)))
                         .FirstOrDefault(x => string.Equals(x.i.Token, r.InviteToken?.Trim(), StringComparison.OrdinalIgnoreCase));
-                    if (invite is null) return Results.NotFound(new { error = "Unknown invite." });
+                    if (invite is null) return Results.BadRequest(new { error = "Invalid invite token." });
                     if (invite.ExpiresAt <= DateTimeOffset.UtcNow) return Results.StatusCode(410);
                     if (session.EndedUtc is not null) return Results.Conflict(new { error = "Session has ended." });
                     // The invited device may join again (the app restarts); another device may not.

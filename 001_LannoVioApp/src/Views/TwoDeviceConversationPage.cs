@@ -206,6 +206,14 @@ public partial class TwoDeviceConversationPage : ContentPage
         _realtime.OnReconnected += Realtime_OnReconnected;
         _realtime.OnConnectionClosed += Realtime_OnConnectionClosed;
         _activityState.ForegroundChanged += ActivityState_ForegroundChanged;
+
+        // The partner's language as saved for the session, until its ready broadcast arrives.
+        var flow = _flow.Load(_identity.SessionId, _identity.ParticipantId, SessionMode.TwoDevice);
+        if (LanguageCatalog.GetByLangCode(_identity.Role == SessionRole.Patient ? flow.ProviderLanguage : flow.PatientLanguage) is { } partnerOption)
+        {
+            PartnerLangCode.Text = (partnerOption.TranslateLangCode ?? partnerOption.LangCode).ToUpperInvariant();
+            PartnerLangFlagImage.Source = LanguageFlagCatalog.GetFlagAsset(partnerOption.LangCode);
+        }
         ApplyVisuals();
 
         try
@@ -233,6 +241,8 @@ public partial class TwoDeviceConversationPage : ContentPage
         }
 
         StartMicMonitor();
+        // The partner's streams are given the probe's silence window from now.
+        _partnerStreamsLastAliveUtc = DateTimeOffset.UtcNow;
         StartPartnerStreamProbe();
         await InitializeAgoraAsync();
     }
