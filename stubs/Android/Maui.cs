@@ -91,6 +91,9 @@ namespace Microsoft.Maui
 
         public void Invoke(string command, object? args)
         {
+            // A navigation page's push or pop: the platform shows the new stack and reports it done.
+            if (command == nameof(IStackNavigation.RequestNavigation) && VirtualView is IStackNavigation stack && args is NavigationRequest request)
+                stack.NavigationFinished(request.NavigationStack);
             // Application.Quit: Android finishes the activity and the process ends.
             if (command == "Terminate")
             {
