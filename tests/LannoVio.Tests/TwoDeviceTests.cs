@@ -1,0 +1,184 @@
+using System.Reflection;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using LannoVio.App.Services.Api;
+using LannoVio.App.Views;
+using Microsoft.Maui.ApplicationModel.DataTransfer;
+using Xunit;
+
+namespace LannoVio.Tests;
+
+/// <summary>
+/// Two-device sessions: one side is the app on the phone, the other a second device played through the
+/// app's own clients (SessionApiClient, SessionRealtimeClient, AesGcmSessionEncryptor).
+/// </summary>
+[Collection("Phone")]
+public class TwoDeviceTests(PhoneFixture phone)
+{
+    private static readonly CancellationToken Ct = CancellationToken.None;
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+
+    private T Get<T>() where T : notnull => phone.Services.GetRequiredService<T>();
+
+    /// <summary>The other phone: its hub connection and its own key pair, answering the app's key as the page does.</summary>
+    private sealed class OtherDevice
+    {
+        public readonly SessionRealtimeClient Hub;
+        public readonly AesGcmSessionEncryptor Encryptor = new();
+        public readonly List<string> KeysHeard = new();
+        public readonly TaskCompletionSource<long> NewEvent = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public readonly TaskCompletionSource<bool> TtsPlaying = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public Guid SessionId;
+
+        public OtherDevice(PhoneFixture phone)
+        {
+            Hub = new SessionRealtimeClient(phone.Services.GetRequiredService<ApiSettings>(), phone.Services.GetRequiredService<IAppLogService>());
+            Hub.OnEventNew += (_, seq) => NewEvent.TrySetResult(seq);
+            Hub.OnPartnerTtsPlayingChanged += (_, playing) => { if (playing) TtsPlaying.TrySetResult(true); };
+            Hub.OnKeyExchanged += async (_, key) =>
+            {
+                bool first;
+                lock (KeysHeard) { KeysHeard.Add(key); first = KeysHeard.Count == 1; }
+                await Encryptor.DeriveFromPartnerKeyAsync(SessionId, Convert.FromBase64String(key), Ct);
+                if (first) await Hub.ExchangeKeyAsync(Convert.ToBase64String(await Encryptor.GetEcdhPublicKeyAsync(SessionId, Ct)), Ct);
+            };
+        }
+    }
+
+    private void GoHome()
+    {
+        phone.OnUi(() => Application.Current!.Windows[0].Page!.Navigation.PopToRootAsync().ContinueWith(_ => 0));
+        phone.WaitFor("== MainPage ==", 30);
+    }
+
+    private void PickLanguage(string title)
+    {
+        if (phone.Screen().Contains($"[LangLabel]: {title}")) return;
+        phone.Do("tap LangLabel");
+        phone.WaitFor("Your Language");
+        phone.Do($"tap {title}");
+        phone.WaitFor($"[LangLabel]: {title}");
+    }
+
+    [Fact]
+    public async Task TheClinicianInvitesThePatientJoinsByCodeAndTheyTakeTurnsEncrypted()
+    {
+        GoHome();
+        phone.Do("tap New Session");
+        phone.WaitFor("Two phones, remote");
+        phone.Do("tap Two Devices");
+        phone.WaitFor("Start Session");
+        phone.Do("tap Start Session");
+        string code = Regex.Match(phone.WaitFor("Send Invite"), @"\[ResendCodeLabel\]: (\S+)").Groups[1].Value;
+        phone.Do("tap ResendCopyCodeLabel");
+        Assert.Equal(code, await Clipboard.Default.GetTextAsync());
+        phone.Do("tap Done");
+
+        // The patient joins by the code on the other phone, connects and says which language it speaks.
+        var api = Get<SessionApiClient>();
+        var joined = await api.JoinSessionAsync(code, "Ana", "patient-phone", Ct);
+        var patient = new OtherDevice(phone) { SessionId = joined.SessionId };
+        try
+        {
+            await patient.Hub.ConnectAsync(joined.AccessToken, Ct);
+            phone.WaitFor("CONNECTED");
+            await patient.Hub.NotifyReadyAsync("es", Ct);
+            phone.WaitFor("READY");
+
+            PickLanguage("English");
+            phone.Do("tap Enter Session");
+            phone.WaitFor("== TwoDeviceConversationPage ==");
+            // Keys: the page shares its key, derives from the patient's answer and shares once more.
+            phone.WaitFor("Tap to speak");
+            for (var until = DateTime.UtcNow + Wait; patient.KeysHeard.Count < 2 && DateTime.UtcNow < until;) await Task.Delay(100);
+            Assert.Equal(2, patient.KeysHeard.Count);
+            Assert.Single(patient.KeysHeard.Distinct());
+
+            // The clinician speaks: the patient reads it decrypted, in its language.
+            TestDevice.Hear("Where does it hurt?");
+            phone.Do("tap MicEnableButton");
+            long seq = await patient.NewEvent.Task.WaitAsync(Wait);
+            var sent = (await api.GetEventsAsync(joined.SessionId, joined.AccessToken, seq - 1, 10, Ct)).Single();
+            using var heard = JsonDocument.Parse(await patient.Encryptor.DecryptAsync(joined.SessionId,
+                new EncryptedPayload(sent.Ciphertext, sent.Nonce, sent.Aad, sent.KeyId, sent.Algorithm), Ct));
+            Assert.Equal("[es] Where does it hurt?", heard.RootElement.GetProperty("Translated").GetString());
+
+            // The patient answers: the clinician reads it and hears it played.
+            var answer = JsonSerializer.Serialize(new
+            {
+                Canonical = "[en] Me duele la rodilla.", Translated = "[en] Me duele la rodilla.", Source = "Me duele la rodilla.",
+                SourceLang = "es-ES", TargetLang = "en", SpeechLocale = "es-ES", SpeakerRole = SessionRole.Patient,
+                SpokeUtc = DateTimeOffset.UtcNow, Confidence = 1.0,
+            });
+            var cipher = await patient.Encryptor.EncryptAsync(joined.SessionId, answer, $"session={joined.SessionId:D}|role=Patient", Ct);
+            long answerSeq = await api.AddEventAsync(joined.SessionId, joined.AccessToken, new SessionEventRequest(
+                cipher.Ciphertext, cipher.Nonce, cipher.Aad, cipher.KeyId, cipher.Algorithm, "message", SessionRole.Patient, 2), Ct);
+            await patient.Hub.NotifyNewEventAsync(answerSeq, Ct);
+            phone.WaitFor("[en] Me duele la rodilla.");
+            Assert.True(await patient.TtsPlaying.Task.WaitAsync(Wait));
+
+            // The patient takes the turn: the clinician's mic waits, and a tap records nothing.
+            Assert.True(await patient.Hub.BeginSpeakingAsync(Ct));
+            phone.WaitFor("Partner is speaking");
+            phone.Do("tap MicEnableButton");
+            phone.WaitFor("Partner is speaking");
+            Assert.Equal(answerSeq, (await api.GetEventsAsync(joined.SessionId, joined.AccessToken, 0, 10, Ct)).Max(e => e.Seq));
+            await patient.Hub.EndSpeakingAsync(Ct);
+            phone.WaitFor("Tap to speak");
+        }
+        finally
+        {
+            await patient.Hub.DisconnectAsync(Ct);
+            GoHome();
+        }
+    }
+
+    [Fact]
+    public async Task ThePatientJoinsByLinkAndSeesTheSessionEndedByTheClinician()
+    {
+        GoHome();
+        var api = Get<SessionApiClient>();
+        var host = await api.CreateSessionAsync("Dr. Lee", title: "Follow-up", mode: "TwoDevice", ct: Ct);
+        var invite = await api.CreateInviteAsync(host.SessionId, SessionRole.Patient, "Patient", 60, Ct);
+        var clinician = new OtherDevice(phone) { SessionId = host.SessionId };
+        try
+        {
+            await clinician.Hub.ConnectAsync(host.AccessToken, Ct);
+
+            phone.Do("open lannovio://join?token=NOPE0000");
+            phone.WaitFor("Invite code is invalid or expired");
+            phone.Do("answer OK");
+
+            phone.Do($"open lannovio://join?token={invite.InviteToken}");
+            phone.WaitFor("You are joining as Patient");
+            phone.WaitFor("CONNECTED");
+            PickLanguage("Spanish (Spain)");
+            phone.Do("tap JoinButton");
+            phone.WaitFor("== TwoDeviceConversationPage ==");
+            phone.WaitFor("Tap to speak");
+
+            await api.EndSessionAsync(host.SessionId, host.ParticipantId, host.AccessToken, Ct);
+            phone.WaitFor("-- alert: Session Ended --");
+            phone.Do("answer OK");
+            // Nothing was said yet, so the conversation closes back to the lobby.
+            phone.WaitFor("== TwoDeviceJoinPage ==");
+        }
+        finally
+        {
+            await clinician.Hub.DisconnectAsync(Ct);
+            GoHome();
+        }
+    }
+
+    [Fact]
+    public void AnInviteIsReadFromACodeALinkOrAQueryWithItsSecret()
+    {
+        var normalize = typeof(TwoDeviceJoinPage).GetMethod("NormalizeJoinInput", BindingFlags.NonPublic | BindingFlags.Static)!;
+        (string, string?) Read(string input) => ((string, string?))normalize.Invoke(null, [input])!;
+
+        Assert.Equal(("AB12CD34", null), Read("  ab12cd34 "));
+        Assert.Equal(("AB12CD34", "s3cr+t"), Read("https://example.test/join?token=ab12cd34&secret=s3cr%2Bt"));
+        Assert.Equal(("AB12CD34", "k3y"), Read("https://example.test/join?token=ab12cd34#k3y"));
+        Assert.Equal(("AB12CD34", "Xy"), Read("token=ab12cd34&secret=Xy"));
+    }
+}
