@@ -56,7 +56,7 @@ namespace Android.Media
 
         public Mode Mode
         {
-            get => _mode ?? (DeviceHost.Setting("mode") == "incall" ? Mode.InCall : Mode.Normal);
+            get => DeviceHost.Setting("mode") == "incall" ? Mode.InCall : _mode ?? Mode.Normal;
             set => _mode = value;
         }
 

@@ -97,19 +97,25 @@ public class AndroidServicesTests(PhoneFixture phone)
     }
 
     [Fact]
-    public async Task WhileOurAppHoldsTheMicrophoneOnlyACallTakesIt()
+    public void WhileOurAppHoldsTheMicrophoneOnlyACallTakesIt()
     {
         var audio = phone.Services.GetRequiredService<DeviceAudioStatusService>();
-        audio.IsOurAppUsingMicrophone = true;
-        try
+        // On the UI thread, where an open call page's mic monitor also sets the flag.
+        var (busy, inCall) = phone.OnUi(async () =>
         {
-            Assert.True(await WithDevice("mic", "busy", audio.IsMicrophoneAvailableAsync));
-            Assert.False(await WithDevice("mode", "incall", audio.IsMicrophoneAvailableAsync));
-        }
-        finally
-        {
-            audio.IsOurAppUsingMicrophone = false;
-        }
+            audio.IsOurAppUsingMicrophone = true;
+            try
+            {
+                return (await WithDevice("mic", "busy", audio.IsMicrophoneAvailableAsync),
+                    await WithDevice("mode", "incall", audio.IsMicrophoneAvailableAsync));
+            }
+            finally
+            {
+                audio.IsOurAppUsingMicrophone = false;
+            }
+        });
+        Assert.True(busy);
+        Assert.False(inCall);
     }
 
     // The keyboard inset
