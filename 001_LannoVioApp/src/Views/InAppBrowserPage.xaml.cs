@@ -91,7 +91,7 @@ public partial class InAppBrowserPage : ContentPage
                 // Caps the handoff request at ten seconds so a stalled call falls through to the
                 // catch instead of leaving the spinner up.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                url = await portalApiClient.GetAppHandoffUrlAsync(session.AccessToken, "/app/dashboard", cts.Token);
+                url = await portalApiClient.GetAppHandoffUrlAsync(await portalAuthStore.GetAccessTokenAsync() ?? "", "/app/dashboard", cts.Token);
             }
             else
             {
