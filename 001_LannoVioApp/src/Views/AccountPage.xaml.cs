@@ -477,8 +477,9 @@ public partial class AccountPage : ContentPage
                 LastActiveUtc = d.LastActiveUtc
             }).ToList();
 
-            // Update usage numbers
+            // Update usage numbers; Current carries no access token, so the one in use goes back with it.
             current.SessionsUsed = me.SessionsUsed;
+            current.AccessToken = token;
             current.MinutesUsed = me.MinutesUsed;
 
             // The session is saved before the view is rebuilt, so the cached data shown after a
