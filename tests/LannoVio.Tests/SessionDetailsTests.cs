@@ -68,6 +68,7 @@ public class SessionDetailsTests(PhoneFixture phone)
         phone.WaitFor("[TranscriptCountLabel]: 0 of 2");
         phone.Do("tap Reset filters");
         phone.WaitFor("[TranscriptCountLabel]: 2 of 2");
+        phone.Do("tap Done");
     }
 
     [Fact]
