@@ -717,14 +717,16 @@ public partial class SharedConversationPage : ContentPage
             else if (_processingRole == SessionRole.Provider) patientLabel = "Processing provider's translation...";
             else patientLabel = "Hold For Recording";
 
-            ProviderMicLabel.Text = providerLabel;
-            ProviderMicSub.Text = providerRecording
+            // While no turn runs, the status line (Tap mic to speak, No speech detected, ...) keeps the labels.
+            var turnRunning = _recordingRole is not null || _processingRole is not null;
+            if (turnRunning) ProviderMicLabel.Text = providerLabel;
+            if (turnRunning) ProviderMicSub.Text = providerRecording
                 ? (_countdownValue > 0 ? "Keep speaking to continue..." : "Speaking... release to send")
                 : (_processingRole == SessionRole.Provider ? "Sending to patient"
                 : _processingRole == SessionRole.Patient  ? "Waiting for patient's first result"
                 : "Press and hold to speak");
-            PatientMicLabel.Text = patientLabel;
-            PatientMicSub.Text = patientRecording
+            if (turnRunning) PatientMicLabel.Text = patientLabel;
+            if (turnRunning) PatientMicSub.Text = patientRecording
                 ? (_countdownValue > 0 ? "Keep speaking to continue..." : "Speaking... release to send")
                 : (_processingRole == SessionRole.Patient ? "Sending to provider"
                 : _processingRole == SessionRole.Provider  ? "Waiting for provider's first result"
