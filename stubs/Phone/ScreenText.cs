@@ -60,6 +60,7 @@ internal static class ScreenText
 
     private static IEnumerable<Element> ItemsOf(ItemsView items)
     {
+        if (items.ItemsSource?.Cast<object>().Any() != true && items.EmptyView is Element empty) yield return empty;
         foreach (var item in items.ItemsSource?.Cast<object>() ?? [])
         {
             if (items.ItemTemplate is null)
