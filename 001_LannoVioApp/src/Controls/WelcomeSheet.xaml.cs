@@ -22,12 +22,13 @@ public partial class WelcomeSheet : ContentView
     {
         // RunContinuationsAsynchronously keeps the awaiting shell from resuming inline inside the
         // click handler, before it has finished clearing state.
-        _pending = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var pending = _pending = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         Overlay.Opacity = 0;
         Panel.Scale = 0.94;
         IsVisible = true;
         await Task.WhenAll(Overlay.FadeTo(1, 260, Easing.CubicOut), Panel.ScaleTo(1, 260, Easing.CubicOut));
-        await _pending.Task;
+        // A tap during the fade-in clears _pending, so the task is kept here.
+        await pending.Task;
     }
 
     /// <summary>Hardware back while welcome is open — swallow it (the flow requires the tap).</summary>
