@@ -70,7 +70,7 @@ namespace Microsoft.Maui
         }
     }
 
-    /// <summary>The handler a platform gives the application, its windows and pages: no native view, only the MauiContext.</summary>
+    /// <summary>The handler a platform gives the application, its windows, pages and web views: no native view, only the MauiContext.</summary>
     internal sealed class HostHandler : IViewHandler
     {
         public HostHandler(IMauiContext context) => MauiContext = context;
@@ -94,6 +94,9 @@ namespace Microsoft.Maui
             // A navigation page's push or pop: the platform shows the new stack and reports it done.
             if (command == nameof(IStackNavigation.RequestNavigation) && VirtualView is IStackNavigation stack && args is NavigationRequest request)
                 stack.NavigationFinished(request.NavigationStack);
+            // A web view's script: the phone has no web engine, so a script runs nothing and answers nothing.
+            if (args is EvaluateJavaScriptAsyncRequest script)
+                script.SetResult(null!);
             // Application.Quit: Android finishes the activity and the process ends.
             if (command == "Terminate")
             {

@@ -11,7 +11,7 @@ namespace LannoVio.Stubs.Phone;
 internal static class ScreenText
 {
     // Views made from item templates, kept per item so that what was shown is what is tapped.
-    private static readonly ConditionalWeakTable<object, View> ItemViews = new();
+    private static readonly ConditionalWeakTable<ItemsView, ConditionalWeakTable<object, View>> ItemViews = new();
 
     public static Page? TopPage()
     {
@@ -67,7 +67,7 @@ internal static class ScreenText
                 yield return new Label { Text = item.ToString() };
                 continue;
             }
-            yield return ItemViews.GetValue(item, _ =>
+            yield return ItemViews.GetValue(items, _ => new()).GetValue(item, _ =>
             {
                 var template = items.ItemTemplate is DataTemplateSelector selector ? selector.SelectTemplate(item, items) : items.ItemTemplate;
                 var view = (View)template.CreateContent();

@@ -41,11 +41,35 @@ public static class Screen
         void AttachPage(Element? element)
         {
             if (element is Page { Handler: null } page) page.Handler = new HostHandler(context);
+            if (element is WebView { Handler: null } web) AttachWebView(web, context);
         }
         foreach (var element in window.GetVisualTreeDescendants()) AttachPage(element as Element);
         window.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Window.Page)) AttachPage(window.Page); };
         window.DescendantAdded += (_, e) => AttachPage(e.Element);
         window.ModalPushing += (_, e) => AttachPage(e.Modal);
+    }
+
+    /// <summary>
+    /// The phone has no web engine: a web view reports the page it is given as loaded, as the platform's view
+    /// would (a page's handler may cancel it); it shows nothing and runs no script.
+    /// </summary>
+    private static void AttachWebView(WebView web, IMauiContext context)
+    {
+        web.Handler = new HostHandler(context);
+        void Load()
+        {
+            if (web.Source is not UrlWebViewSource { Url: { Length: > 0 } url }) return;
+            MainLooper.Post(() =>
+            {
+                var navigating = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, web.Source, url);
+                ((IWebViewController)web).SendNavigating(navigating);
+                if (navigating.Cancel) return;
+                Console.WriteLine($"[webview] {url}");
+                ((IWebViewController)web).SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, web.Source, url, WebNavigationResult.Success));
+            });
+        }
+        web.PropertyChanged += (_, e) => { if (e.PropertyName == WebView.SourceProperty.PropertyName) Load(); };
+        Load();
     }
 
     private static Task<T> Show<T>(Dialog dialog, TaskCompletionSource<T> result)
