@@ -484,14 +484,14 @@ public partial class SharedConversationPage : ContentPage
     private async void ProviderRow_Tapped(object? sender, TappedEventArgs e)
     {
         if ((sender as Element)?.BindingContext is not TranscriptRow row) return;
-        // The provider side replays the original text in the provider's language.
+        // The provider side replays the row's text in the provider's language.
         await ToggleRowSpeakAsync(row, SessionRole.Provider, row.ProviderText, _providerLangCode);
     }
 
     private async void PatientRow_Tapped(object? sender, TappedEventArgs e)
     {
         if ((sender as Element)?.BindingContext is not TranscriptRow row) return;
-        // The patient side replays the translation, or the original when no translation exists.
+        // The patient side replays the row's text in the patient's language.
         await ToggleRowSpeakAsync(row, SessionRole.Patient, row.PatientText, _patientLangCode);
     }
 
