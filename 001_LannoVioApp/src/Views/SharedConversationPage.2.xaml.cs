@@ -254,7 +254,7 @@ public partial class SharedConversationPage : ContentPage
             // the plain billing address is opened.
             if (session is not null && session.ExpiresAt > DateTimeOffset.UtcNow)
             {
-                destination = await portal.GetAppHandoffUrlAsync(session.AccessToken, "/app/billing", CancellationToken.None);
+                destination = await portal.GetAppHandoffUrlAsync(await auth.GetAccessTokenAsync() ?? "", "/app/billing", CancellationToken.None);
             }
             else
             {

@@ -222,7 +222,7 @@ public partial class TwoDeviceConversationPage
             var session = portalAuth.Current;
             string url;
             if (session is not null && session.ExpiresAt > DateTimeOffset.UtcNow)
-                url = await portalApi.GetAppHandoffUrlAsync(session.AccessToken, "/app/billing", CancellationToken.None);
+                url = await portalApi.GetAppHandoffUrlAsync(await portalAuth.GetAccessTokenAsync() ?? "", "/app/billing", CancellationToken.None);
             else
                 url = "https://billing.portal.example/app/billing";
             await Navigation.PushAsync(new InAppBrowserPage(url, "Billing"));
