@@ -63,6 +63,8 @@ namespace LannoVio.Stubs.Backend
         private static Participant? Caller(Store store, HttpContext ctx, Guid sessionId) =>
             store.Participant(Bearer(ctx)) is { } p && p.Session.Id == sessionId ? p : null;
 
+        private static int? NoneIfZero(int limit) => limit > 0 ? limit : null;
+
         private static IResult Limit((string Code, string Title) limit) =>
             Results.Json(new { code = limit.Code, title = limit.Title }, statusCode: 402);
 
@@ -186,7 +188,7 @@ namespace LannoVio.Stubs.Backend
                     s.TelehealthSeconds += delta;
                     var owner = store.Owner(s);
                     if (owner is not null) owner.TelehealthSecondsUsed += delta;
-                    var limit = owner is GuestAccount ? store.GuestTelehealthMinuteLimit : (int?)null;
+                    var limit = owner is null ? (int?)null : store.GuestTelehealthMinuteLimit;
                     return Results.Json(new
                     {
                         accepted = true, telehealthSeconds = s.TelehealthSeconds,
@@ -449,8 +451,8 @@ namespace LannoVio.Stubs.Backend
                         preferredLanguage = u.PreferredLanguage, status = "active",
                         organization = new { id = u.OrgId, name = u.OrgName, baaSigned = false, status = "active" },
                         membershipRole = "Owner", membershipStatus = "active",
-                        // The portal's own plans are not known here: no limits.
-                        plan = new { planCode = "free", name = "Free", sessionLimit = (int?)null, monthlyMinuteLimit = (int?)null, telehealthMinuteLimit = (int?)null },
+                        // No billing here: every account is on the free plan, with the free limits.
+                        plan = new { planCode = "free", name = "Free", sessionLimit = NoneIfZero(store.GuestSessionLimit), monthlyMinuteLimit = NoneIfZero(store.GuestMinuteLimit), telehealthMinuteLimit = NoneIfZero(store.GuestTelehealthMinuteLimit) },
                         sessionsUsed = u.SessionsUsed, minutesUsed = u.SecondsUsed / 60, telehealthMinutesUsed = u.TelehealthSecondsUsed / 60,
                         secondsUsed = u.SecondsUsed, telehealthSecondsUsed = u.TelehealthSecondsUsed, memberSince = u.CreatedUtc,
                     });

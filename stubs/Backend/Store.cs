@@ -48,7 +48,9 @@ public sealed class Store(IConfiguration config)
     /// <summary>The limit a usage has passed for this call, as the 402 body's code and title, or null.</summary>
     public (string Code, string Title)? LimitPassed(Usage? usage, bool newSession, bool telehealth)
     {
-        if (usage is not GuestAccount g) return null;
+        // Every account here is on the free plan (the stand-in has no billing: nobody has paid), so the
+        // guest limits hold for portal accounts too.
+        if (usage is not { } g) return null;
         if (newSession && GuestSessionLimit > 0 && g.SessionsUsed >= GuestSessionLimit)
             return ("SESSION_LIMIT_REACHED", $"You've used all {GuestSessionLimit} free sessions.");
         if (telehealth && GuestTelehealthMinuteLimit > 0 && g.TelehealthSecondsUsed >= GuestTelehealthMinuteLimit * 60)

@@ -38,7 +38,7 @@ public class AccountTests(PhoneFixture phone)
         string screen = phone.WaitFor("Signed in · Free Plan");
         Assert.Contains($"[EmailLabel]: {PhoneSteps.Email}", screen);
         Assert.Contains("[PlanNameLabel]: Free", screen);
-        Assert.Contains("[MinutesUsageLabel]: 0 minutes · unlimited", screen);
+        Assert.Contains("[MinutesUsageLabel]: 0 of 30 minutes", screen);
         Assert.Contains("· This device", screen);
     }
 
