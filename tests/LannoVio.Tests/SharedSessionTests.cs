@@ -124,7 +124,9 @@ public class SharedSessionTests(PhoneFixture phone)
         var identity = phone.OnUi(() => Get<SessionAuthStore>().LoadAsync());
         var flow = Get<SessionFlowStore>().Load(identity!.SessionId, identity.ParticipantId, SessionMode.SharedDevice);
         phone.Do("tap Home");
-        Until(() => Top is MainPage);
+        // As a user would, come back once the page has let its hub connection go.
+        Until(() => Top is MainPage && !Get<SessionRealtimeClient>().IsConnected);
+        Thread.Sleep(500);
         var lifecycle = new List<string>();
         Action<string, object?> record = (type, _) => { lock (lifecycle) lifecycle.Add(type); };
         Get<AvatarPresenter>().Lifecycle += record;
