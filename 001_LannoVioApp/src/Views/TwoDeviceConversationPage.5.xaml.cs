@@ -18,18 +18,6 @@ namespace LannoVio.App.Views;
 /// </summary>
 public partial class TwoDeviceConversationPage : ContentPage
 {
-    // Payload built after a self-utterance is committed.
-    private sealed record UtterancePayload(
-        string Canonical,
-        string Translated,
-        string Source,
-        string SourceLang,
-        string TargetLang,
-        string SpeechLocale,
-        SessionRole SpeakerRole,
-        DateTimeOffset SpokeUtc,
-        double? Confidence = null);
-
     private async Task UpdateAssessmentAsync(CancellationToken token)
     {
         if (token.IsCancellationRequested) return;
