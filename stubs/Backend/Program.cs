@@ -5,7 +5,7 @@
 // landing, video embed, avatar bridge and stream, portal welcome). Written from those callers only;
 // in memory (Store.cs). Translation only marks the text with its target language; the speech token
 // is random. Start: dotnet run --project stubs/Backend -- --urls http://127.0.0.2:5080
-// Options: --guest-session-limit, --guest-minute-limit, --guest-telehealth-minute-limit (0 = none),
+// Options: --guest-session-limit, --guest-minute-limit, --guest-telehealth-minute-limit (counts: 0 allows none),
 // --minimum-version, --download-url, --avatar-workers (how many avatar sessions may run at once; 0 = no avatar).
 using System.Text.Json;
 using LannoVio.Stubs.Backend;
@@ -62,8 +62,6 @@ namespace LannoVio.Stubs.Backend
         /// <summary>The caller's participant when its bearer token belongs to this session.</summary>
         private static Participant? Caller(Store store, HttpContext ctx, Guid sessionId) =>
             store.Participant(Bearer(ctx)) is { } p && p.Session.Id == sessionId ? p : null;
-
-        private static int? NoneIfZero(int limit) => limit > 0 ? limit : null;
 
         private static IResult Limit((string Code, string Title) limit) =>
             Results.Json(new { code = limit.Code, title = limit.Title }, statusCode: 402);
@@ -192,7 +190,7 @@ namespace LannoVio.Stubs.Backend
                     return Results.Json(new
                     {
                         accepted = true, telehealthSeconds = s.TelehealthSeconds,
-                        limitReached = limit > 0 && owner!.TelehealthSecondsUsed >= limit * 60,
+                        limitReached = owner is not null && owner.TelehealthSecondsUsed >= limit * 60,
                         telehealthMinutesUsed = (owner?.TelehealthSecondsUsed ?? 0) / 60, telehealthMinuteLimit = limit,
                     });
                 }
@@ -452,7 +450,7 @@ namespace LannoVio.Stubs.Backend
                         organization = new { id = u.OrgId, name = u.OrgName, baaSigned = false, status = "active" },
                         membershipRole = "Owner", membershipStatus = "active",
                         // No billing here: every account is on the free plan, with the free limits.
-                        plan = new { planCode = "free", name = "Free", sessionLimit = NoneIfZero(store.GuestSessionLimit), monthlyMinuteLimit = NoneIfZero(store.GuestMinuteLimit), telehealthMinuteLimit = NoneIfZero(store.GuestTelehealthMinuteLimit) },
+                        plan = new { planCode = "free", name = "Free", sessionLimit = store.GuestSessionLimit, monthlyMinuteLimit = store.GuestMinuteLimit, telehealthMinuteLimit = store.GuestTelehealthMinuteLimit },
                         sessionsUsed = u.SessionsUsed, minutesUsed = u.SecondsUsed / 60, telehealthMinutesUsed = u.TelehealthSecondsUsed / 60,
                         secondsUsed = u.SecondsUsed, telehealthSecondsUsed = u.TelehealthSecondsUsed, memberSince = u.CreatedUtc,
                     });

@@ -51,11 +51,11 @@ public sealed class Store(IConfiguration config)
         // Every account here is on the free plan (the stand-in has no billing: nobody has paid), so the
         // guest limits hold for portal accounts too.
         if (usage is not { } g) return null;
-        if (newSession && GuestSessionLimit > 0 && g.SessionsUsed >= GuestSessionLimit)
+        if (newSession && g.SessionsUsed >= GuestSessionLimit)
             return ("SESSION_LIMIT_REACHED", $"You've used all {GuestSessionLimit} free sessions.");
-        if (telehealth && GuestTelehealthMinuteLimit > 0 && g.TelehealthSecondsUsed >= GuestTelehealthMinuteLimit * 60)
+        if (telehealth && g.TelehealthSecondsUsed >= GuestTelehealthMinuteLimit * 60)
             return ("TELEHEALTH_LIMIT_REACHED", $"You've used all {GuestTelehealthMinuteLimit} free telehealth minutes.");
-        if (GuestMinuteLimit > 0 && g.SecondsUsed >= GuestMinuteLimit * 60)
+        if (g.SecondsUsed >= GuestMinuteLimit * 60)
             return ("TRANSLATION_LIMIT_REACHED", $"You've used all {GuestMinuteLimit} free translation minutes.");
         return null;
     }
@@ -82,7 +82,7 @@ public sealed class GuestAccount : Usage
 {
     public int Id;
     public string DeviceId = "", Platform = "";
-    public bool IsCapped(Store s) => s.GuestSessionLimit > 0 && SessionsUsed >= s.GuestSessionLimit;
+    public bool IsCapped(Store s) => SessionsUsed >= s.GuestSessionLimit;
 }
 
 public sealed class PortalUser : Usage

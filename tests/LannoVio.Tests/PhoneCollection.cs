@@ -25,7 +25,7 @@ public sealed class PhoneFixture : IDisposable
     {
         TestDevice.Install();
         BackendUrl = $"http://127.0.0.2:{FreePort()}";
-        _backend = BackendHost.Create(["--urls", BackendUrl, "--guest-session-limit", "0"]);
+        _backend = BackendHost.Create(["--urls", BackendUrl, "--guest-session-limit", "1000"]);
         _backend.StartAsync().GetAwaiter().GetResult();
         Preferences.Default.Set("api_base_url", BackendUrl);
         Preferences.Default.Set("portal_base_url", BackendUrl);
