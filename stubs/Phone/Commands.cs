@@ -86,7 +86,9 @@ internal static class Commands
             case "type" or "pick":
                 var (name, value) = Split(rest);
                 var element = Target(name);
-                if (verb == "type" && element is InputView input) input.Text = value;
+                // The keyboard stops at the view's MaxLength.
+                if (verb == "type" && element is InputView input)
+                    input.Text = input.MaxLength >= 0 && value.Length > input.MaxLength ? value[..input.MaxLength] : value;
                 else if (verb == "type" && element is SearchBar search) search.Text = value;
                 else if (verb == "pick") Pick(element, value);
                 else Console.WriteLine($"! {name} takes no text");
