@@ -205,6 +205,13 @@ public class SharedSessionTests(PhoneFixture phone)
                 new SessionEventRequest("b25l", "nonce", "aad", "key-1", "AES-GCM", "message", SessionRole.Host, 60), CancellationToken.None);
             phone.Do("tap PatientMicButton");
             Assert.Contains("[QuotaLimitSubLabel]: You've used all 1 free translation minutes.", phone.WaitFor("[QuotaLimitOverlay]"));
+
+            // Its minute used up, the guest who starts another session from the Start tab lands on the Account page.
+            phone.Open(LannoVio.App.Controls.BottomNavTab.Start, "== SessionSetupPage");
+            phone.Do("tap Shared Device");
+            phone.WaitFor("[SessionTitleEntry]");
+            phone.Do("tap Start Session");
+            phone.WaitFor("== AccountPage");
         }
         finally
         {

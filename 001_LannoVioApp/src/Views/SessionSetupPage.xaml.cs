@@ -242,9 +242,11 @@ public partial class SessionSetupPage : ContentPage
                     await _log.LogInfoAsync("SessionSetupPage", "Session start blocked: guest cap reached",
                         $"Sessions={gate.SessionsUsed}/{gate.SessionLimit}");
                     // Capped guests go back to the root and then to the Login tab instead of the
-                    // billing page, because guests have no portal account to bill.
+                    // billing page, because guests have no portal account to bill. The tab opens
+                    // from the root, since this page is no longer on the stack after the pop.
+                    var root = Navigation.NavigationStack[0];
                     await Navigation.PopToRootAsync();
-                    await AppNavigationCoordinator.HandleTabSelectionAsync(this, BottomNavTab.Login);
+                    await AppNavigationCoordinator.HandleTabSelectionAsync(root, BottomNavTab.Login);
                     return;
                 }
             }
@@ -290,8 +292,9 @@ public partial class SessionSetupPage : ContentPage
                 {
                     await _log.LogInfoAsync("SessionSetupPage", $"Session start blocked: guest {(overTrans2 ? "translation" : "telehealth")} cap reached",
                         $"Trans={guest2.MinutesUsed}/{guest2.MinuteLimit}; Tele={guest2.TelehealthMinutesUsed}/{guest2.TelehealthMinuteLimit}");
+                    var root = Navigation.NavigationStack[0];
                     await Navigation.PopToRootAsync();
-                    await AppNavigationCoordinator.HandleTabSelectionAsync(this, BottomNavTab.Login);
+                    await AppNavigationCoordinator.HandleTabSelectionAsync(root, BottomNavTab.Login);
                     return;
                 }
             }
