@@ -65,7 +65,7 @@ public class AppJobsTests(PhoneFixture phone)
     }
 
     [Fact]
-    public async Task OnResumeASignedInAccountIsSyncedFromThePortal()
+    public async Task OnResumeASignedInAccountIsSyncedFromThePortalAndARevokedOneSignedOut()
     {
         await phone.SignInAsync();
         var auth = Get<PortalAuthStore>();
@@ -74,6 +74,13 @@ public class AppJobsTests(PhoneFixture phone)
         phone.Do("resume");
         Until(() => auth.Current?.DisplayName == "Dr. Renamed", 15);
         Assert.Equal("Dr. Renamed", auth.Current?.DisplayName);
+
+        // A sign-in revoked on the portal is forgotten at the next resume.
+        await Get<PortalApiClient>().UnlinkDeviceAsync(await phone.DeviceIdAsync(), "portal", Ct);
+        phone.Do("background");
+        phone.Do("resume");
+        Until(() => !auth.IsSignedIn, 15);
+        Assert.False(auth.IsSignedIn);
     }
 
     [Fact]

@@ -93,6 +93,8 @@ public sealed class PortalApiClient
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
         using var response = await _http.SendAsync(req, ct);
+        // A rejected token gives null, which the account sync takes as a revoked sign-in.
+        if (response.StatusCode == HttpStatusCode.Unauthorized) return null;
         await EnsureAsync(response, ct);
         return await response.Content.ReadFromJsonAsync<PortalMeResponse>(Opts, ct);
     }
