@@ -11,12 +11,12 @@ public sealed class AccessibilityPreferencesService
     private const string FlipPortraitSidesKey = "accessibility_flip_portrait_sides";
 
     /// <summary>
-    /// The defaults apply on first run: haptic alerts and announcements are on, and everything else
-    /// is off.
+    /// The defaults apply on first run: announcements are on, and everything else is off (the
+    /// conversation pages read haptic alerts with the same default).
     /// </summary>
     public AccessibilityPreferences Load() =>
         new(Preferences.Get(LargerControlsKey, false),
-            Preferences.Get(HapticTurnAlertsKey, true),
+            Preferences.Get(HapticTurnAlertsKey, false),
             Preferences.Get(ScreenReaderAnnouncementsKey, true),
             Preferences.Get(HighContrastPanelsKey, false),
             LoadPulseStyle(),
