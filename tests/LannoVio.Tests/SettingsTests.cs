@@ -2,6 +2,7 @@ using LannoVio.App.Controls;
 using LannoVio.Azure;
 using LannoVio.App.Services;
 using LannoVio.App.Services.Api;
+using LannoVio.Core.Services;
 using LannoVio.Stubs.Phone;
 using Microsoft.Maui.Storage;
 using Xunit;
@@ -39,7 +40,7 @@ public class SettingsTests(PhoneFixture phone)
             Assert.False(Preferences.Get("settings_biometric_unlock", true));
             Assert.Equal("5", Preferences.Get("settings_auto_lock", "never"));
             var a11y = Get<AccessibilityPreferencesService>().Load();
-            Assert.False(a11y.HapticTurnAlerts);
+            Assert.True(a11y.HapticTurnAlerts);
             Assert.True(a11y.LargerControls);
             Assert.True(a11y.HighContrastPanels);
             var voice = Get<AzureServiceOptions>();
@@ -49,7 +50,7 @@ public class SettingsTests(PhoneFixture phone)
             OpenSettings();
             string screen = phone.Screen();
             foreach (var name in Switches)
-                Assert.Contains($"switch[{name}]: {(name is "LargerTextSwitch" or "HighContrastSwitch" ? "on" : "off")}", screen);
+                Assert.Contains($"switch[{name}]: {(name is "HapticOnTurnSwitch" or "LargerTextSwitch" or "HighContrastSwitch" ? "on" : "off")}", screen);
             Assert.Contains("[SpeechRateLabel]: 1.25×", screen);
         }
         finally
@@ -75,6 +76,9 @@ public class SettingsTests(PhoneFixture phone)
         phone.Do("tap AI voice");
         Assert.Equal(TextToSpeechPreference.Native, profiles.Load().TextToSpeechPreference);
         Assert.Contains("Sign in to use the AI voice.", phone.Screen());
+        // The device voice speaks with the locale's own country where the phone has it.
+        Assert.Contains("[speaks en-GB] Hello", PhoneSteps.Printed(() =>
+            Get<ITextToSpeechService>().SpeakAsync("Hello", "en-GB", CancellationToken.None).GetAwaiter().GetResult(), "[speaks"));
 
         phone.Do("tap Preferred Language");
         phone.WaitFor("Search languages");

@@ -52,9 +52,9 @@ public sealed class DeviceTextToSpeechService : ITextToSpeechService
         if (locales.Count == 0)
             return null;
 
-        // Exact match (e.g. "en-US") first, then language prefix (e.g. "en").
+        // Exact match of language and country (e.g. "en-US") first, then language prefix (e.g. "en").
         var exact = locales.FirstOrDefault(l =>
-            string.Equals(l.Language, speechLocale, StringComparison.OrdinalIgnoreCase));
+            string.Equals($"{l.Language}-{l.Country}", speechLocale, StringComparison.OrdinalIgnoreCase));
         if (exact is not null)
             return exact;
 
