@@ -1,6 +1,7 @@
 // Stand-in for the app's SignalR session hub (/hubs/session?access_token=...), written from
 // SessionRealtimeClient and SessionEndMonitor: one group per session; it relays what a connection
-// announces to the session's other connections and holds the speaking turn.
+// announces to the session's other connections, tells a newcomer who is already connected, and
+// holds the speaking turn.
 using Microsoft.AspNetCore.SignalR;
 
 namespace LannoVio.Stubs.Backend;
@@ -10,22 +11,27 @@ public sealed class SessionHub(Store store) : Hub
     private Participant Me => (Participant)Context.Items["participant"]!;
     private string Group => Me.Session.Id.ToString("D");
     private IClientProxy Others => Clients.OthersInGroup(Group);
-    private object Presence => new { participantId = Me.Id, role = Me.Role, displayName = Me.DisplayName };
+    private object Presence => PresenceOf(Me);
+    private static object PresenceOf(Participant p) => new { participantId = p.Id, role = p.Role, displayName = p.DisplayName };
 
     public override async Task OnConnectedAsync()
     {
         // The token was checked before the connection was accepted (see Program.cs).
         Participant participant;
+        List<Participant> present;
         lock (store.Gate)
         {
             participant = store.Participant(Context.GetHttpContext()!.Request.Query["access_token"])
                 ?? throw new HubException("Invalid access token.");
             participant.Connections++;
             participant.LastSeenUtc = DateTimeOffset.UtcNow;
+            present = participant.Session.Participants.Where(p => p != participant && p.Connections > 0).ToList();
         }
         Context.Items["participant"] = participant;
         await Groups.AddToGroupAsync(Context.ConnectionId, Group);
         await Others.SendAsync("participant:connected", Presence);
+        // The newcomer hears of each participant already connected, as they hear of it.
+        foreach (var p in present) await Clients.Caller.SendAsync("participant:connected", PresenceOf(p));
     }
 
     public override async Task OnDisconnectedAsync(Exception? exception)

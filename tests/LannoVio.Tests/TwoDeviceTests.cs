@@ -157,11 +157,19 @@ public class TwoDeviceTests(PhoneFixture phone)
             phone.WaitFor("== TwoDeviceConversationPage ==");
             phone.WaitFor("Tap to speak");
 
+            // Joined second, the patient heard of the clinician already there: Home's Resume opens the conversation again.
+            GoHome();
+            phone.WaitFor("Resume");
+            phone.Do("tap Resume");
+            phone.WaitFor("== TwoDeviceConversationPage ==");
+            // The resumed page is on the hub once it shares its key again.
+            for (var until = DateTime.UtcNow + Wait; clinician.KeysHeard.Count < 3 && DateTime.UtcNow < until;) await Task.Delay(100);
+
             await api.EndSessionAsync(host.SessionId, host.ParticipantId, host.AccessToken, Ct);
             phone.WaitFor("-- alert: Session Ended --");
             phone.Do("answer OK");
-            // Nothing was said yet, so the conversation closes back to the lobby.
-            phone.WaitFor("== TwoDeviceJoinPage ==");
+            // Nothing was said yet, so the conversation closes back to the page it was resumed from.
+            phone.WaitFor("== MainPage ==");
         }
         finally
         {

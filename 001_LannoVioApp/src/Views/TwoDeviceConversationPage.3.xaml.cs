@@ -700,6 +700,8 @@ public partial class TwoDeviceConversationPage : ContentPage
         if (!pConnected && _partnerConnected)
         {
             _sessionStarted = true;
+            // Both in, as when the partner's connect is heard: Home's Resume opens the conversation.
+            Preferences.Set($"session-both-joined-{_identity.SessionId:D}", true);
             MarkSessionLive();
 
             var flowState = _flow.Load(_identity.SessionId, _identity.ParticipantId, LannoVio.App.Services.SessionMode.TwoDevice);
