@@ -159,9 +159,11 @@ public class TwoDeviceTests(PhoneFixture phone)
 
             // Joined second, the patient heard of the clinician already there: Home's Resume opens the conversation again.
             GoHome();
-            phone.WaitFor("Resume");
+            // The list shows this session (the newest, so first) once Home has reloaded it.
+            phone.WaitFor($"2-Device · {host.SessionId.ToString("N")[..6].ToUpperInvariant()}");
             phone.Do("tap Resume");
             phone.WaitFor("== TwoDeviceConversationPage ==");
+            phone.WaitFor($"sid={host.SessionId:D}");
             // The resumed page is on the hub once it shares its key again.
             for (var until = DateTime.UtcNow + Wait; clinician.KeysHeard.Count < 3 && DateTime.UtcNow < until;) await Task.Delay(100);
 
