@@ -8,7 +8,7 @@ using LannoVio.Core.Interfaces;
 
 namespace LannoVio.App;
 
-[Service(Exported = false, ForegroundServiceType = ForegroundService.TypeMicrophone)]
+[Service(Exported = false, ForegroundServiceType = ForegroundService.TypeMicrophone | ForegroundService.TypeMediaProjection)]
 public class AudioCaptureService : global::Android.App.Service
 {
     private enum CaptureMode
@@ -50,7 +50,16 @@ public class AudioCaptureService : global::Android.App.Service
             this,
             _currentMode == CaptureMode.Playback ? "Dual capture is active." : "Live consultation audio is being captured.");
 
-        StartForeground(1002, notification);
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.Q)
+        {
+            StartForeground(1002, notification, _currentMode == CaptureMode.Playback
+                ? ForegroundService.TypeMicrophone | ForegroundService.TypeMediaProjection
+                : ForegroundService.TypeMicrophone);
+        }
+        else
+        {
+            StartForeground(1002, notification);
+        }
 
         var runner = new RecordingRunner(this, _cancellationTokenSource.Token, _currentMode == CaptureMode.Playback, intent);
         _audioThread = new Java.Lang.Thread(runner, "AudioCaptureThread");
@@ -188,11 +197,9 @@ public class AudioCaptureService : global::Android.App.Service
                                 if (Math.Abs(BitConverter.ToInt16(remoteBuffer, i)) > 100) { isSilence = false; break; }
                             }
 
-                            if (!isSilence) {
-                                int localRead = localRecord?.Read(localBuffer, 0, localBuffer.Length) ?? 0;
-                                if (localRead > 0) {
-                                    General.AudioCaptureHandler?.ProcessCapturingAudio(remoteBuffer, remoteRead, localBuffer, localRead);
-                                }
+                            int localRead = localRecord?.Read(localBuffer, 0, localBuffer.Length) ?? 0;
+                            if (!isSilence || localRead > 0) {
+                                General.AudioCaptureHandler?.ProcessCapturingAudio(remoteBuffer, remoteRead, localBuffer, localRead);
                             }
                         }
                         else if (remoteRead < 0) {
