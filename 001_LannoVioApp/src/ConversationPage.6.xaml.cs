@@ -82,13 +82,15 @@ public partial class ConversationPage : ContentPage
         _ = MainThread.InvokeOnMainThreadAsync(ApplyPatientLanguageSelection);
     }
 
-    /// <summary>Keeps the device tongue, ASR intent, and UI names aligned with the patient's live language.</summary>
+    /// <summary>Keeps the device tongue, ASR intent, and UI names aligned with the patient's live language; a clinician-selected ASR language takes precedence.</summary>
     private void ApplyPatientLanguageSelection()
     {
         var liveCode = _patientSession.ResolvedOutputLanguage ?? _patientSession.PrimaryLanguage;
         var deepgramSource = SessionLanguageMapping.ResolveDeepgramSourceCode(liveCode);
         var current = _vm.Languages.FirstOrDefault(l => l.Code == deepgramSource);
-        _medasr.PreferredLanguageCode = deepgramSource;
+        _medasr.PreferredLanguageCode = ClinicianLanguagePicker.SelectedItem is DeepgramLanguageOption clinicianLang
+            ? clinicianLang.Code
+            : deepgramSource;
         PatientLanguagePicker.SelectedItem = current;
     }
 
@@ -115,7 +117,7 @@ public partial class ConversationPage : ContentPage
         };
 
         _vm.IsPatientListening =
-            state is PatientBedsideState.Ready or PatientBedsideState.PartialReady or PatientBedsideState.Speaking;
+            state is PatientBedsideState.Ready or PatientBedsideState.PartialReady or PatientBedsideState.Listening;
         _vm.PatientPrimaryLanguage = _patientSession.PrimaryLanguage;
         _vm.PatientSecondaryLanguage = _patientSession.SecondaryLanguage;
         _vm.StatusLine = line;
