@@ -129,7 +129,7 @@ public partial class JoinSessionPage : ContentPage
         catch (Exception ex)
         {
             // Clearing the flag makes the next appearance retry the join. _identity may already be
-            // set here, and then Continue goes straight to setup instead of retrying.
+            // set here, but Continue still retries the whole join until it completes.
             _joined = false;
             JoinStateLabel.Text = "Join failed.";
             ContinueButton.Text = "Retry";
@@ -147,8 +147,8 @@ public partial class JoinSessionPage : ContentPage
 
     private async void Continue_Clicked(object? sender, EventArgs e)
     {
-        // With no identity the button acts as Retry and re-runs the whole join.
-        if (_identity is null)
+        // Until the join completes the button acts as Retry and re-runs the whole join.
+        if (!_joined)
         {
             ContinueButton.IsEnabled = false;
             ContinueButton.Text = "Continue";
