@@ -24,13 +24,17 @@ public class StartTests(PhoneFixture phone)
     public void ALinkGivenToMainActivityReachesDeepLinkService()
     {
         var links = phone.Services.GetRequiredService<DeepLinkService>();
-        var verified = new TaskCompletionSource();
-        EventHandler handler = (_, _) => verified.TrySetResult();
+        var verified = new SemaphoreSlim(0);
+        EventHandler handler = (_, _) => verified.Release();
         links.AuthVerifiedReceived += handler;
         try
         {
-            phone.Do("open lannovio://auth/verified");
-            Assert.True(verified.Task.Wait(TimeSpan.FromSeconds(10)));
+            // The app's scheme, and a web link to the portal's sign-in path.
+            foreach (var link in new[] { "lannovio://auth/verified", "https://portal.lannovio.example/auth/verified" })
+            {
+                phone.Do($"open {link}");
+                Assert.True(verified.Wait(TimeSpan.FromSeconds(10)), link);
+            }
         }
         finally
         {

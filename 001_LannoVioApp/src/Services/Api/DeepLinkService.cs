@@ -25,7 +25,7 @@ public sealed class DeepLinkService
 
         if (!isCustomScheme && !isHttpsApp) return;
 
-        var linkType = isCustomScheme ? uri.Host : uri.AbsolutePath.Trim('/');
+        var linkType = isCustomScheme ? uri.Host : uri.AbsolutePath.Trim('/').Split('/')[0];
 
         if (string.Equals(linkType, "session", StringComparison.OrdinalIgnoreCase))
         {
@@ -37,7 +37,9 @@ public sealed class DeepLinkService
 
         if (string.Equals(linkType, "auth", StringComparison.OrdinalIgnoreCase))
         {
-            var authPath = uri.AbsolutePath.Trim('/');
+            var authPath = isCustomScheme
+                ? uri.AbsolutePath.Trim('/')
+                : uri.AbsolutePath.Trim('/')[linkType.Length..].Trim('/');
             if (string.Equals(authPath, "verify", StringComparison.OrdinalIgnoreCase))
             {
                 var authToken = GetQueryParam(uri.Query, "token");
