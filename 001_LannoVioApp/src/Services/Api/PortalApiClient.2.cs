@@ -302,7 +302,8 @@ public sealed class PortalSyncService
                     $"UserId={session.UserId}");
                 break;
             }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
+            catch (OperationCanceledException) { /* request timeout — retried on the next poll */ }
             catch (Exception ex)
             {
                 await _log.LogErrorAsync("PortalSyncService", "PendingAuth poll error", ex);
