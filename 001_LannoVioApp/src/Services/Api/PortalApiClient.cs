@@ -142,8 +142,9 @@ public sealed class PortalApiClient
             HttpMethod.Put, _settings.BuildPortalUri("me/profile"));
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         req.Content = JsonContent.Create(new { displayName, roleTitle, preferredLanguage });
-        // The status is not checked, so a failed profile update does not surface to the caller.
+        // The status is checked, so a failed profile update surfaces to the caller.
         using var response = await _http.SendAsync(req, ct);
+        await EnsureAsync(response, ct);
     }
 
     public async Task UpdateOrgNameAsync(
@@ -154,6 +155,7 @@ public sealed class PortalApiClient
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         req.Content = JsonContent.Create(new { orgName });
         using var response = await _http.SendAsync(req, ct);
+        await EnsureAsync(response, ct);
     }
 
     public async Task TouchDeviceAsync(string accessToken, string deviceId, CancellationToken ct)
