@@ -63,7 +63,14 @@ public sealed class SessionAuthStore
     public async Task ClearAsync()
     {
         // Both stores are cleared because SaveAsync may have written to either.
-        SecureStorage.Remove(CurrentSessionKey);
+        try
+        {
+            SecureStorage.Remove(CurrentSessionKey);
+        }
+        catch
+        {
+        }
+
         Preferences.Remove(CurrentSessionFallbackKey);
         Preferences.Remove("current_session_id");
         Preferences.Remove("current_participant_id");
