@@ -32,7 +32,7 @@ public partial class TtsService : ITtsService
 
         if (_azureReverb)
         {
-            return await SpeakWithAzureClearVoiceAsync(synthesizer, text, language);
+            return await SpeakWithAzureClearVoiceAsync(synthesizer, text, language, cancellationToken);
         }
 
         var result = await synthesizer.SpeakTextAsync(FormatText(text, language));
@@ -87,7 +87,7 @@ public partial class TtsService : ITtsService
         return 0;
     }
 
-    private async Task<double> SpeakWithAzureClearVoiceAsync(SpeechSynthesizer synthesizer, string text, string language)
+    private async Task<double> SpeakWithAzureClearVoiceAsync(SpeechSynthesizer synthesizer, string text, string language, CancellationToken cancellationToken = default)
     {
         var stream = _reverbStream;
         if (stream == null)
@@ -98,12 +98,22 @@ public partial class TtsService : ITtsService
         }
 
         // Match native output format: explicit 24 kHz (Riff24Khz16BitMonoPcm).
-        return await ExecuteSynthesisAsync(
+        var durationSeconds = await ExecuteSynthesisAsync(
             synthesizer.StartSpeakingTextAsync(FormatText(text, language)),
             text,
             language,
             outputSampleRate: 24000,
-            stream);
+            stream,
+            cancellationToken);
+
+        if (cancellationToken.IsCancellationRequested && ReferenceEquals(_reverbSpeechSynthesizer, synthesizer))
+        {
+            // The stream was closed on cancellation; rebuild the synthesizer on the next request.
+            _reverbSpeechSynthesizer.Dispose();
+            _reverbSpeechSynthesizer = null;
+        }
+
+        return durationSeconds;
     }
 
     private SpeechSynthesizer GetOrCreateSynthesizer()
@@ -111,7 +121,7 @@ public partial class TtsService : ITtsService
         // Recreate if key, endpoint, or voice has changed.
         if (_reverbSpeechSynthesizer == null ||
             _subscriptionKey != _lastSubscriptionKey ||
-            (!string.IsNullOrWhiteSpace(_lastEndpoint) && _endpoint != _lastEndpoint) ||
+            (_endpoint != _lastEndpoint) ||
             (_lastEndpoint == null && _region != _lastRegion) ||
             (_voice != _lastVoice))
         {
