@@ -30,7 +30,21 @@ public class AccountTests(PhoneFixture phone)
         phone.Do("tap Send sign-in link");
         phone.WaitFor("Please enter a valid email address");
 
-        phone.Do($"type EmailEntry {PhoneSteps.Email}");
+        // A send the portal never answers is not taken for a sent link.
+        var settings = Get<ApiSettings>();
+        string portal = settings.PortalBaseUrl;
+        settings.PortalBaseUrl = "http://127.0.0.2:9";
+        try
+        {
+            phone.Do($"type EmailEntry {PhoneSteps.Email}");
+            phone.Do("tap Send sign-in link");
+            phone.WaitFor("We couldn't send the link. Please try again.");
+        }
+        finally
+        {
+            settings.PortalBaseUrl = portal;
+        }
+
         string link = PhoneSteps.Link(PhoneSteps.Printed(() => phone.Do("tap Send sign-in link"), "auth/verify"));
         phone.WaitFor("Check your inbox");
         phone.Do($"open {link}");

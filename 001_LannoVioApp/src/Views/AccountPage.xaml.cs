@@ -350,11 +350,19 @@ public partial class AccountPage : ContentPage
         catch (Exception ex)
         {
             await _log.LogErrorAsync("AccountPage", $"SendMagicLink failed: {ex.GetType().Name}", ex);
+            _sendingEmail = false;
+            SendLinkButton.InputTransparent = false;
+            SendLinkLabel.IsVisible = true;
+            SendLinkSpinner.IsVisible = false;
+            SendLinkSpinner.IsRunning = false;
+            EmailHintLabel.Text = "We couldn't send the link. Please try again.";
+            EmailHintLabel.TextColor = (Color)Application.Current!.Resources["Red"];
+            return;
         }
 
-        // Only an explicit AutoSignedIn skips the inbox step. A null result from a logged failure
-        // or timeout is treated as "link sent", so the user still lands on the check-your-inbox
-        // step and polling starts.
+        // Only an explicit AutoSignedIn skips the inbox step. A failure or timeout returns from
+        // the catch above; any other result is treated as "link sent", so the user lands on the
+        // check-your-inbox step and polling starts.
         if (result?.AutoSignedIn == true)
         {
             _sendingEmail = false;
