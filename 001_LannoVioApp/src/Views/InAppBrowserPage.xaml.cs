@@ -98,11 +98,11 @@ public partial class InAppBrowserPage : ContentPage
                 url = "https://portal.lannovio.example/app/dashboard";
             }
 
-            InnerWebView.Source = url;
+            InnerWebView.Source = AppendEmbedFlag(url);
         }
         catch
         {
-            InnerWebView.Source = "https://portal.lannovio.example/app/dashboard";
+            InnerWebView.Source = AppendEmbedFlag("https://portal.lannovio.example/app/dashboard");
         }
     }
 
