@@ -28,6 +28,8 @@ public partial class SessionDetailsPage : ContentPage
             OnHandlerChanged();
         }
 
+        HandlerChanged += (_, _) => OnHandlerChanged();
+
         if (BindingContext is SessionDetailsViewModel viewModel)
         {
             viewModel.ScoreFinalizationReady += OnScoreFinalizationReady;
@@ -257,8 +259,6 @@ public partial class SessionDetailsPage : ContentPage
         }
 
         var filteredRowsBeforeUpdate = viewModel.FilteredTranscriptRows
-            .Where(candidate =>
-                candidate.EntityType == row.EntityType && candidate.EntityId == row.EntityId)
             .ToArray();
         var indexBefore = Array.FindIndex(
             filteredRowsBeforeUpdate,
@@ -293,8 +293,6 @@ public partial class SessionDetailsPage : ContentPage
             }
 
             var filteredRowsAfterUpdate = viewModel.FilteredTranscriptRows
-                .Where(candidate =>
-                    candidate.EntityType == row.EntityType && candidate.EntityId == row.EntityId)
                 .ToArray();
 
             if (shouldMoveFocusForward
@@ -306,7 +304,7 @@ public partial class SessionDetailsPage : ContentPage
                 return;
             }
 
-            // Moving focus backward only happens if the matching rows actually shrank, meaning the
+            // Moving focus backward only happens if the filtered rows actually shrank, meaning the
             // emptied row was removed. Otherwise the focus stays where it is.
             if (shouldMoveFocusBackward
                 && filteredRowsAfterUpdate.Length < filteredRowsBeforeUpdate.Length)
