@@ -14,7 +14,7 @@ namespace LannoVio.App.Views
         {
             get => _token;
             // Setting the token starts a load without awaiting it. Setting it again starts another
-            // load, and each load appends its summary lines to the same collections.
+            // load, and each load replaces the summary lines in the same collections.
             set
             { _token = value; _ = LoadAsync(); }
         }
@@ -88,6 +88,7 @@ namespace LannoVio.App.Views
                     .Select(s => s.Trim())
                     .ToArray();
 
+                SummarySections!.Clear();
                 var currentSection = "General";
                 foreach (var line in lines)
                 {
