@@ -208,7 +208,19 @@ public partial class SharedConversationPage : ContentPage
                         var allocation = await avatarApi.AllocateAsync(_identity.SessionId, deviceId, _identity.AccessToken, CancellationToken.None);
                         if (allocation != null)
                         {
-                            _avatarSessionId = allocation.AvatarSessionId;
+                            var detached = await MainThread.InvokeOnMainThreadAsync(() =>
+                            {
+                                if (!_isDetached)
+                                {
+                                    _avatarSessionId = allocation.AvatarSessionId;
+                                }
+                                return _isDetached;
+                            });
+                            if (detached)
+                            {
+                                avatarApi.EndAsync(allocation.AvatarSessionId, "page closed", _identity.AccessToken, CancellationToken.None);
+                                return;
+                            }
                             if (!string.IsNullOrWhiteSpace(allocation.StreamUrl))
                             {
                                 widgetUrl = allocation.StreamUrl;
