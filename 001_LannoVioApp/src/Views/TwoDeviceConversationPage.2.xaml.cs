@@ -304,7 +304,15 @@ public partial class TwoDeviceConversationPage
             // counts as done.
             if (!string.IsNullOrWhiteSpace(myLang))
             {
-                await _realtime.NotifyReadyAsync(myLang!, CancellationToken.None);
+                try
+                {
+                    await _realtime.NotifyReadyAsync(myLang!, CancellationToken.None);
+                }
+                catch (Exception ex)
+                {
+                    _readyHandshakeComplete = false;
+                    await _log.LogErrorAsync(nameof(TwoDeviceConversationPage), "Ready reply failed", ex, null, _identity);
+                }
             }
         }
 
