@@ -75,18 +75,18 @@ public partial class TwoDeviceConversationPage : ContentPage
     private string BuildAssessmentSnapshot()
     {
         const int maxChars = 12_000;
-        // Only the last 80 rows are considered. Within those, rows are appended oldest first until
-        // the next line would push past 12,000 characters, so the newest turns are the ones
+        // Only the last 80 rows are considered. Within those, rows are taken newest first until
+        // the next line would push past 12,000 characters, so the oldest turns are the ones
         // dropped when the budget is exceeded.
         var lines = History.TakeLast(80).ToArray();
         var sb = new StringBuilder();
-        foreach (var row in lines)
+        foreach (var row in lines.Reverse())
         {
             // The English text is preferred and the original text is the fallback, so the model
             // sees one language where possible.
             var line = $"{row.Speaker}: {(string.IsNullOrWhiteSpace(row.English) ? row.Text : row.English)}";
             if (sb.Length + line.Length > maxChars) break;
-            sb.AppendLine(line);
+            sb.Insert(0, line + Environment.NewLine);
         }
 
         return sb.ToString().Trim();
@@ -144,7 +144,7 @@ public partial class TwoDeviceConversationPage : ContentPage
 
             var result = await _ai.GenerateConsultNotesAsync(userMessage);
             if (!token.IsCancellationRequested)
-                Dispatcher.Dispatch(() =>
+                await MainThread.InvokeOnMainThreadAsync(() =>
                     ConsultNotesView.SetReady(result.Text, DateTimeOffset.UtcNow));
         }
         catch (UsageLimitReachedException ex)
