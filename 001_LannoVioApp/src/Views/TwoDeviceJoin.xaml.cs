@@ -124,6 +124,8 @@ public partial class TwoDeviceJoinPage : ContentPage
             // reappears during the await.
             if (_identity is null && !_joining)
                 await JoinApiAsync();
+            else if (_identity is not null && !_joining)
+                await ConnectRealtimeAsync();
         }
     }
 
