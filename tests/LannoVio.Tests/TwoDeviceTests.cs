@@ -148,6 +148,12 @@ public class TwoDeviceTests(PhoneFixture phone)
             phone.Do("open lannovio://join?token=NOPE0000");
             phone.WaitFor("Invite code is invalid or expired");
             phone.Do("answer OK");
+            // With a name and a language, Retry runs the join again.
+            phone.Do("type DisplayNameEntry Ana");
+            PickLanguage("Spanish (Spain)");
+            phone.Do("tap Retry");
+            phone.WaitFor("Invite code is invalid or expired");
+            phone.Do("answer OK");
 
             phone.Do($"open lannovio://join?token={invite.InviteToken}");
             phone.WaitFor("You are joining as Patient");

@@ -302,9 +302,9 @@ public partial class TwoDeviceJoinPage : ContentPage
         var hasName = !string.IsNullOrWhiteSpace(DisplayNameEntry.Text);
         var hasLang = _selectedLang is not null;
         var hasJoinedSession = _identity is not null;
-        // Join stays disabled until a session identity exists. This also covers the patient path,
-        // so the join call runs only while this button is enabled.
-        var ok = hasName && hasLang && hasJoinedSession;
+        // A provider needs a session identity before Join is enabled. A patient without one can
+        // tap Join to run the join call once a name and language are set.
+        var ok = hasName && hasLang && (hasJoinedSession || !_isProvider);
 
         JoinButton.IsEnabled = ok;
         JoinButton.Opacity = ok ? 1.0 : 0.5;
