@@ -224,7 +224,8 @@ public sealed class AzureSpeechToTextService : ISpeechToTextService
             // Reached only when no final segment produced text; a timeout is reported only if the
             // caller did not cancel, so caller cancellation is never turned into a
             // TimeoutException.
-            if (timeoutCts.IsCancellationRequested && !ct.IsCancellationRequested)
+            if (timeoutCts.IsCancellationRequested && !ct.IsCancellationRequested
+                && string.IsNullOrWhiteSpace(Volatile.Read(ref latestHypothesis)))
             {
                 throw new TimeoutException($"Speech recognition timed out after {_options.SpeechRecognitionTimeoutSeconds} seconds.");
             }
@@ -249,6 +250,7 @@ public sealed class AzureSpeechToTextService : ISpeechToTextService
         finally
         {
             // Always release the microphone, even on exception/cancel.
+            gotFinal.TrySetResult(false);
             try { recognizer.Dispose(); } catch { /* ignored */ }
             try { audioConfig.Dispose(); } catch { /* ignored */ }
         }
