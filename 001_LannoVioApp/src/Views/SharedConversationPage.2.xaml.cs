@@ -66,7 +66,7 @@ public partial class SharedConversationPage : ContentPage
                     await _log.LogInfoAsync(nameof(SharedConversationPage), "Reconnected", $"SessionId={_identity.SessionId:D}", _identity, token);
                     break;
                 }
-                catch (OperationCanceledException) { break; }
+                catch (OperationCanceledException) when (token.IsCancellationRequested) { break; }
                 catch { continue; }
             }
         });
