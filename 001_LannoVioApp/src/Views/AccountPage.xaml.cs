@@ -368,8 +368,8 @@ public partial class AccountPage : ContentPage
             _sendingEmail = false;
             // Auto sign-in has no polling fallback, so the linked check runs once with its own
             // 15-second limit.
-            using var cts2 = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            await _sync.CheckAndSignInIfLinkedAsync(deviceId, cts2.Token);
+            using var linkCheckCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            await _sync.CheckAndSignInIfLinkedAsync(deviceId, linkCheckCts.Token);
         }
         else
         {

@@ -95,10 +95,7 @@ public partial class LanguageSelectionPage : ContentPage
     /// </summary>
     private void Swap_Tapped(object sender, TappedEventArgs e)
     {
-        var tmp = _patientLang;
-        var pt = _providerLang;
-        _providerLang = tmp;
-        _patientLang = pt;
+        (_providerLang, _patientLang) = (_patientLang, _providerLang);
         RefreshUi();
     }
 

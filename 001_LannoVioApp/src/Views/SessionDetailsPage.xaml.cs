@@ -63,9 +63,9 @@ public partial class SessionDetailsPage : ContentPage
         var mode = roster?.Mode ?? SessionMode.SharedDevice;
         // With no roster entry the participant id is Guid.Empty and the flow state is loaded under
         // it.
-        var particpantId = roster?.ParticipantId ?? Guid.Empty;
-        _participantId = particpantId;
-        var flowState = flowStore.Load(sessionId, particpantId, mode);
+        var participantId = roster?.ParticipantId ?? Guid.Empty;
+        _participantId = participantId;
+        var flowState = flowStore.Load(sessionId, participantId, mode);
         // The short code is "ses-" followed by the first six hex digits of the session id in upper
         // case; for instance, an id starting 3f2a9c… gives "ses-3F2A9C".
         var serverCode = "ses-" + sessionId.ToString("N").Substring(0, 6).ToUpperInvariant();

@@ -323,7 +323,7 @@ public partial class SessionSetupPage : ContentPage
             var deviceId = await _deviceRegistration.GetOrCreateDeviceIdAsync();
             // Only guests send the device ID as their guest identifier. Signed-in users send null
             // here but still send deviceId.
-            var guestGuid = isGuest ? deviceId : null;
+            var guestDeviceId = isGuest ? deviceId : null;
 
             // An org or user ID of zero or less is sent as null. This also covers a missing portal
             // session.
@@ -333,7 +333,7 @@ public partial class SessionSetupPage : ContentPage
                 portalUserId: portal?.UserId > 0 ? portal.UserId : null,
                 title: title,
                 mode: mode.ToString(),
-                guestDeviceId: guestGuid,
+                guestDeviceId: guestDeviceId,
                 deviceId: deviceId);
 
             var identity = new SessionIdentity(

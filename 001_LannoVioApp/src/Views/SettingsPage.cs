@@ -236,8 +236,8 @@ public partial class SettingsPage
 
         // Persist TTS preference
         var profile = _profileService.Load();
-        var pref2   = key == "ai" ? TextToSpeechPreference.Ai : TextToSpeechPreference.Native;
-        _profileService.Save(profile.DisplayName, profile.PreferredLanguageCode, pref2);
+        var ttsPreference = key == "ai" ? TextToSpeechPreference.Ai : TextToSpeechPreference.Native;
+        _profileService.Save(profile.DisplayName, profile.PreferredLanguageCode, ttsPreference);
     }
 
     private void ApplyAudioRadioState()

@@ -245,9 +245,9 @@ public partial class SharedConversationPage : ContentPage
     {
         try
         {
-            var provider = IPlatformApplication.Current!.Services;
-            var auth = provider.GetRequiredService<PortalAuthStore>();
-            var portal = provider.GetRequiredService<PortalApiClient>();
+            var services = IPlatformApplication.Current!.Services;
+            var auth = services.GetRequiredService<PortalAuthStore>();
+            var portal = services.GetRequiredService<PortalApiClient>();
             var session = auth.Current;
             string destination;
             // A handoff link is requested only while the portal session is unexpired; otherwise

@@ -91,7 +91,7 @@ public partial class SharedConversationPage : ContentPage
 
     private const int AvatarIdleFadeMs = 3000;
     private bool _avatarGreeted;
-    private (string greeting, string locale, string voice, bool gender)? _intro;
+    private (string greeting, string locale, string voice, bool female)? _intro;
 
     private const string AvatarGender = "female";
 
@@ -251,8 +251,8 @@ public partial class SharedConversationPage : ContentPage
                     return;
                 }
 
-                _intro = (introText, introLang.SpeechLocale, introRoute.Item1, introRoute.Item2);
-                await _avatar.PrepareGreetingAsync(introText, introLang.SpeechLocale, introRoute.Item1, introRoute.Item2);
+                _intro = (introText, introLang.SpeechLocale, introRoute.voice, introRoute.female);
+                await _avatar.PrepareGreetingAsync(introText, introLang.SpeechLocale, introRoute.voice, introRoute.female);
                 await PlayAvatarIntroAsync();
             });
         }
@@ -449,10 +449,10 @@ public partial class SharedConversationPage : ContentPage
             await ShowToastAsync("Languages lock once the conversation starts");
             return;
         }
-        var npRoot = Navigation.NavigationStack;
+        var navigationStack = Navigation.NavigationStack;
         // If the language page sits directly beneath this one, go back to it. Otherwise insert a
         // new one beneath and pop, so the back stack does not grow by one.
-        if ((npRoot.Count >= 2 ? npRoot[^2] : null) is LanguageSelectionPage)
+        if ((navigationStack.Count >= 2 ? navigationStack[^2] : null) is LanguageSelectionPage)
             await Navigation.PopAsync();
         else
         {

@@ -53,7 +53,7 @@ public partial class SharedConversationPage : ContentPage
             }
             var outcome = await _avatar.SpeakAsync(
                 intro.Value.greeting, intro.Value.locale, intro.Value.voice,
-                intro.Value.gender, idleFadeOnEnd: true);
+                intro.Value.female, idleFadeOnEnd: true);
             // Only a started utterance counts as the greeting. A failed start leaves the flag
             // false, so the intro may be tried again.
             _avatarGreeted = outcome.Started;
@@ -518,23 +518,23 @@ public partial class SharedConversationPage : ContentPage
                     var targetSpeechLocale = ResolveTargetSpeechLocale(payload.SpeakerRole);
                     // Bilingual pair: each row carries both the source text and
                     // the translation, ordered by the speaking role.
-                    string bilingualFirst, bilingualSecond;
-                    string? translatedAltLocale, canonicalAltLocale;
+                    string providerText, patientText;
+                    string? providerSub, patientSub;
                     // For provider turns the original speech comes first. For patient turns the
                     // translation comes first, so each column is ordered the same way.
                     if (payload.SpeakerRole == SessionRole.Provider)
                     {
-                        bilingualFirst = payload.Source ?? payload.Canonical;
-                        translatedAltLocale = string.IsNullOrWhiteSpace(payload.Translated) ? null : payload.Translated;
-                        bilingualSecond = payload.Translated ?? payload.Canonical;
-                        canonicalAltLocale = string.IsNullOrWhiteSpace(payload.Source) ? null : payload.Source;
+                        providerText = payload.Source ?? payload.Canonical;
+                        providerSub = string.IsNullOrWhiteSpace(payload.Translated) ? null : payload.Translated;
+                        patientText = payload.Translated ?? payload.Canonical;
+                        patientSub = string.IsNullOrWhiteSpace(payload.Source) ? null : payload.Source;
                     }
                     else
                     {
-                        bilingualSecond = payload.Source ?? payload.Canonical;
-                        canonicalAltLocale = string.IsNullOrWhiteSpace(payload.Translated) ? null : payload.Translated;
-                        bilingualFirst = payload.Translated ?? payload.Canonical;
-                        translatedAltLocale = string.IsNullOrWhiteSpace(payload.Source) ? null : payload.Source;
+                        patientText = payload.Source ?? payload.Canonical;
+                        patientSub = string.IsNullOrWhiteSpace(payload.Translated) ? null : payload.Translated;
+                        providerText = payload.Translated ?? payload.Canonical;
+                        providerSub = string.IsNullOrWhiteSpace(payload.Source) ? null : payload.Source;
                     }
                     // Dedup by seq: the same message must never render twice.
                     if (!_renderedSeqs.Add(evt.Seq)) continue;
@@ -546,10 +546,10 @@ public partial class SharedConversationPage : ContentPage
                         payload.Source,
                         viewerText,
                         targetSpeechLocale,
-                        bilingualFirst,
-                        bilingual ? translatedAltLocale : null,
-                        bilingualSecond,
-                        bilingual ? canonicalAltLocale : null,
+                        providerText,
+                        bilingual ? providerSub : null,
+                        patientText,
+                        bilingual ? patientSub : null,
                         false,
                         payload.SpeakerRole == SessionRole.Provider));
                     PersistTranscriptMetrics(evt.Seq, payload);

@@ -681,7 +681,7 @@ public partial class TwoDeviceConversationPage : ContentPage
     {
         var participants = await _api.GetParticipantsAsync(_identity.SessionId, _identity.AccessToken, ct);
         // The old value is saved so a change from disconnected to connected can be spotted below.
-        var pConnected = _partnerConnected;
+        var wasPartnerConnected = _partnerConnected;
         bool apiConnected = participants.Any(p => p.ParticipantId != _identity.ParticipantId && p.IsConnected);
 
         // Don't let the 2-second API poll overrule a live SignalR disconnect.
@@ -697,7 +697,7 @@ public partial class TwoDeviceConversationPage : ContentPage
 
         // The session starts and our language is announced only on the change to connected, not on
         // every poll.
-        if (!pConnected && _partnerConnected)
+        if (!wasPartnerConnected && _partnerConnected)
         {
             _sessionStarted = true;
             // Both in, as when the partner's connect is heard: Home's Resume opens the conversation.

@@ -319,15 +319,15 @@ public partial class TwoDeviceConversationPage : ContentPage
                         }
                         var payload = JsonSerializer.Deserialize<UtterancePayload>(plaintext);
                         if (payload is null) continue;
-                        var providerLang = payload.SpeakerRole == SessionRole.Provider ? payload.Source ?? payload.Canonical : payload.Translated ?? payload.Canonical;
-                        var providerTranslated = payload.SpeakerRole == SessionRole.Provider ? payload.Translated : payload.Source;
-                        var patientLang = payload.SpeakerRole == SessionRole.Patient ? payload.Source ?? payload.Canonical : payload.Translated ?? payload.Canonical;
-                        var patientTranslated = payload.SpeakerRole == SessionRole.Patient ? payload.Translated : payload.Source;
-                        if (string.Equals(providerTranslated, providerLang, StringComparison.Ordinal)) providerTranslated = null;
-                        if (string.Equals(patientTranslated, patientLang, StringComparison.Ordinal)) patientTranslated = null;
-                        var renderedText = _identity.Role == SessionRole.Provider ? providerLang : patientLang;
+                        var providerText = payload.SpeakerRole == SessionRole.Provider ? payload.Source ?? payload.Canonical : payload.Translated ?? payload.Canonical;
+                        var providerSub = payload.SpeakerRole == SessionRole.Provider ? payload.Translated : payload.Source;
+                        var patientText = payload.SpeakerRole == SessionRole.Patient ? payload.Source ?? payload.Canonical : payload.Translated ?? payload.Canonical;
+                        var patientSub = payload.SpeakerRole == SessionRole.Patient ? payload.Translated : payload.Source;
+                        if (string.Equals(providerSub, providerText, StringComparison.Ordinal)) providerSub = null;
+                        if (string.Equals(patientSub, patientText, StringComparison.Ordinal)) patientSub = null;
+                        var renderedText = _identity.Role == SessionRole.Provider ? providerText : patientText;
                         var bilingualText = Preferences.Get("settings_bilingual_view", true)
-                            ? (_identity.Role == SessionRole.Provider ? providerTranslated : patientTranslated)
+                            ? (_identity.Role == SessionRole.Provider ? providerSub : patientSub)
                             : null;
                         if (!_renderedSeqs.Add(evt.Seq)) continue; // already rendered during barge-in phase
                         _rows.Add(new TranscriptRow(
@@ -337,10 +337,10 @@ public partial class TwoDeviceConversationPage : ContentPage
                             payload.Source,
                             renderedText,
                             payload.SpeechLocale,
-                            providerLang,
-                            providerTranslated,
-                            patientLang,
-                            patientTranslated,
+                            providerText,
+                            providerSub,
+                            patientText,
+                            patientSub,
                             payload.SpeakerRole == _identity.Role,
                             payload.SpeakerRole == SessionRole.Provider));
                         PersistTranscriptMetrics(evt.Seq, payload);

@@ -475,7 +475,7 @@ public partial class TwoDeviceJoinPage : ContentPage
             // roster entry has no owner.
             var ownerUserId = _services
                 .GetRequiredService<PortalAuthStore>()
-                .Current is { UserId: > 0 } pub ? pub.UserId : (int?)null;
+                .Current is { UserId: > 0 } portalSession ? portalSession.UserId : (int?)null;
 
             _roster.UpsertActive(
                 _identity, title, SessionMode.TwoDevice, ownerUserId);
