@@ -134,13 +134,13 @@ public partial class ConversationPage : ContentPage
     /// the listener's speak-out toggle is on.
     /// </summary>
     private (
-        string ProviderSpeechLocale,
-        string ProviderTranslateLang,
-        string PatientTranslateLang,
-        string ProviderLangCode,
-        string PatientLangCode,
-        string ReceiveSpeechLocale,
-        bool SpeakOut) ResolveRoute(SessionRole role)
+        string SpeakerSpeechLocale,
+        string SpeakerTranslateLang,
+        string ListenerTranslateLang,
+        string SpeakerLangCode,
+        string ListenerLangCode,
+        string ListenerSpeechLocale,
+        bool ListenerSpeakOut) ResolveRoute(SessionRole role)
     {
         var provider = GetProvider();
         var patient = GetPatient();
@@ -334,8 +334,7 @@ public partial class ConversationPage : ContentPage
     /// </summary>
     private static int EstimateTranslateCharacters(string sourceText, string canonicalText, string fromTranslateCode, string toTranslateCode)
     {
-        var sourceLength = sourceText.Length;
-        return sourceLength;
+        return sourceText.Length;
     }
 
     private static double EstimateSpeechSeconds(string sourceText)

@@ -175,8 +175,8 @@ public partial class ConversationPage
         // known still gets a consistent palette.
         var isProviderPerspective = _identity.Role == SessionRole.Host || EffectiveLocalRole() == SessionRole.Provider;
 
-        var consumerStart = isProviderPerspective ? providerStart : patientStart;
-        var consumerEnd = isProviderPerspective ? providerEnd : patientEnd;
+        var localStart = isProviderPerspective ? providerStart : patientStart;
+        var localEnd = isProviderPerspective ? providerEnd : patientEnd;
         var partnerStart = isProviderPerspective ? patientStart : providerStart;
         var partnerEnd = isProviderPerspective ? patientEnd : providerEnd;
 
@@ -184,14 +184,14 @@ public partial class ConversationPage
         // visible, and the info panel carries the partner's colors instead.
         DoctorConversationPanel.Background = new LinearGradientBrush(new GradientStopCollection
         {
-            new GradientStop(consumerStart, 0.0f),
-            new GradientStop(consumerEnd, 1.0f)
+            new GradientStop(localStart, 0.0f),
+            new GradientStop(localEnd, 1.0f)
         }, new Point(0, 0), new Point(1, 1));
 
         PatientConversationPanel.Background = new LinearGradientBrush(new GradientStopCollection
         {
-            new GradientStop(consumerStart, 0.0f),
-            new GradientStop(consumerEnd, 1.0f)
+            new GradientStop(localStart, 0.0f),
+            new GradientStop(localEnd, 1.0f)
         }, new Point(0, 0), new Point(1, 1));
 
         SharedInfoPanel.Background = new LinearGradientBrush(new GradientStopCollection
@@ -241,8 +241,8 @@ public partial class ConversationPage
         // The turn belongs to someone else only when an active participant id is set and differs
         // from this device's participant; a null id means the turn is free, so the local side may
         // speak.
-        var hasParticipantTurn = _activeParticipantId is Guid activeId && activeId != _identity.ParticipantId;
-        var localTurnAvailable = !hasParticipantTurn;
+        var partnerHasTurn = _activeParticipantId is Guid activeId && activeId != _identity.ParticipantId;
+        var localTurnAvailable = !partnerHasTurn;
 
         if (_recordingRole is not null)
         {
@@ -277,9 +277,9 @@ public partial class ConversationPage
         NotifyTurnAccessibility(localTurnAvailable);
         // When the partner holds the turn, the local role's opposite is passed as the active role
         // so the partner side stays bright and the local controls dim.
-        ApplyParticipantDimming(hasParticipantTurn ? (localRole == SessionRole.Provider ? SessionRole.Patient : SessionRole.Provider) : null);
+        ApplyParticipantDimming(partnerHasTurn ? (localRole == SessionRole.Provider ? SessionRole.Patient : SessionRole.Provider) : null);
         ApplyMicAvailabilityVisualState();
-        UpdatePartnerConnectionStatus(hasParticipantTurn);
+        UpdatePartnerConnectionStatus(partnerHasTurn);
         RefreshDeviceStatusLabels();
     }
 
@@ -344,7 +344,7 @@ public partial class ConversationPage
 
         // Strong pulses use 140 ms per half-cycle, so one full bright-to-base cycle takes 280 ms;
         // any other style uses 200 ms, giving 400 ms per cycle.
-        var duration = (uint)(pulseStyle == PulseStyle.Strong ? 140 : 200);
+        var duration = pulseStyle == PulseStyle.Strong ? 140 : 200;
         var bright = pulseStyle == PulseStyle.Strong ? Color.FromArgb("#22C55E") : Color.FromArgb("#16A34A");
         var baseGreen = pulseStyle == PulseStyle.Strong ? Color.FromArgb("#15803D") : Color.FromArgb("#166534");
 
@@ -357,9 +357,9 @@ public partial class ConversationPage
             while (!ct.IsCancellationRequested)
             {
                 await MainThread.InvokeOnMainThreadAsync(() => button.BackgroundColor = bright);
-                await Task.Delay((int)duration, ct);
+                await Task.Delay(duration, ct);
                 await MainThread.InvokeOnMainThreadAsync(() => button.BackgroundColor = baseGreen);
-                await Task.Delay((int)duration, ct);
+                await Task.Delay(duration, ct);
             }
         }
         catch (OperationCanceledException)

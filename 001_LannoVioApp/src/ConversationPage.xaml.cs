@@ -77,7 +77,7 @@ public partial class ConversationPage : ContentPage
 
                 var label = $"{utterance.SpeakerRole} - {utterance.SpokeUtc.LocalDateTime:t}";
                 var playback = ResolveRowPlayback(utterance);
-                var detectedLang = playback.TextToSpeak;
+                var textToSpeak = playback.TextToSpeak;
                 var speechLocale = playback.Locale;
                 var canonical = utterance.Canonical;
                 var translated = utterance.Translated;
@@ -85,24 +85,24 @@ public partial class ConversationPage : ContentPage
                 if (!_sharedDeviceMode)
                 {
                     var viewerLocalRole = EffectiveLocalRole();
-                    var localY = ResolveViewerDisplay(utterance, viewerLocalRole);
+                    var viewerDisplay = ResolveViewerDisplay(utterance, viewerLocalRole);
                     // In separate-device mode the viewer's own language goes in the first text
                     // column: a provider reads the canonical side, a patient sees the translated
                     // text first and the canonical text second.
                     if (viewerLocalRole == SessionRole.Provider)
                     {
-                        canonical = localY.PrimaryText;
-                        translated = localY.SecondaryText;
+                        canonical = viewerDisplay.PrimaryText;
+                        translated = viewerDisplay.SecondaryText;
                     }
                     else if (viewerLocalRole == SessionRole.Patient)
                     {
-                        canonical = localY.SecondaryText;
-                        translated = localY.PrimaryText;
+                        canonical = viewerDisplay.SecondaryText;
+                        translated = viewerDisplay.PrimaryText;
                     }
                 }
 
                 // The spoken text falls back to the canonical text when there is no translation.
-                _rows.Add(new TranscriptRow(label, canonical, translated, utterance.Source, detectedLang, speechLocale, canonical, null, translated ?? canonical, null, false, false));
+                _rows.Add(new TranscriptRow(label, canonical, translated, utterance.Source, textToSpeak, speechLocale, canonical, null, translated ?? canonical, null, false, false));
                 PersistSessionMetrics(evt.Seq, utterance);
 
                 // Auto-play needs all three: the caller asked for it, this utterance qualifies,
@@ -113,7 +113,7 @@ public partial class ConversationPage : ContentPage
                     {
                         Vibration.Default.Vibrate(TimeSpan.FromMilliseconds(100));
                     }
-                    var estimatedTTSSeconds = await _tts.SpeakAsync(detectedLang, speechLocale, ct);
+                    var estimatedTTSSeconds = await _tts.SpeakAsync(textToSpeak, speechLocale, ct);
                     if (estimatedTTSSeconds > 0)
                         SessionMetricsStore.AddEstimatedTtsSeconds(_identity.SessionId, estimatedTTSSeconds);
                 }

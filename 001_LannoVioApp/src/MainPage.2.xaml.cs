@@ -39,7 +39,7 @@ public partial class MainPage : ContentPage
                 entry.SessionId, entry.ParticipantId, entry.Role,
                 entry.DisplayName, entry.AccessToken, entry.ExpiresAt);
 
-            var (providerLanguageRaw, participantLanguageRaw, providerLanguage, patientLanguage) =
+            var (providerLanguageLabel, patientLanguageLabel, providerLanguageCode, patientLanguageCode) =
                 ResolveSessionLanguageCodes(entry.SessionId, entry.ParticipantId);
 
             // Patient entries show the "ses-" short code instead of the stored title. Provider
@@ -64,10 +64,10 @@ public partial class MainPage : ContentPage
                 identity,
                 IsActive: true,
                 entry.Mode,
-                providerLanguageRaw,
-                participantLanguageRaw,
-                LanguageFlagCatalog.GetFlagAsset(providerLanguage),
-                LanguageFlagCatalog.GetFlagAsset(patientLanguage),
+                providerLanguageLabel,
+                patientLanguageLabel,
+                LanguageFlagCatalog.GetFlagAsset(providerLanguageCode),
+                LanguageFlagCatalog.GetFlagAsset(patientLanguageCode),
                 CanEnd: entry.Role != SessionRole.Patient,
                 MinUsedLabel: durationStr,
                 HasMinUsed: durationStr.Length > 0));
@@ -84,7 +84,7 @@ public partial class MainPage : ContentPage
                 entry.SessionId, entry.ParticipantId, entry.Role,
                 entry.DisplayName, entry.AccessToken, entry.ExpiresAt);
 
-            var (providerLanguageRaw, participantLanguageRaw, providerLanguage, patientLanguage) =
+            var (providerLanguageLabel, patientLanguageLabel, providerLanguageCode, patientLanguageCode) =
                 ResolveSessionLanguageCodes(entry.SessionId, entry.ParticipantId);
 
             var shortCode = entry.SessionId.ToString("N")[..6].ToUpperInvariant();
@@ -104,10 +104,10 @@ public partial class MainPage : ContentPage
                 identity,
                 IsActive: false,
                 entry.Mode,
-                providerLanguageRaw,
-                participantLanguageRaw,
-                LanguageFlagCatalog.GetFlagAsset(providerLanguage),
-                LanguageFlagCatalog.GetFlagAsset(patientLanguage),
+                providerLanguageLabel,
+                patientLanguageLabel,
+                LanguageFlagCatalog.GetFlagAsset(providerLanguageCode),
+                LanguageFlagCatalog.GetFlagAsset(patientLanguageCode),
                 CanEnd: true,
                 MinUsedLabel: durationStr,
                 HasMinUsed: durationStr.Length > 0));
@@ -159,20 +159,20 @@ public partial class MainPage : ContentPage
 
         // A null provider language is treated as English. A null patient language is treated as
         // unknown.
-        var providerRaw = flow.ProviderLanguage ?? "en";
-        var patientRaw = flow.PatientLanguage ?? string.Empty;
+        var providerCode = flow.ProviderLanguage ?? "en";
+        var patientCode = flow.PatientLanguage ?? string.Empty;
 
-        var providerCode = NormalizeLanguageForDisplay(providerRaw);
-        var patientCode = NormalizeLanguageForDisplay(patientRaw);
+        var providerLabel = NormalizeLanguageForDisplay(providerCode);
+        var patientLabel = NormalizeLanguageForDisplay(patientCode);
 
-        if (string.IsNullOrWhiteSpace(providerCode) && string.IsNullOrWhiteSpace(patientCode))
+        if (string.IsNullOrWhiteSpace(providerLabel) && string.IsNullOrWhiteSpace(patientLabel))
             return ("EN", "--", "en", string.Empty);
-        if (string.IsNullOrWhiteSpace(providerCode))
-            return ("EN", patientCode!, "en", patientRaw);
-        if (string.IsNullOrWhiteSpace(patientCode))
-            return (providerCode!, "--", providerRaw, string.Empty);
+        if (string.IsNullOrWhiteSpace(providerLabel))
+            return ("EN", patientLabel!, "en", patientCode);
+        if (string.IsNullOrWhiteSpace(patientLabel))
+            return (providerLabel!, "--", providerCode, string.Empty);
 
-        return (providerCode!, patientCode!, providerRaw, patientRaw);
+        return (providerLabel!, patientLabel!, providerCode, patientCode);
     }
 
     private static string? NormalizeLanguageForDisplay(string? languageCode)

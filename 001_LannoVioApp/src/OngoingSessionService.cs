@@ -142,10 +142,10 @@ public sealed class OngoingSessionService : Service
     {
         // A zero from GetIdentifier means the resource is missing, so each lookup falls through to
         // the next candidate.
-        var appIcon = Resources?.GetIdentifier("ic_stat_lannovio", "drawable", PackageName) ?? 0;
-        if (appIcon != 0)
+        var statusIconId = Resources?.GetIdentifier("ic_stat_lannovio", "drawable", PackageName) ?? 0;
+        if (statusIconId != 0)
         {
-            return appIcon;
+            return statusIconId;
         }
 
         var launcherIconId = Resources?.GetIdentifier("appicon", "mipmap", PackageName) ?? 0;
