@@ -36,9 +36,9 @@ public sealed class AccessibilityPreferencesService
 
     private static PulseStyle LoadPulseStyle()
     {
-        // Stored as an int. The value 1 is the first-run default, and any stored number with no
+        // Stored as an int. Subtle is the first-run default, and any stored number with no
         // matching enum member falls back to Subtle.
-        int stored = Preferences.Get(PulseStyleKey, 1);
+        int stored = Preferences.Get(PulseStyleKey, (int)PulseStyle.Subtle);
         return Enum.IsDefined(typeof(PulseStyle), stored) ? (PulseStyle)stored : PulseStyle.Subtle;
     }
 }

@@ -112,7 +112,7 @@ public static class AppNavigationCoordinator
         // the other parameters.
         var joinPage = ActivatorUtilities.CreateInstance<Views.TwoDeviceJoinPage>(services, token);
         // Pushing onto the main page puts the join page above the root after the earlier pop.
-        await (mainPage ?? (NavigableElement)currentPage).Navigation.PushAsync(joinPage);
+        await (mainPage ?? currentPage).Navigation.PushAsync(joinPage);
     }
 
     private static async Task PushResolvedPageAsync<TPage>(Page currentPage)

@@ -54,15 +54,15 @@ public sealed class DeviceAudioStatusService
                 // Our app holds the mic — just check that no OTHER app stole it by
                 // switching the audio mode. An AudioRecord probe would fail here
                 // because our mic is legitimately open.
-                var audioMode = Android.App.Application.Context.GetSystemService(Context.AudioService) as AudioManager;
-                if (audioMode?.Mode == Mode.InCall)
+                var audio = Android.App.Application.Context.GetSystemService(Context.AudioService) as AudioManager;
+                if (audio?.Mode == Mode.InCall)
                     return Task.FromResult(false);
                 return Task.FromResult(true);
             }
 
-            if (Android.App.Application.Context.GetSystemService(Context.AudioService) is AudioManager modeCheck)
+            if (Android.App.Application.Context.GetSystemService(Context.AudioService) is AudioManager audioManager)
             {
-                if (modeCheck.Mode == Mode.InCall || modeCheck.Mode == Mode.InCommunication)
+                if (audioManager.Mode == Mode.InCall || audioManager.Mode == Mode.InCommunication)
                     return Task.FromResult(false);
             }
 

@@ -100,9 +100,9 @@ public static class LanguageCatalog
         // LangCode is tried across the whole list before TranslateLangCode, so a LangCode match
         // always wins over an earlier entry's TranslateLangCode match. When neither field matches,
         // the result is -1.
-        var canonical = Options.ToList().FindIndex(x => x.LangCode.Equals(normalized, StringComparison.OrdinalIgnoreCase));
-        if (canonical >= 0)
-            return canonical;
+        var langCodeIndex = Options.ToList().FindIndex(x => x.LangCode.Equals(normalized, StringComparison.OrdinalIgnoreCase));
+        if (langCodeIndex >= 0)
+            return langCodeIndex;
 
         return Options.ToList().FindIndex(x => x.TranslateLangCode.Equals(normalized, StringComparison.OrdinalIgnoreCase));
     }

@@ -66,12 +66,12 @@ public sealed class ModalKeyboardTracker
             input.Unfocus();
 
         // Only the first input that implements ITextInput is asked to hide the soft keyboard.
-        if (_inputs.FirstOrDefault(i => i is Microsoft.Maui.ITextInput) is not Microsoft.Maui.ITextInput focused)
+        if (_inputs.FirstOrDefault(i => i is Microsoft.Maui.ITextInput) is not Microsoft.Maui.ITextInput textInput)
             return;
 
         try
         {
-            await focused.HideSoftInputAsync(CancellationToken.None);
+            await textInput.HideSoftInputAsync(CancellationToken.None);
         }
         catch
         {

@@ -96,7 +96,7 @@ private void Post(string action)
 
             // Also cancels the notification by id, in case stopping the service leaves it on
             // screen.
-            try { AndroidX.Core.App.NotificationManagerCompat.From(context).Cancel(19789); } catch { }
+            try { AndroidX.Core.App.NotificationManagerCompat.From(context).Cancel(OngoingSessionService.NotificationId); } catch { }
         }
         catch
         {

@@ -111,14 +111,14 @@ public sealed class PreferredTextToSpeechService : ITextToSpeechService
             // value is only logged.
             return estimatedAudioSeconds;
         }
-        catch (Exception onex)
+        catch (Exception ex)
         {
             sw.Stop();
 
             await _log.LogErrorAsync(
                 "PreferredTTS",
                 "Azure TTS failed",
-                onex,
+                ex,
                 $"Preference=AI; Locale={speechLocale}; TextLength={text.Length}; RegionSet={!string.IsNullOrWhiteSpace(_azureOptions.SpeechRegion)}; EndpointSet={!string.IsNullOrWhiteSpace(_azureOptions.SpeechEndpoint)}",
                 ct: ct);
 
