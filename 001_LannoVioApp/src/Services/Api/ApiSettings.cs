@@ -32,9 +32,9 @@ public sealed class ApiSettings
 
     public Uri BuildApiUri(string relative)
     {
-        var baseUi = ApiBaseUrl.TrimEnd('/');
+        var baseUrl = ApiBaseUrl.TrimEnd('/');
         var trimmedRelative = relative.TrimStart('/');
-        return new Uri($"{baseUi}/{trimmedRelative}");
+        return new Uri($"{baseUrl}/{trimmedRelative}");
     }
 
     /// <summary>
@@ -43,11 +43,11 @@ public sealed class ApiSettings
     /// </summary>
     public Uri BuildHubUri(string accessToken)
     {
-        var baseUi = ApiBaseUrl.TrimEnd('/');
-        if (baseUi.EndsWith("/api", StringComparison.OrdinalIgnoreCase))
-            baseUi = baseUi[..^4];
+        var baseUrl = ApiBaseUrl.TrimEnd('/');
+        if (baseUrl.EndsWith("/api", StringComparison.OrdinalIgnoreCase))
+            baseUrl = baseUrl[..^4];
 
-        return new Uri($"{baseUi}/hubs/session?access_token={Uri.EscapeDataString(accessToken)}");
+        return new Uri($"{baseUrl}/hubs/session?access_token={Uri.EscapeDataString(accessToken)}");
     }
 
     // -----------------------------------------------------------------------
@@ -67,10 +67,10 @@ public sealed class ApiSettings
 
     public Uri BuildPortalUri(string relative)
     {
-        var baseUi = PortalBaseUrl;
+        var baseUrl = PortalBaseUrl;
         var trimmed = relative.TrimStart('/');
         // Portal API lives at /api/... on the Portal host
-        return new Uri($"{baseUi}/api/{trimmed}");
+        return new Uri($"{baseUrl}/api/{trimmed}");
     }
 
     private static string NormalizeOrDefault(string? value)

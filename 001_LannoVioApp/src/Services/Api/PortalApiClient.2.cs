@@ -152,7 +152,7 @@ public sealed class PortalAuthStore
         await Microsoft.Maui.Storage.SecureStorage.Default.SetAsync(TokenKey, session.AccessToken);
         // The token goes to SecureStorage and the JSON copy is built without AccessToken, so the
         // plain Preferences entry never holds the bearer token.
-        var sessionJson = new PortalSession
+        var sessionWithoutToken = new PortalSession
         {
             ExpiresAt = session.ExpiresAt,
             UserId = session.UserId,
@@ -177,7 +177,7 @@ public sealed class PortalAuthStore
             MemberSince = session.MemberSince,
             Devices = session.Devices,
         };
-        var json = System.Text.Json.JsonSerializer.Serialize(sessionJson);
+        var json = System.Text.Json.JsonSerializer.Serialize(sessionWithoutToken);
         // Preferences is written after SecureStorage; if the secure write throws, the previous
         // session JSON stays in place.
         Microsoft.Maui.Storage.Preferences.Set(PrefsKey, json);
@@ -321,14 +321,14 @@ public sealed class PortalSyncService
     {
         try
         {
-            using var pollCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            pollCts.CancelAfter(TimeSpan.FromSeconds(12)); // 12s for startup check
+            using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeoutCts.CancelAfter(TimeSpan.FromSeconds(12)); // 12s for startup check
 
-            var verify = await _api.CheckDeviceAuthAsync(deviceId, pollCts.Token);
+            var verify = await _api.CheckDeviceAuthAsync(deviceId, timeoutCts.Token);
             if (verify == null) return false;
 
-            var me = await _api.GetMeAsync(verify.AccessToken, pollCts.Token);
-            var devices = await _api.GetDevicesAsync(verify.AccessToken, pollCts.Token);
+            var me = await _api.GetMeAsync(verify.AccessToken, timeoutCts.Token);
+            var devices = await _api.GetDevicesAsync(verify.AccessToken, timeoutCts.Token);
 
             var session = BuildSession(verify, me, devices);
             await _auth.SaveAsync(session);

@@ -219,9 +219,9 @@ public sealed class SessionApiClient
         request.Content = JsonContent.Create(requestPayload);
         using var response = await _http.SendAsync(request, ct);
         await EnsureSuccessOrThrowAsync(response, $"sessions/{sessionId:D}/events", ct);
-        var json = await response.Content.ReadFromJsonAsync<AddEventResponse>(ct);
+        var addResponse = await response.Content.ReadFromJsonAsync<AddEventResponse>(ct);
         // A null body maps to sequence 0, while PostSessionNoteAsync uses -1 for the same case.
-        return json?.Seq ?? 0;
+        return addResponse?.Seq ?? 0;
     }
 
     public async Task<GuestEntitlementsResponse> RegisterGuestAsync(
