@@ -83,7 +83,7 @@ public partial class SplashPage : ContentPage
             // MainPage is resolved before the outro animations so a construction failure shows the
             // error while the splash is still visible.
             var next = _services.GetRequiredService<MainPage>();
-            await Task.Delay(350);
+            await Task.Delay(TimeSpan.FromMilliseconds(HoldBeforeMorphMs));
             await PlayHeartbeatAsync();
             await PlayMorphToHeaderAsync();
             await PlayHeartbeatAsync();
