@@ -79,7 +79,7 @@ public sealed class AzureSpeechToTextService : ISpeechToTextService
         // starts.
         speechConfig.SetProperty(
             Microsoft.CognitiveServices.Speech.PropertyId.SpeechServiceConnection_InitialSilenceTimeoutMs,
-            "5000");
+            SpeechSilencePolicy.InitialSilenceMs.ToString());
 
         // Upper bound on a single recognition session: the configured timeout plus 3 seconds.
         var timeout = TimeSpan.FromSeconds(_options.SpeechRecognitionTimeoutSeconds) + TimeSpan.FromMilliseconds(3000);
@@ -148,9 +148,8 @@ public sealed class AzureSpeechToTextService : ISpeechToTextService
             if (e.Reason == CancellationReason.Error)
             {
                 // Only the Error branch keeps the result; it is read after the wait to build the
-                // thrown message, and the SDK raises Canceled with event args that derive from
-                // SpeechRecognitionEventArgs.
-                errorResult = ((SpeechRecognitionEventArgs)e).Result;
+                // thrown message.
+                errorResult = e.Result;
                 gotFinal.TrySetException(new InvalidOperationException("recognition-canceled"));
             }
             else

@@ -140,12 +140,11 @@ public sealed class AzureTextToSpeechService : ITextToSpeechService
     public static string? ResolveVoiceName(string speechLocale, string gender)
     {
         // Exact string compare, so "Female" or "FEMALE" takes the male-first branch.
-        string? voice = gender == "female"
+        return gender == "female"
             ? (FemaleVoiceByLocale.TryGetValue(speechLocale, out string? female) ? female :
                MaleVoiceByLocale.TryGetValue(speechLocale, out string? male) ? male : null)
             : (MaleVoiceByLocale.TryGetValue(speechLocale, out string? maleFirst) ? maleFirst :
                FemaleVoiceByLocale.TryGetValue(speechLocale, out string? femaleFallback) ? femaleFallback : null);
-        return voice;
     }
 
     public async Task<double> SpeakAsync(string text, string speechLocale, CancellationToken ct)

@@ -136,7 +136,7 @@ public partial class SessionDetailsPage : ContentPage
                     TargetFlagAsset: LanguageFlagCatalog.GetFlagAsset(x.TargetLang),
                     SourceLanguageLabel: LanguageFlagCatalog.GetDisplayLabel(x.SourceLang),
                     TargetLanguageLabel: LanguageFlagCatalog.GetDisplayLabel(x.TargetLang),
-                    IsLowConfidence: autoFlag && x.Confidence.HasValue && x.Confidence.Value < 0.85,
+                    IsLowConfidence: autoFlag && x.Confidence.HasValue && x.Confidence.Value < TranscriptRow.LowConfidenceThreshold,
                     SpeakerName: isProvider ? "Provider" : "Patient",
                     TimestampText: x.TimestampUtc.LocalDateTime.ToString("h:mm tt"),
                     IsProvider: isProvider,

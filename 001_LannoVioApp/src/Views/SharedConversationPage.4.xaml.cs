@@ -34,7 +34,7 @@ namespace LannoVio.App.Views
         // Recovery path: after 15s of latched _isWorking with no active role, self-heal to Idle
         // instead of holding forever.
         if (_isWorking && _recordingRole is null && _processingRole is null
-            && (DateTimeOffset.UtcNow - _workingSince) >= TimeSpan.FromSeconds(15))
+            && (DateTimeOffset.UtcNow - _workingSince) >= TimeSpan.FromSeconds(StuckLatchSeconds))
         {
             await RecoverToIdleAsync($"Mic tapped while _isWorking was latched with no active role for {(DateTimeOffset.UtcNow - _workingSince).TotalSeconds:F0}s");
         }

@@ -178,7 +178,7 @@ public partial class SharedConversationPage : ContentPage
     // Safety watchdog for the tap lock: a processing turn that produces no
     // visible progress must not lock the app out indefinitely. After timeoutMs
     // without the role being cleared, recover to idle and tell the user.
-    private void SetProcessingRole(SessionRole? role, int timeoutMs = 45_000)
+    private void SetProcessingRole(SessionRole? role, int timeoutMs = StallTimeoutMs)
     {
         // The role is set before the old watchdog is cancelled and disposed, so each role change
         // replaces the single live watchdog.
@@ -282,7 +282,7 @@ public partial class SharedConversationPage : ContentPage
         }
 
         // Own-language confidence floor.
-        if (sttResult.Confidence is { } conf && conf < 0.75)
+        if (sttResult.Confidence is { } conf && conf < TranscriptRow.ReviewConfidenceThreshold)
         {
             // Low confidence goes to the user for review: keep or discard.
             // The watchdog is re-armed for the review window before suspending.
@@ -775,7 +775,7 @@ public partial class SharedConversationPage : ContentPage
     {
         // Three ticks of 766 ms, about 2.3 s of silence, before the auto-send message is shown. A
         // new partial result cancels the countdown.
-        for (var i = 3; i >= 1; i--)
+        for (var i = SpeechSilencePolicy.CountdownSteps; i >= 1; i--)
         {
             var count = i;
             MainThread.BeginInvokeOnMainThread(() =>
@@ -787,7 +787,7 @@ public partial class SharedConversationPage : ContentPage
 
             try
             {
-                await Task.Delay(766, ct);
+                await Task.Delay(SpeechSilencePolicy.CountdownTickMs, ct);
             }
             catch (OperationCanceledException)
             {

@@ -1,5 +1,6 @@
 using LannoVio.App.Services;
 using LannoVio.App.Services.Api;
+using LannoVio.Core.Services;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -220,7 +221,7 @@ public partial class TwoDeviceConversationPage : ContentPage
         }
 
         // Confidence gate: ask the user before sending a likely-misheard phrase.
-        if (sttResult.Confidence is double conf && conf < 0.75)
+        if (sttResult.Confidence is double conf && conf < TranscriptRow.ReviewConfidenceThreshold)
         {
             // The review sheet is UI, so it is awaited on the main thread. The turn continues only
             // if the user confirms it.
@@ -388,7 +389,7 @@ public partial class TwoDeviceConversationPage : ContentPage
     private async Task RunSilenceCountdownAsync(CancellationToken ct)
     {
         // Three ticks of 766 ms give about 2.3 seconds before the Processing label appears.
-        for (int i = 3; i >= 1; i--)
+        for (int i = SpeechSilencePolicy.CountdownSteps; i >= 1; i--)
         {
             // A copy is made per pass because the lambda runs later, after the loop variable has
             // moved on.
@@ -405,7 +406,7 @@ public partial class TwoDeviceConversationPage : ContentPage
 
             // A cancel here means speech resumed, STT finished or the turn was discarded, so the
             // loop exits without showing Processing.
-            try { await Task.Delay(766, ct); }
+            try { await Task.Delay(SpeechSilencePolicy.CountdownTickMs, ct); }
             catch (OperationCanceledException) { return; }
         }
 
