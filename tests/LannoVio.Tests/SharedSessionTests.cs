@@ -10,7 +10,7 @@ using Xunit;
 
 namespace LannoVio.Tests;
 
-/// <summary>The shared-device session (issue 9) and its avatar (issue 10), on the phone against the backend and speech stand-ins.</summary>
+/// <summary>The shared-device session and its avatar, on the phone against the backend and speech stand-ins.</summary>
 [Collection("Phone")]
 public class SharedSessionTests(PhoneFixture phone)
 {

@@ -566,7 +566,7 @@ public partial class TwoDeviceConversationPage
 
     /// <summary>
     /// Light-weight periodic probe (3s) that polls
-    /// <see cref="IAudioStatusService.IsMicrophoneAvailableAsync"/>. Enters the
+    /// <see cref="DeviceAudioStatusService.IsMicrophoneAvailableAsync"/>. Enters the
     /// blocked state when the mic is taken and auto-unblocks once it is free again.
     /// </summary>
     private void StartMicMonitor()

@@ -46,8 +46,8 @@ public partial class TwoDeviceConversationPage : ContentPage
         try { DeviceDisplay.Current.KeepScreenOn = false; } catch { }
         ReviewSheet.Cancel();
 
-        // Wave A v0.2.97: restore actuated orientation lock, screen-state bridge,
-        // and audio interruption monitor on session end.
+        // Restore the orientation lock, the screen state and the audio interruption monitor on
+        // session end.
         _orientation.Unlock();
         _screenState.SetVisible(false);
         _audioStatus.StopInterruptionMonitor();
@@ -61,7 +61,7 @@ public partial class TwoDeviceConversationPage : ContentPage
         _ttsCts?.Cancel();
         _ttsCts?.Dispose();
         _ttsCts = null;
-        // S13: flush TTS native engine so audio stops immediately.
+        // Flush the TTS native engine so audio stops immediately.
         _ = Task.Run(async () =>
         {
             try
@@ -257,7 +257,7 @@ public partial class TwoDeviceConversationPage : ContentPage
     private void Realtime_OnEventNew(object? sender, long seq)
     {
         if (seq <= _lastSeq) return; // old event — skip
-        // P0-01: do not decrypt anything before keys are agreed. Events that
+        // Do not decrypt anything before keys are agreed. Events that
         // arrive early are still pulled when the ECDH exchange completes.
         if (!_keyReady) return;
 
@@ -278,7 +278,7 @@ public partial class TwoDeviceConversationPage : ContentPage
         if (!await _refreshEventsSem.WaitAsync(0, ct)) return;
         try
         {
-            if (!_keyReady) return; // P0-01: never decrypt before ECDH
+            if (!_keyReady) return; // Never decrypt before ECDH
             var beforeCount = _rows.Count;
             var events = await _api.GetEventsAsync(_identity.SessionId, _identity.AccessToken, _lastSeq, 200, ct);
             if (events.Count == 0) return;
@@ -289,7 +289,7 @@ public partial class TwoDeviceConversationPage : ContentPage
                 {
                     if (evt.KeyId?.EndsWith(":v1", StringComparison.OrdinalIgnoreCase) == true)
                     {
-                        continue; // P1-03: plaintext transcript v1 retired
+                        continue; // Plaintext transcript v1 retired
                     }
                     if (!string.IsNullOrWhiteSpace(evt.Ciphertext) && !string.IsNullOrWhiteSpace(evt.Nonce) && !string.IsNullOrWhiteSpace(evt.Algorithm))
                     {
@@ -300,15 +300,15 @@ public partial class TwoDeviceConversationPage : ContentPage
                         }
                         catch (SessionKeyMismatchException)
                         {
-                            continue; // P1-12: skip events that cannot be decrypted with the current key.
+                            continue; // Skip events that cannot be decrypted with the current key.
                         }
                         catch (LegacySessionPayloadException)
                         {
-                            // S15: pre-AAD payload (written before P1-10 bound
-                            // role+language into AAD). Skip it.
+                            // Pre-AAD payload (written before role+language were
+                            // bound into AAD). Skip it.
                             continue;
                         }
-                        // P0-07: reject encrypted payloads that carry control
+                        // Reject encrypted payloads that carry control
                         // signals — typing, silence, or any future "Kind" tag —
                         // so a clever client cannot smuggle a control event
                         // through the message pipeline to bypass throttling.
@@ -382,7 +382,7 @@ public partial class TwoDeviceConversationPage : ContentPage
         var partnerWasHereBefore = _sessionStarted; // one device started; now rejoining
         _partnerConnected = true;
         _partnerSignalRDisconnectedAt = DateTimeOffset.MinValue;
-        _sessionStarted = true; // P0-06: both in = live, regardless of who pressed Start
+        _sessionStarted = true; // Both in = live, regardless of who pressed Start
         _partnerListening = false;
         _partnerStreamsLastAliveUtc = DateTimeOffset.UtcNow;
         Preferences.Set($"session-both-joined-{_identity.SessionId:D}", true);
@@ -444,14 +444,14 @@ public partial class TwoDeviceConversationPage : ContentPage
     }
 
     /// <summary>
-    /// P0-01 (S3): announce this device's ECDH public key to the partner.
+    /// Announce this device's ECDH public key to the partner.
     /// </summary>
     private async Task BroadcastEcdhKeyAsync(CancellationToken ct)
     {
         try
         {
             var publicKey = await _encryptor.GetEcdhPublicKeyAsync(_identity.SessionId, ct);
-            // CQ-003: log a short hash of the public key as a correlation ID
+            // Log a short hash of the public key as a correlation ID
             // rather than the key itself.
             var pubKeyHash = Convert.ToHexString(SHA256.HashData(publicKey)[..6]).ToLowerInvariant();
             await _realtime.ExchangeKeyAsync(Convert.ToBase64String(publicKey), ct);
@@ -466,7 +466,7 @@ public partial class TwoDeviceConversationPage : ContentPage
     }
 
     /// <summary>
-    /// P0-01 (S3): both sides derive from the exchanged ECDH material. Later
+    /// Both sides derive from the exchanged ECDH material. Later
     /// exchanges (partner reconnect) are idempotent re-derivations.
     /// </summary>
     private async void Realtime_OnKeyExchanged(object? sender, string publicKeyBase64)

@@ -246,7 +246,7 @@ public partial class TwoDeviceJoinPage : ContentPage
 
     private async void NavTab_Tapped(object sender, TappedEventArgs e)
     {
-        // Nearby component sends tab name as a string parameter, not the enum
+        // The tab bar sends the tab name as a string parameter, not the enum
         var tabName = e.Parameter as string;
         // Unknown or null tab names are ignored rather than throwing.
         if (tabName is null || !Enum.TryParse<Controls.BottomNavTab>(tabName, ignoreCase: true, out var tab))
