@@ -156,9 +156,7 @@ public partial class LanguageSelectionPage : ContentPage
             ProviderLangLabel.Text = _providerLang.Title;
             ProviderLangLabel.TextColor = (Color)Application.Current!.Resources["Ink"];
             ProviderFlagImage.Source = LanguageFlagCatalog.GetFlagAsset(_providerLang.LangCode);
-            // The resource is stored as a Color. The explicit cast to Color comes first so the
-            // conversion to a Brush can apply.
-            ProviderPickerCard.Stroke = (Brush)(Color)Application.Current!.Resources["Indigo"];
+            ProviderPickerCard.Stroke = (Color)Application.Current!.Resources["Indigo"];
             ProviderPickerCard.StrokeThickness = 2;
             ProviderCheckCircle.IsVisible = true;
         }
@@ -167,7 +165,7 @@ public partial class LanguageSelectionPage : ContentPage
             ProviderLangLabel.Text = "Select language…";
             ProviderLangLabel.TextColor = (Color)Application.Current!.Resources["SubText"];
             ProviderFlagImage.Source = null;
-            ProviderPickerCard.Stroke = (Brush)(Color)Application.Current!.Resources["Border"];
+            ProviderPickerCard.Stroke = (Color)Application.Current!.Resources["Border"];
             ProviderPickerCard.StrokeThickness = 1.5;
             ProviderCheckCircle.IsVisible = false;
         }
@@ -177,7 +175,7 @@ public partial class LanguageSelectionPage : ContentPage
             PatientLangLabel.Text = _patientLang.Title;
             PatientLangLabel.TextColor = (Color)Application.Current!.Resources["Ink"];
             PatientFlagImage.Source = LanguageFlagCatalog.GetFlagAsset(_patientLang.LangCode);
-            PatientPickerCard.Stroke = (Brush)(Color)Application.Current!.Resources["Green"];
+            PatientPickerCard.Stroke = (Color)Application.Current!.Resources["Green"];
             PatientPickerCard.StrokeThickness = 2;
             PatientCheckCircle.IsVisible = true;
         }
@@ -186,7 +184,7 @@ public partial class LanguageSelectionPage : ContentPage
             PatientLangLabel.Text = "Select language…";
             PatientLangLabel.TextColor = (Color)Application.Current!.Resources["SubText"];
             PatientFlagImage.Source = null;
-            PatientPickerCard.Stroke = (Brush)(Color)Application.Current!.Resources["Border"];
+            PatientPickerCard.Stroke = (Color)Application.Current!.Resources["Border"];
             PatientPickerCard.StrokeThickness = 1.5;
             PatientCheckCircle.IsVisible = false;
         }
