@@ -47,7 +47,7 @@ public static class DbSeeder
       };
 
       // No UserId is set, so these preferences belong to the tenant by role rather than to a user.
-      var defaultClinic = new LanguagePreference
+      var defaultClinicUserLanguages = new LanguagePreference
       {
          TenantId = tenant.TenantId,
          Role = ParticipantRole.ClinicUser,
@@ -58,7 +58,7 @@ public static class DbSeeder
          UpdatedUtc = clock.UtcNow
       };
 
-      var defaultPatient = new LanguagePreference
+      var defaultPatientLanguages = new LanguagePreference
       {
          TenantId = tenant.TenantId,
          Role = ParticipantRole.Patient,
@@ -71,7 +71,7 @@ public static class DbSeeder
 
       db.Tenants.Add(tenant);
       db.Policies.Add(policy);
-      db.LanguagePreferences.AddRange(defaultClinic, defaultPatient);
+      db.LanguagePreferences.AddRange(defaultClinicUserLanguages, defaultPatientLanguages);
       // The seed is logged under the SyncUploaded event type.
       db.AuditLogs.Add(new AuditLog
       {
