@@ -1,4 +1,6 @@
+using System.Buffers.Text;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using LannoVio.App.Services.Api;
@@ -155,8 +157,11 @@ public class TwoDeviceTests(PhoneFixture phone)
             phone.WaitFor("Invite code is invalid or expired");
             phone.Do("answer OK");
 
-            phone.Do($"open lannovio://join?token={invite.InviteToken}");
+            // The link carries the host's shared secret: the joined session is keyed by it, not by the token.
+            var sharedKey = RandomNumberGenerator.GetBytes(32);
+            phone.Do($"open lannovio://join?token={invite.InviteToken}#secret={Base64Url.EncodeToString(sharedKey)}");
             phone.WaitFor("You are joining as Patient");
+            Assert.Equal(Convert.ToBase64String(sharedKey), await SecureStorage.Default.GetAsync($"session-key-{host.SessionId:D}"));
             phone.WaitFor("CONNECTED");
             PickLanguage("Spanish (Spain)");
             phone.Do("tap JoinButton");

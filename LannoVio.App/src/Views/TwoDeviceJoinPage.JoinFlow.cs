@@ -487,9 +487,10 @@ public partial class TwoDeviceJoinPage : ContentPage
 
             // The session key is derived from the invite token after the join succeeds, keyed by
             // the session id the server returned, so both phones holding the same invite arrive at
-            // the same key.
+            // the same key. An invite that carries the host's shared secret sets that key instead.
             await _encryptor.SetKeyFromInviteTokenAsync(
                 joined.SessionId, _inviteToken, CancellationToken.None);
+            await SessionKeyBootstrap.ImportIfProvidedAsync(joined.SessionId, _sharedSecret);
 
             _deviceRegistration.RegisterAsync(_identity, CancellationToken.None);
 
