@@ -40,6 +40,8 @@ namespace Android.Webkit
         private readonly string[] _resources;
         public PermissionRequest(params string[] resources) => _resources = resources;
 
+        public Android.Net.Uri? Origin { get; init; }
+
         public string[]? GetResources() => _resources;
         public virtual void Grant(string[]? resources) => Console.WriteLine($"[webview] granted {string.Join(", ", resources ?? [])}");
         public virtual void Deny() => Console.WriteLine($"[webview] denied {string.Join(", ", _resources)}");

@@ -1,6 +1,8 @@
 using Android.Content.PM;
+using Android.Webkit;
 using LannoVio.App;
 using LannoVio.App.Services;
+using LannoVio.App.Services.Api;
 using LannoVio.Stubs.Device;
 using LannoVio.Stubs.Phone;
 using Xunit;
@@ -142,5 +144,34 @@ public class AndroidServicesTests(PhoneFixture phone)
         }
 
         Assert.Equal([320d, 0d], heights);
+    }
+
+    // The in-app web view's camera and microphone
+
+    private sealed class AnsweredRequest(params string[] resources) : PermissionRequest(resources)
+    {
+        public string[]? Granted;
+        public bool Denied;
+        public AnsweredRequest Asked()
+        {
+            var client = (WebChromeClient)Activator.CreateInstance(typeof(MauiProgram).Assembly.GetType("LannoVio.App.AgoraWebChromeClient")!, nonPublic: true)!;
+            client.OnPermissionRequest(this);
+            return this;
+        }
+        public override void Grant(string[]? resources) => Granted = resources;
+        public override void Deny() => Denied = true;
+    }
+
+    [Fact]
+    public void TheWebViewGivesOnlyTheAppsOwnPagesTheCameraAndMicrophone()
+    {
+        string apiHost = new Uri(phone.Services.GetRequiredService<ApiSettings>().ApiBaseUrl).GetLeftPart(UriPartial.Authority);
+        string[] media = [PermissionRequest.ResourceAudioCapture, PermissionRequest.ResourceVideoCapture];
+
+        var own = new AnsweredRequest([.. media, "android.webkit.resource.MIDI_SYSEX"]) { Origin = Android.Net.Uri.Parse(apiHost + "/") }.Asked();
+        Assert.Equal(media, own.Granted);
+        var other = new AnsweredRequest(media) { Origin = Android.Net.Uri.Parse("https://ads.example/") }.Asked();
+        Assert.True(other.Denied);
+        Assert.Null(other.Granted);
     }
 }
