@@ -24,6 +24,7 @@ public partial class TwoDeviceLiveKitTestPage : ContentPage
     private readonly ITextToSpeechService _tts;
 
     private readonly List<TranscriptRow> _rows = [];
+    private readonly SemaphoreSlim _refreshEventsSem = new(1, 1);
 
     private bool _isMyTurn;
     private long _lastSeq;
@@ -255,7 +256,14 @@ public partial class TwoDeviceLiveKitTestPage : ContentPage
 
     private async void Realtime_OnEventNew(object? sender, long seq)
     {
-        await RefreshEventsAsync(CancellationToken.None);
+        try
+        {
+            await RefreshEventsAsync(CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            await _log.LogErrorAsync("TwoDeviceAgoraPage", "Realtime event pull failed", ex, $"Seq={seq}", _identity);
+        }
     }
 
     /// <summary>
@@ -265,66 +273,74 @@ public partial class TwoDeviceLiveKitTestPage : ContentPage
     /// </summary>
     private async Task RefreshEventsAsync(CancellationToken ct)
     {
-        var events = await _api.GetEventsAsync(_identity.SessionId, _identity.AccessToken, _lastSeq, 200, ct);
-        if (events.Count == 0)
+        // One refresh at a time: two realtime nudges close together would otherwise read the
+        // same _lastSeq and add the same rows twice.
+        await _refreshEventsSem.WaitAsync(ct);
+        try
         {
-            return;
+            var events = await _api.GetEventsAsync(_identity.SessionId, _identity.AccessToken, _lastSeq, 200, ct);
+            if (events.Count == 0)
+            {
+                return;
+            }
+
+            foreach (var evt in events)
+            {
+                // The cursor advances for every event, including non-message and skipped ones, and
+                // never moves backwards if events arrive out of order.
+                _lastSeq = Math.Max(_lastSeq, evt.Seq);
+
+                if (!string.Equals(evt.EventType, "message", StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
+                if (string.IsNullOrWhiteSpace(evt.Ciphertext) || string.IsNullOrWhiteSpace(evt.Nonce) || string.IsNullOrWhiteSpace(evt.Algorithm))
+                {
+                    continue;
+                }
+
+                var payload = new EncryptedPayload(evt.Ciphertext, evt.Nonce, evt.Aad, evt.KeyId, evt.Algorithm);
+                var decrypted = await _encryptor.DecryptAsync(_identity.SessionId, payload, ct);
+                var utterance = JsonSerializer.Deserialize<UtterancePayload>(decrypted);
+                if (utterance is null)
+                {
+                    continue;
+                }
+
+                _rows.Add(new TranscriptRow(
+                    $"{utterance.SpeakerRole} - {utterance.SpokeUtc.LocalDateTime:t}",
+                    utterance.Canonical,
+                    utterance.Translated,
+                    utterance.Source,
+                    utterance.Canonical,
+                    utterance.SpeechLocale,
+                    utterance.Canonical,
+                    null,
+                    utterance.Translated ?? utterance.Canonical,
+                    null,
+                    false));
+
+                _ = MaybeSpeakTranslatedAsync(utterance);
+            }
+
+            // _rows is a plain List with no change notifications, so the CollectionView is given a
+            // fresh copy to read. The copy is taken here, while no other refresh can add to the
+            // list, and later adds do not change it while it is being shown.
+            var snapshot = _rows.ToList();
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                // Forzar re-enlace de la lista.
+                TranscriptList.ItemsSource = null;
+                TranscriptList.ItemsSource = snapshot;
+
+                if (snapshot.Count > 0)
+                {
+                    TranscriptList.ScrollTo(snapshot[^1], position: ScrollToPosition.End, animate: true);
+                }
+            });
         }
-
-        foreach (var evt in events)
-        {
-            // The cursor advances for every event, including non-message and skipped ones, and
-            // never moves backwards if events arrive out of order.
-            _lastSeq = Math.Max(_lastSeq, evt.Seq);
-
-            if (!string.Equals(evt.EventType, "message", StringComparison.OrdinalIgnoreCase))
-            {
-                continue;
-            }
-
-            if (string.IsNullOrWhiteSpace(evt.Ciphertext) || string.IsNullOrWhiteSpace(evt.Nonce) || string.IsNullOrWhiteSpace(evt.Algorithm))
-            {
-                continue;
-            }
-
-            var payload = new EncryptedPayload(evt.Ciphertext, evt.Nonce, evt.Aad, evt.KeyId, evt.Algorithm);
-            var decrypted = await _encryptor.DecryptAsync(_identity.SessionId, payload, ct);
-            var utterance = JsonSerializer.Deserialize<UtterancePayload>(decrypted);
-            if (utterance is null)
-            {
-                continue;
-            }
-
-            _rows.Add(new TranscriptRow(
-                $"{utterance.SpeakerRole} - {utterance.SpokeUtc.LocalDateTime:t}",
-                utterance.Canonical,
-                utterance.Translated,
-                utterance.Source,
-                utterance.Canonical,
-                utterance.SpeechLocale,
-                utterance.Canonical,
-                null,
-                utterance.Translated ?? utterance.Canonical,
-                null,
-                false));
-
-            _ = MaybeSpeakTranslatedAsync(utterance);
-        }
-
-        // _rows is a plain List with no change notifications, so the CollectionView is given a
-        // fresh copy to read. The copy also keeps later adds from changing the list while it is
-        // being shown.
-        MainThread.BeginInvokeOnMainThread(() =>
-        {
-            // Forzar re-enlace de la lista.
-            TranscriptList.ItemsSource = null;
-            TranscriptList.ItemsSource = _rows.ToList();
-
-            if (_rows.Count > 0)
-            {
-                TranscriptList.ScrollTo(_rows[^1], position: ScrollToPosition.End, animate: true);
-            }
-        });
+        finally { _refreshEventsSem.Release(); }
     }
 
     private void Realtime_OnTurnChanged(object? sender, Guid? activeParticipantId)
@@ -596,6 +612,15 @@ public partial class TwoDeviceLiveKitTestPage : ContentPage
     }
 
     /// <summary>
+    /// The system back button or gesture leaves the page as Back does.
+    /// </summary>
+    protected override bool OnBackButtonPressed()
+    {
+        _isExitingPage = true;
+        return base.OnBackButtonPressed();
+    }
+
+    /// <summary>
     /// Each permission is requested only when not already granted. Both must end up granted.
     /// </summary>
     private async Task<bool> EnsurePermissionsAsync()
@@ -658,9 +683,9 @@ public partial class TwoDeviceLiveKitTestPage : ContentPage
 
     private async void VideoWebView_Navigated(object? sender, WebNavigatedEventArgs e)
     {
-        // Marked ready whatever the navigation result, so the JS calls below run even on a failed
-        // load and any errors are logged.
-        _videoReady = true;
+        // Marked ready only when the embed loaded: on a failed load the JS calls below are skipped,
+        // and Rejoin reloads the page.
+        _videoReady = e.Result == WebNavigationResult.Success;
         await _log.LogInfoAsync("TwoDeviceAgoraPage", "Video webview navigated", $"Url={SanitizeUrlForLog(e.Url)}; Result={e.Result}", _identity);
 
         try

@@ -192,6 +192,67 @@ public class TwoDeviceTests(PhoneFixture phone)
     }
 
     [Fact]
+    public async Task TheVideoCallPageShowsEachLineOnceSurvivesAnUnreadableOneAndStopsOnSystemBack()
+    {
+        GoHome();
+        var api = Get<SessionApiClient>();
+        var host = await api.CreateSessionAsync("Dr. Lee", title: "Video", mode: "TwoDevice", ct: Ct);
+        var invite = await api.CreateInviteAsync(host.SessionId, SessionRole.Patient, "Patient", 60, Ct);
+        var joined = await api.JoinSessionAsync(invite.InviteToken, "Ana", "patient-phone", Ct);
+        var patient = new OtherDevice(phone) { SessionId = joined.SessionId };
+        await patient.Encryptor.SetKeyFromInviteTokenAsync(joined.SessionId, invite.InviteToken, Ct);
+        await Get<IEncryptor>().SetKeyFromInviteTokenAsync(host.SessionId, invite.InviteToken, Ct);
+        try
+        {
+            await patient.Hub.ConnectAsync(joined.AccessToken, Ct);
+            // The live screen opens as TwoDeviceSetupPage opens it.
+            var identity = new SessionIdentity(host.SessionId, host.ParticipantId, SessionRole.Provider, "Dr. Lee", host.AccessToken, host.ExpiresAt);
+            var page = phone.OnUi(async () =>
+            {
+                var live = ActivatorUtilities.CreateInstance<LannoVio.App.TwoDeviceLiveKitTestPage>(phone.Services, identity);
+                await Application.Current!.Windows[0].Page!.Navigation.PushAsync(live);
+                return live;
+            });
+            phone.WaitFor("== TwoDeviceLiveKitTestPage ==");
+
+            // Three lines, then several nudges at once: each line is shown once.
+            long seq = 0;
+            foreach (var line in new[] { "Uno", "Dos", "Tres" })
+            {
+                var said = JsonSerializer.Serialize(new
+                {
+                    Canonical = line, Translated = $"[en] {line}", Source = line, SourceLang = "es-ES", TargetLang = "en",
+                    SpeechLocale = "es-ES", SpeakerRole = SessionRole.Patient, SpokeUtc = DateTimeOffset.UtcNow,
+                });
+                var cipher = await patient.Encryptor.EncryptAsync(joined.SessionId, said, $"session={joined.SessionId:D}|role=Patient", Ct);
+                seq = await api.AddEventAsync(joined.SessionId, joined.AccessToken, new SessionEventRequest(
+                    cipher.Ciphertext, cipher.Nonce, cipher.Aad, cipher.KeyId, cipher.Algorithm, "message", SessionRole.Patient, 2), Ct);
+            }
+            await Task.WhenAll(Enumerable.Range(0, 5).Select(_ => patient.Hub.NotifyNewEventAsync(seq, Ct)));
+            phone.WaitFor("[en] Tres");
+            await Task.Delay(1000);
+            Assert.Single(Regex.Matches(phone.Screen(), @"\[en\] Tres"));
+
+            // A line this phone cannot read is skipped, and the app goes on.
+            seq = await api.AddEventAsync(joined.SessionId, joined.AccessToken, new SessionEventRequest(
+                Convert.ToBase64String(new byte[40]), Convert.ToBase64String(new byte[12]), "", "other", "AES-256-GCM", "message", SessionRole.Patient, 2), Ct);
+            await patient.Hub.NotifyNewEventAsync(seq, Ct);
+            await Task.Delay(1000);
+
+            // The system back button leaves the call as its Back button does: the presence poll stops.
+            phone.Do("back");
+            phone.WaitFor("== MainPage ==");
+            Assert.Null(page.GetType().GetField("_presenceCts", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page));
+        }
+        finally
+        {
+            await patient.Hub.DisconnectAsync(Ct);
+            await Get<SessionRealtimeClient>().DisconnectAsync(Ct);
+            GoHome();
+        }
+    }
+
+    [Fact]
     public void AnInviteIsReadFromACodeALinkOrAQueryWithItsSecret()
     {
         var normalize = typeof(TwoDeviceJoinPage).GetMethod("NormalizeJoinInput", BindingFlags.NonPublic | BindingFlags.Static)!;
