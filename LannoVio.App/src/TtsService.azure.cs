@@ -118,8 +118,9 @@ public partial class TtsService : ITtsService
 
     private SpeechSynthesizer GetOrCreateSynthesizer()
     {
-        // Recreate if key, endpoint, or voice has changed.
+        // Recreate if key, endpoint, voice or the reverb setting has changed.
         if (_reverbSpeechSynthesizer == null ||
+            _azureReverb != (_reverbStream != null) ||
             _subscriptionKey != _lastSubscriptionKey ||
             (_endpoint != _lastEndpoint) ||
             (_lastEndpoint == null && _region != _lastRegion) ||
@@ -137,11 +138,14 @@ public partial class TtsService : ITtsService
                 speechConfig.SpeechSynthesisVoiceName = _voice;
             }
 
-            // The output stream hands decoded RIFF bytes to playback as soon as the audio
-            // is generated rather than buffering until synthesis completes, so generation
-            // overlaps with playback.
-            _reverbStream = AudioOutputStream.CreatePullStream();
-            _reverbAudioConfig = AudioConfig.FromStreamOutput(_reverbStream);
+            // With reverb, the output stream hands decoded RIFF bytes to playback as soon as the
+            // audio is generated rather than buffering until synthesis completes, so generation
+            // overlaps with playback. Without it nothing reads a stream, so the audio goes to the
+            // speaker.
+            _reverbStream = _azureReverb ? AudioOutputStream.CreatePullStream() : null;
+            _reverbAudioConfig = _reverbStream != null
+                ? AudioConfig.FromStreamOutput(_reverbStream)
+                : AudioConfig.FromDefaultSpeakerOutput();
             _reverbSpeechSynthesizer = new SpeechSynthesizer(speechConfig, _reverbAudioConfig);
 
             _lastSubscriptionKey = _subscriptionKey;
